@@ -79,6 +79,18 @@ public static class Host {
     if (Player.m_localPlayer) Player.m_localPlayer.SetPlayerID(options.PlayerId, options.PlayerName);
   }
 
+  /// <summary>
+  /// A second player, in another game with the plug-in, joins at the point: Valheim adds the peer and the peer's plug-in
+  /// sends its first "sync" (protocol 975, event audio off).
+  /// </summary>
+  public static ZNetPeer Join(long uid, Vector3 position) {
+    var peer = new ZNetPeer(uid, "peer" + uid) { m_playerID = uid, m_refPos = position };
+    ZNet.instance.m_peers.Add(peer);
+    var sync = new ZPackage(); sync.Write("sync"); sync.Write(975); sync.Write(false);
+    ZRoutedRpc.instance.ReceiveFromPeer(uid, "Valhalla_Content_v5", sync);
+    return peer;
+  }
+
   /// <summary>Lets game time pass.</summary>
   public static void Run(float seconds) => Engine.Run(seconds, Options.Frame);
 

@@ -13,7 +13,7 @@ namespace ValhallaRealms
     /// is read from ValhallaPoisonSea--750880413.txt, or built once, after the region 1 quest plan,
     /// with that plan's sites, its village and the town reserved, and then written there. It is not
     /// rebuilt when the planner changes: RealmQuestSites.RandomSelect avoids the hazards of a layout
-    /// made for another planner.
+    /// made for another planner. The centre of the region stays dry for the final arena.
     /// </summary>
     public sealed class RealmPoisonSea : MonoBehaviour
     {
@@ -73,10 +73,12 @@ namespace ValhallaRealms
                 // Region 2's sites are stored only after region 1's sites and village search are done.
                 while (RealmCampRotation.PlannerSeed == 0 || RealmQuestSites.For(1).Count == 0 || RealmQuestSites.For(2).Count == 0) yield return null;
                 // The town keeps 300 like the lava realms' towns; a forge camp covers 80 by 80 and a
-                // large village site 200 by 200 (RealmCampRotation's relocation bounds).
+                // large village site 200 by 200 (RealmCampRotation's relocation bounds). The final
+                // arena's survey starts at the realm's centre, whose ring keeps its reservation of 158.
                 var reserves = new List<Reserve> { new Reserve((float)RealmTerrain.TownX(1), (float)RealmTerrain.TownZ(1), 300f) };
                 foreach (RealmQuestSites.Point site in RealmQuestSites.For(1)) reserves.Add(new Reserve((float)site.X, (float)site.Z, 60f));
                 if (RealmQuestSites.RareVillage is { } village) reserves.Add(new Reserve((float)village.X, (float)village.Z, 100f));
+                reserves.Add(new Reserve((float)RealmTerrain.CenterX(1), (float)RealmTerrain.CenterZ(1), 158f));
                 layout = Layout.Prepare(reserves); layout.Planner = RealmCampRotation.PlannerSeed;
                 yield return null;
                 layout.SelectBasins(BaseHeight);

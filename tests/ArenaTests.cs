@@ -77,8 +77,9 @@ public class ArenaTests : BossWorldTest {
     Assert.Equal(2712, RealmHelArenaIndex.ForArena(4).Count());
   }
 
-  [Fact] // J93 branches: the validation switch is off by default; a peer that has not synced is not "ready"
-  public void HelArenaWaitsForItsSwitchAndAReadyPeer() {
+  [Fact] // J93 branches: the validation switch is off by default; a peer that has not synced is not "ready". J94: as the
+  // example runs it, a dedicated server keeps the arena's zones loaded around a ready player and builds there.
+  public void HelArenaWaitsForItsSwitchAndAReadyPeerThenADedicatedServerBuildsIt() {
     Approve();
     Vector3 waiting = HelAnchor + new Vector3(0f, 60f, 66f);
     Start(waiting);
@@ -89,13 +90,16 @@ public class ArenaTests : BossWorldTest {
     ValhallaExample.Host.Stop();
 
     File.WriteAllText(Path.Combine(Config, "ValhallaHelValidation.cfg"), "[Validation]\nEnabled = true\n");
-    Start(waiting); ZoneSystem.instance.m_activeArea = 3;
-    Assert.True(Await("Camp placement templates measured", 20));
+    ValhallaExample.Host.Start(new ValhallaExample.HostOptions { ConfigPath = Config, Position = waiting, Dedicated = true });
+    Assert.True(Until(() => Log.Split("Camp placement templates measured").Length == 3, 20)); // measured again, with nobody on
     ZNet.instance.m_peers.Add(new ZNetPeer(Remote, "remote-host") { m_playerID = 77, m_refPos = waiting });
     Run(16f);
     Assert.Contains("Hel native measurements recorded; no arena or boss spawned.", Log);
     Assert.DoesNotContain("HEL ARENA", Log);
     Assert.DoesNotContain(Zdos("blackmarble_floor"), z => z.GetInt("vr_worldboss_arena_region") > 0);
+    ValhallaExample.Host.Join(2, waiting);
+    Assert.True(Await("Dedicated final arena constructed: realm=4 proposal=10 anchor=(-64.00, 50.14, -13184.00) nativeReady=True", 90));
+    Assert.True(File.Exists(Path.Combine(Config, "ValhallaHelCatalog-" + World + ".bin")));
   }
 
   [Fact] // J95 branches: selection alone builds nothing; a switch value that is not a Boolean turns both off
@@ -113,11 +117,10 @@ public class ArenaTests : BossWorldTest {
     Assert.DoesNotContain(Zdos("giant_skull"), z => z.GetInt("vr_groundarena") == 1);
   }
 
-  /// <summary>The region-1 arena switches on, and a poison-sea layout file without basins (the built layout leaves no dry 150 m circle in realm 1).</summary>
+  /// <summary>The region-1 arena's deployment switches.</summary>
   void GroundDeployment(bool build) {
     Setting("ValhallaGroundArenaDeployment.cfg", "Deployment", "SelectCandidate", "true");
     Setting("ValhallaGroundArenaDeployment.cfg", "Deployment", "BuildCandidate", build ? "true" : "false");
-    File.WriteAllText(Path.Combine(Config, "ValhallaPoisonSea-" + World + ".txt"), NecronnirPoison.Layout.Prepare(new NecronnirPoison.Reserve[0]).Encode());
   }
 
   static int Minions(ZDO boss, string prefab) => Characters(z => z.GetZDOID("vr_soul_parent") == boss.m_uid).Count(c => c.name == prefab);

@@ -44,13 +44,7 @@ public abstract class BossWorldTest : WorldTest {
     File.WriteAllText(Path.Combine(Config, "ValhallaQuests-" + World + ".cfg"), claims.ToString());
   }
   /// <summary>A remote player with the full mod set (sync 975) standing at the point.</summary>
-  protected static ZNetPeer JoinRemote(Vector3 at) {
-    var peer = new ZNetPeer(Remote, "remote-host") { m_playerID = 77, m_refPos = at };
-    ZNet.instance.m_peers.Add(peer);
-    var sync = new ZPackage(); sync.Write("sync"); sync.Write(975); sync.Write(false);
-    ZRoutedRpc.instance.ReceiveFromPeer(Remote, "Valhalla_Content_v5", sync); ValhallaExample.Host.Run(0.2f);
-    return peer;
-  }
+  protected static ZNetPeer JoinRemote(Vector3 at) { ZNetPeer peer = ValhallaExample.Host.Join(Remote, at); ValhallaExample.Host.Run(0.2f); return peer; }
   protected static void Hit(Component target, float blunt) {
     var hit = new HitData(); hit.m_damage.m_blunt = blunt; hit.SetAttacker(Me);
     if (target is Character c) c.Damage(hit); else ((WearNTear)target).Damage(hit);
