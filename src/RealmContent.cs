@@ -109,7 +109,7 @@ namespace ValhallaRealms {
             foreach (Permit permit in permits.Values) eventPlaylist.Release(permit.Track);
             pendingRaids.Clear(); permits.Clear();
             runningRaid = null; raidLocks.Clear(); musicUntil.Clear();
-            cooldown.Clear();
+            cooldown.Clear(); cadence.Clear();
             if (RandEventSystem.instance) RandEventSystem.instance.ResetRandomEvent();
             // Spawns and patrols resume when the rest ends.
             nextSpawn = (float)sessionOrigin; nextPatrol = (float)sessionOrigin;

@@ -1159,7 +1159,9 @@ namespace ValhallaRealms
                     // until the stored time passes.
                     if (permits.ContainsKey(site.Key) ||
                         retries.TryGetValue(site.Key, out retry) && Time.unscaledTime < retry) return;
-                    int party = 0;
+                    // The host has no peer entry for itself, so its local player is counted the same way.
+                    int party = Player.m_localPlayer &&
+                        Vector3.Distance(Player.m_localPlayer.transform.position, playerPosition) < 180f ? 1 : 0;
                     foreach (ZNetPeer other in ZNet.instance.GetPeers())
                         if (Vector3.Distance(other.m_refPos, playerPosition) < 180f) party++;
                     // The camp is already built but is missing its core. Reuse a single existing
@@ -1410,7 +1412,7 @@ namespace ValhallaRealms
             Site site = Candidate(x, z);
             if (site == null || site.Allied || site.Key != key) return;
             // Conquest is persisted and saved before it is announced. Every peer within 540 m of
-            // the site is rewarded.
+            // the site is rewarded, and so is the host's local player, which has no peer entry.
             conquered.Add(key); RemoveMarker(key);
             ConqueredCount = conquered.Count;
             file.Bind<bool>("Captured", key.ToString(), false, "").Value = true;
@@ -1424,6 +1426,12 @@ namespace ValhallaRealms
                 Vector3 playerPosition = playerZdo == null ? peer.m_refPos : playerZdo.GetPosition();
                 if (Vector3.Distance(playerPosition, site.Point) < 540f && RealmContent.Instance)
                     RealmContent.Instance.ConquestReward(peer.m_uid, site.Theme, key, site.Point);
+            }
+            if (Player.m_localPlayer)
+            {
+                registered.InvokeRoutedRPC(ZNet.GetUID(), Rpc, message);
+                if (Vector3.Distance(Player.m_localPlayer.transform.position, site.Point) < 540f && RealmContent.Instance)
+                    RealmContent.Instance.ConquestReward(ZNet.GetUID(), site.Theme, key, site.Point);
             }
             UnityEngine.Debug.Log("Valhalla camp objective destroyed: " + site.Name +
                 "; command core destroyed after garrison, structures reusable; conquests=" + ConqueredCount);

@@ -89,26 +89,27 @@ public partial class CampTests : WorldTest {
     Assert.Equal(AlliedKey.ToString(), Cfg(file, "CampGeneration", "0_1"));
   }
 
-  [Fact] // J57-J59 hostile, J61, J62; issue 7: guards counted down, core unlocked, break captures, core re-attached
+  [Fact] // J57-J59 hostile, J61, J62; issue 7: guards counted down, core unlocked, break captures, core re-attached;
+  // issue 25: the host counts in the party (with four peers beside it, five players get 8 guards) and shares the capture
   public void HostileCampCountsItsGuardsDownAndBreakingTheUnlockedCoreCapturesIt() {
     Start(Hostile + new Vector3(5f, 8f, 5f));
+    for (long uid = 1; uid <= 4; uid++) ZNet.instance.m_peers.Add(new ZNetPeer(Remote + uid, "peer" + uid) { m_refPos = Me.transform.position });
     Assert.True(Await("Camp objective registered: camp=" + HostileKey + " core=", 60));
     Assert.Contains("Camp objective index ready: ", Log);
     Assert.Contains("Valhalla BEST blueprint placed: Mini Castle by Builder Twelve - Builder One objects=", Log);
     Assert.Contains("Valhalla outpost committed: Fortezza Jotunheim allied=False", Log);
     ZNetView core = Tagged("vr_outpost", HostileKey).Single(v => v.GetZDO().GetInt("vr_campcore", 0) == 1);
     Assert.Equal("blackforge".GetStableHashCode(), core.GetZDO().GetPrefab());
-    Assert.Equal(6, core.GetZDO().GetInt("vr_guards_remaining", -1));
+    Assert.Equal(8, core.GetZDO().GetInt("vr_guards_remaining", -1));
     Assert.Equal(0, core.GetZDO().GetInt("vr_core_unlocked", 0));
     Assert.NotEmpty(Cfg("ValhallaCampObjectives-" + World + ".cfg", "Camps", HostileKey.ToString()));
     Run(2.1f);
-    Assert.Equal("Nucleo del comando - difensori rimasti: 6", core.GetComponent<CraftingStation>().m_name);
+    Assert.Equal("Nucleo del comando - difensori rimasti: 8", core.GetComponent<CraftingStation>().m_name);
     var guards = Tagged("vr_outpost", HostileKey).Select(v => v.GetComponent<Character>()).Where(c => c).ToList();
-    Assert.Equal(6, guards.Count);
-    Assert.Equal(new[] { 1, 1, 1, 1, 1, 5 }, guards.Select(c => c.GetComponent<ZNetView>().GetZDO().GetInt("vr_kind", 0)).OrderBy(k => k));
+    Assert.Equal(new[] { 1, 1, 1, 1, 1, 1, 1, 5 }, guards.Select(c => c.GetComponent<ZNetView>().GetZDO().GetInt("vr_kind", 0)).OrderBy(k => k));
     for (int i = 0; i < guards.Count; i++) {
       Hit(guards[i], 1e7f); Run(0.1f);
-      Assert.Contains("Camp guard defeated: camp=" + HostileKey + " remaining=" + (5 - i), Log);
+      Assert.Contains("Camp guard defeated: camp=" + HostileKey + " remaining=" + (7 - i), Log);
     }
     Assert.Contains("remaining=0; command core unlocked", Log);
     Assert.Equal(0, core.GetZDO().GetInt("vr_guards_remaining", -1));
@@ -119,6 +120,8 @@ public partial class CampTests : WorldTest {
     Hit(core.GetComponent<WearNTear>(), 1000f);
     Assert.True(Await("Valhalla camp objective destroyed: Fortezza Jotunheim; command core destroyed after garrison", 4));
     Assert.Equal("true", Cfg("ValhallaOutposts-" + World + ".cfg", "Captured", HostileKey.ToString()));
+    Assert.True(Await("[Biome] Accampamento conquistato", 1)); // the host breaking it is told and rewarded like a peer
+    Assert.Equal(140, UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Where(i => i.name.StartsWith("Coins(")).Sum(i => i.m_itemData.m_stack));
     Assert.Equal(1, Count("Valhalla outpost committed: Fortezza Jotunheim")); // built once: a meadow camp outside realm 1 is not rebuilt for want of a forge
     // Leaving and coming back loads the core again; the objective server gives it its RealmCampCore within 2 s.
     Vector3 back = Me.transform.position;

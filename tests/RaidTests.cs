@@ -167,6 +167,17 @@ public class RaidTests : WorldTest {
     Assert.Single(Realm(), r => r.z.GetInt("vr_event_boss") == 1);
   }
 
+  [Fact] // J47, issue 25: Odin's rest moves the session origin, and the next session counts its raids from one again
+  public void RaidMilestonesCountAgainInTheSessionAfterOdinsRest() {
+    Ready(); Me.SetGodMode(true);
+    for (long cycle = 1; cycle <= 2; cycle++) {
+      AccessTools.Method(typeof(RealmContent), "BeginOdinRest").Invoke(RealmContent.Instance, new object[] { cycle, 1f });
+      for (int i = 0; i < 40 && Count("Raid session progression: count=") < cycle; i++) Run(0.5f); // the session's scheduled raid opens it
+      Assert.Equal((int)cycle, Count("Raid session progression: count=1 milestone=0"));
+    }
+    Assert.DoesNotContain("Seconda incursione", Log);
+  }
+
   static readonly Dictionary<int, (string prefab, string name, string reinforcement)> Ranks = new() {
     [1] = ("Draugr_Elite", "Custode", null), [2] = ("Draugr", "Incisore", null), [3] = ("Wraith", "Anima", null), [4] = ("Skeleton_Poison", "Ossario", null),
     [11] = ("Draugr_Elite", "Sepolcriere", "Draugr"), [12] = ("Wraith", "Voce", "Skeleton"), [13] = ("Abomination", "Colosso", "Blob") };
