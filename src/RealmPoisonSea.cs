@@ -2,7 +2,10 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using BepInEx;
+using HarmonyLib;
 using NecronnirPoison;
 using UnityEngine;
 
@@ -38,6 +41,44 @@ namespace ValhallaRealms
         public static bool Hazard(float x, float z) { return Layout?.At(x, z) != null; }
         /// <summary>Terrain as planning sees it, without RealmTerrainUpgrade's plan.</summary>
         public static double PlanningHeight(double x, double z, int seed, int region) { return RealmTerrain.Height(x, z, seed, region); }
+
+        /// <summary>
+        /// While a layout exists, region 1's terrain is the layout ground, the value RealmPoisonOcean.Wet
+        /// reads, before RealmTerrainUpgrade applies: it runs ahead of that postfix.
+        /// </summary>
+        [HarmonyPatch(typeof(WorldGenerator), nameof(WorldGenerator.GetBiomeHeight))]
+        static class BasinHeight
+        {
+            [HarmonyPriority(Priority.High)]
+            static void Postfix(float __1, float __2, ref float __result)
+            {
+                if (Layout != null && RealmPoisonOcean.Valid() && RealmTerrain.Region(__1, __2) == 1) __result = Layout.Ground(__1, __2, __result);
+            }
+        }
+        /// <summary>
+        /// RealmGroundRepair rebuilds every realm point of a heightmap from the un-basined height; this
+        /// runs after it and lowers the region-1 points inside a basin the same way.
+        /// </summary>
+        [HarmonyPatch(typeof(HeightmapBuilder), "Build")]
+        static class BasinHeightmap
+        {
+            static readonly Type Data = AccessTools.Inner(typeof(HeightmapBuilder), "HMBuildData");
+            static readonly FieldInfo World = AccessTools.Field(Data, "m_worldGen"), Center = AccessTools.Field(Data, "m_center"), Width = AccessTools.Field(Data, "m_width"), Scale = AccessTools.Field(Data, "m_scale"), Heights = AccessTools.Field(Data, "m_baseHeights");
+            [HarmonyPriority(Priority.Low)]
+            static void Postfix(object __0)
+            {
+                WorldGenerator g = (WorldGenerator)World.GetValue(__0);
+                if (Layout == null || !RealmPoisonOcean.Valid() || g != WorldGenerator.instance) return;
+                Vector3 c = (Vector3)Center.GetValue(__0); int w = (int)Width.GetValue(__0), n = w + 1; float step = (float)Scale.GetValue(__0);
+                var h = (List<float>)Heights.GetValue(__0); if (h == null || h.Count != n * n) return;
+                for (int row = 0; row <= w; row++) for (int col = 0; col <= w; col++)
+                {
+                    float x = c.x - w * step * 0.5f + col * step, z = c.z - w * step * 0.5f + row * step;
+                    if (Layout.At(x, z) != null && RealmTerrain.Region(x, z) == 1)
+                        h[row * n + col] = (float)RealmTerrainUpgrade.ApplyForWorld(g, x, z, Layout.Ground(x, z, BaseHeight(x, z)));
+                }
+            }
+        }
 
         void Update()
         {
@@ -85,6 +126,9 @@ namespace ValhallaRealms
                 yield return null;
             }
             Layout = layout; loading = false;
+            // Zones loaded before the layout existed are built again on the basins' ground.
+            foreach (Heightmap map in Heightmap.GetAllHeightmaps().ToArray())
+                if (map && RealmPoisonOcean.Zone(map.transform.position.x, map.transform.position.z)) map.Regenerate();
             Debug.Log("Necronnir poison sea: layout " + (built ? "built" : "loaded") + "; basins=" + layout.Basins.Count + " planner=" + layout.Planner);
             // The map may have been drawn before the layout existed.
             if (Minimap.instance) NativeRealmMap.PaintPoison(Minimap.instance);

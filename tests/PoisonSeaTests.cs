@@ -39,7 +39,9 @@ public class PoisonSeaTests : WorldTest {
     Run(0.6f);
     Assert.False(Poisoned(dry));
     Basin basin = NearBasin();
-    Character wet = Spawn("Draugr", basin.X, basin.Z, RealmPoisonSea.Layout.Ground(basin.X, basin.Z, RealmPoisonSea.BaseHeight(basin.X, basin.Z)));
+    Assert.True(ZoneSystem.instance.GetGroundHeight(new Vector3(basin.X, 0f, basin.Z), out float ground)); // the terrain is the layout ground
+    Assert.Equal(RealmPoisonSea.Layout.Ground(basin.X, basin.Z, RealmPoisonSea.BaseHeight(basin.X, basin.Z)), ground, 3);
+    Character wet = Spawn("Draugr", basin.X, basin.Z, ground);
     Run(0.55f);
     Assert.True(Poisoned(wet));
     Assert.Equal(basin.Surface, RealmPoisonSea.VisibleSurface(basin.X, basin.Z, out bool below));
@@ -49,6 +51,19 @@ public class PoisonSeaTests : WorldTest {
     for (int i = 0; i < 20 && !Liquid(); i++) Run(0.1f);
     WaterVolume liquid = Liquid();
     Assert.Equal(basin.Surface, liquid.GetWaterSurface(new Vector3(basin.X, 0f, basin.Z)), 3);
+  }
+
+  [Fact] // J85, issue 26: a zone loaded before the layout exists is built again on the basin's ground
+  public void LoadedZonesAreRebuiltOnTheBasinGround() {
+    Setting("ValhallaCampRotation--750880413.cfg", "Planner", "RandomSeed", "424242");
+    var at = new Vector3(11412, 80, 168);                                 // a basin's centre in this planner's layout
+    Start(at);
+    Assert.Null(RealmPoisonSea.Layout);
+    Assert.True(Await("Necronnir poison sea: layout", 60));
+    Assert.NotNull(RealmPoisonSea.Layout.At(at.x, at.z));
+    Assert.True(ZoneSystem.instance.GetGroundHeight(at, out float ground));
+    Assert.Equal(RealmPoisonSea.Layout.Ground(at.x, at.z, RealmPoisonSea.BaseHeight(at.x, at.z)), ground, 3);
+    Assert.True(ground < RealmPoisonSea.BaseHeight(at.x, at.z) - 6f);
   }
 
   [Fact] // J86

@@ -275,7 +275,8 @@ public class PresentationTests : WorldTest {
     Assert.True(Await("Valhalla client performance: avgFPS=20.0 worstFrameMs=50.0 samples=", 31)); // frames of 0.05 s
   }
 
-  static readonly Vector3 Channel = new Vector3(13664, 0, -892), Slope = new Vector3(13808, 0, -1076); // realm 1: the plan cuts 7 m and 4.8 m
+  // Realm 1: the plan cuts 7 m and 5.9 m; the slope lies 30 m from every poison basin centre (radius at most 20), on dry ground.
+  static readonly Vector3 Channel = new Vector3(13664, 0, -892), Slope = new Vector3(13836, 0, -1110);
   static ZDO Tree(Vector3 at) => ZDOMan.instance.CreateNewZDO(new Vector3(at.x, (float)RealmTerrain.Height(at.x, at.z, 92839021, 1), at.z), "SwampTree2".GetStableHashCode());
   void Maintenance(bool apply) {
     string file = Path.Combine(Config, "ValhallaLandscapeMaintenance.cfg");
