@@ -97,9 +97,10 @@ public static class Host {
   /// <summary>A line typed in the game's console.</summary>
   public static void Type(string line) => global::Console.instance.TryRunCommand(line);
 
-  /// <summary>Closes the world and unloads the plug-in, as quitting the game does.</summary>
+  /// <summary>Logs out of the world (saving the map and the world) and unloads the plug-in, as quitting the game does.</summary>
   public static void Stop() {
-    if (ZNet.instance) ZNet.instance.Shutdown();
+    if (Game.instance) Game.instance.Logout();
+    else if (ZNet.instance) ZNet.instance.Shutdown();
     Engine.Reset();
   }
 }

@@ -124,7 +124,8 @@ public class BossTests : BossWorldTest {
         if (x < 0 && z < -20) Assert.True(Until(() => Label() == "Pilastri: 7 | Boss protetto dai pilastri", 5));
       }
     Assert.True(Until(() => Label() == "Pilastri: 0 | Attiva boss", 5));
-    // "Attiva boss" on the altar skull (the decorations are rebuilt as pillars fall) answers within 5 m only and starts the 5 s summons.
+    Run(0.6f); // the decorations are rebuilt, within half a second, for the last pillar that fell
+    // "Attiva boss" on the altar skull answers within 5 m only and starts the 5 s summons.
     RealmForgeAltar altar = UnityEngine.Object.FindObjectsByType<RealmForgeAltar>(FindObjectsSortMode.None).Single();
     Assert.Equal("Altare della Forgia delle Anime\n[<color=yellow><b>$KEY_Use</b></color>] Attiva boss", altar.GetHoverText());
     Teleport(altar.transform.position + new Vector3(0f, 1f, 7f));

@@ -42,10 +42,9 @@ public partial class CampTests {
     Assert.True(own.HaveTarget());
     Assert.False(shut.HaveTarget());
     Assert.Equal("Portale dell'accampamento disattivato", shut.GetHoverText());
-    Vector3 before = Me.transform.position;
-    shut.Teleport(Me); Run(0.1f);
+    Me.transform.position = shut.transform.position + Vector3.forward; Run(0.3f); // walks into it
     Assert.Contains("[Center] Passaggio tra accampamenti disattivato. Raggiungi gli altri villaggi a piedi o in nave.", Log);
-    Assert.False(Me.IsTeleporting()); Assert.True(Vector3.Distance(before, Me.transform.position) < 1f);
+    Assert.False(Me.IsTeleporting()); Assert.True(Vector3.Distance(shut.transform.position, Me.transform.position) < 2f);
     // J67: the ready village asks for its garrison; six Dverger guards hold the six slots.
     Assert.True(Await("Valhalla allied garrison committed: Borgo degli Esuli; 3 inside + 3 outside slots", 30));
     var garrison = Tagged("vr_garrison", 100001);

@@ -87,6 +87,12 @@ public partial class CampTests : WorldTest {
     Assert.Equal("true", Cfg(file, "Sites", "0_1"));
     Assert.Equal("true", Cfg(file, "BestBlueprint2", "0_1"));
     Assert.Equal(AlliedKey.ToString(), Cfg(file, "CampGeneration", "0_1"));
+    // issue 27: the world save keeps the camp: after a restart its pieces and tags are there again, and it is not rebuilt.
+    ValhallaExample.Host.Stop(); Start(Allied + new Vector3(0f, 5f, -13f)); Run(3f);
+    var again = Tagged("vr_outpost", AlliedKey);
+    Assert.Equal(camp.Count, again.Count);
+    Assert.Equal(3, again.Count(v => v.GetComponent<Character>() && v.GetZDO().GetInt("vr_kind", 0) == 4));
+    Assert.Equal(1, Count("Valhalla outpost committed: Skuggir Yggdrasils"));
   }
 
   [Fact] // J57-J59 hostile, J61, J62; issue 7: guards counted down, core unlocked, break captures, core re-attached;

@@ -203,6 +203,19 @@ public class CombatTests : WorldTest {
     Assert.Contains(arrows, Me.GetInventory().GetAllItems());
   }
 
+  [Fact] // J112: a plate wearer short of stamina pays the rest of a club's swing from eitr
+  public void PlateSwingPaysTheMissingStaminaFromEitr() {
+    Begin();
+    Give("HelmetIron"); Give("ArmorIronChest"); Give("ArmorIronLegs"); Give("Club");
+    Run(1.1f);
+    Me.UseStamina(Me.GetStamina() - 2f);
+    float eitr = Me.GetEitr(), cost = ObjectDB.instance.GetItemPrefab("Club").GetComponent<ItemDrop>().m_itemData.m_shared.m_attack.m_attackStamina;
+    Me.SetLookDir(Vector3.forward); Me.SetControls(Vector3.zero, true, false, false); Run(0.05f); Me.SetControls(Vector3.zero, false, false, false);
+    Assert.True(cost > 2f);
+    Assert.Equal(eitr - (cost - 2f), Me.GetEitr(), 1);
+    Assert.DoesNotContain("$msg_staminarequired", Log);
+  }
+
   [Fact]
   public void PlateBowmanShootsSingleArrowsFromAnEmptyQuiver() {
     Begin();

@@ -282,7 +282,7 @@ public class QuestTests : WorldTest {
       Run(0.5f);
       Assert.Contains(credit, File.ReadAllText(quests));
       Assert.Equal(1, Stored()[RealmProgress.Camps(3)]);
-      Assert.Equal(pass == 1 ? 220 : 0, Dropped("Coins"));
+      Assert.Equal(220, Dropped("Coins"));                                 // after the restart: the first reward, kept in the world save, and no second
     }
   }
 

@@ -50,7 +50,7 @@ public class SeaTests : WorldTest {
     Run(1);
     var fleet = Ship.Instances.Cast<Ship>().Where(s => Data(s).GetInt("vr_ship") == 1).ToList();
     Assert.Equal(fleet.Count, Log.Split('\n').Count(l => l.Contains("Valhalla fleet: ")));
-    Assert.InRange(fleet.Count, 1, 4);
+    Assert.InRange(fleet.Count, 2, 4);
     foreach (Ship ship in fleet) {
       ZDO z = Data(ship);
       Assert.Equal(1, z.GetInt("vr_region"));

@@ -105,13 +105,13 @@ public class WorldGenTests : WorldTest {
   [Fact] // J8
   public void TerrainCompilerWaitsForItsHeightmap() {
     Start(Town1);
-    var far = new Vector3(14101, 50, 196);                                 // two zones east: in the object area, not yet loaded
+    var far = new Vector3(14165, 50, 196);                                 // three zones east: outside the active area
     ZDOMan.instance.CreateNewZDO(far, "_TerrainCompiler".GetStableHashCode());
     Run(0.5f);
+    Assert.Empty(UnityEngine.Object.FindObjectsByType<TerrainComp>(FindObjectsSortMode.None));
+    Move(new Vector3(14005, 60, 196));                                     // a zone east: the scene makes the object before its zone loads
     Assert.Single(UnityEngine.Object.FindObjectsByType<TerrainComp>(FindObjectsSortMode.None));
-    Assert.DoesNotContain("terrain compiler recovered", Log);
-    Move(new Vector3(14037, 60, 196));
-    Assert.Contains("Valhalla terrain compiler recovered after heightmap initialization at (14101.00, 50.00, 196.00)", Log);
+    Assert.Contains("Valhalla terrain compiler recovered after heightmap initialization at (14165.00, 50.00, 196.00)", Log);
   }
 
   [Fact] // J9
@@ -196,6 +196,10 @@ public class WorldGenTests : WorldTest {
     var old = new ZPackage(); old.Write(6); old.WriteCompressed(new ZPackage(new byte[8]));
     Assert.Throws<InvalidOperationException>(() => map.SetMapData(old.GetArray()));
     Assert.Throws<ArgumentException>(() => map.AddSharedMapData(new byte[8 + 16]));
+    // issue 27: the map saved at logout, while the plug-in is loaded, reads back on the same grid in the next session.
+    layers = Layers(map.GetMapData());
+    ValhallaExample.Host.Stop(); Start();
+    Assert.Equal(layers, Layers(Minimap.instance.GetMapData()));
   }
 
   [Fact] // J13

@@ -206,7 +206,7 @@ public partial class CraftingStation {
   public string m_name = "";
 }
 
-/// <summary>A portal: linked to another live portal with the same ZDO "tag"; the local player entering m_activationRange is teleported.</summary>
+/// <summary>A portal: linked to another live portal with the same ZDO "tag"; the local player entering m_activationRange walks into it, and Teleport decides.</summary>
 public partial class TeleportWorld {
   public float m_activationRange = 2f, m_exitDistance = 3f;
   static readonly List<TeleportWorld> s_portals = new List<TeleportWorld>();
@@ -237,7 +237,7 @@ public partial class TeleportWorld {
     m_nextCheck = Time.time + 0.25f;
     Player player = Player.m_localPlayer;
     bool inside = player && Vector3.Distance(player.transform.position, transform.position) < m_activationRange;
-    if (inside && !m_playerInside && HaveTarget()) Teleport(player);
+    if (inside && !m_playerInside) Teleport(player);
     m_playerInside = inside;
   }
 }

@@ -33,13 +33,14 @@ public partial class ObjectDB {
     foreach (string id in new[] { "Crystal", "SurtlingCore", "Wood", "Stone", "Resin" }) Add(id, Type.Material, 50, 1f);
     foreach (string id in new[] { "LoxPieUncooked", "BreadDough", "BakedPoteitrUncooked", "MeadBaseHealthMajor", "MeadBaseStaminaMedium", "MeadBaseEitrMinor" }) Add(id, Type.Material, 10, 1f);
     Add("TrophySkeleton", Type.Trophy, 20, 1f);
-    Add("Club", Type.OneHandedWeapon, 1, 2f, s => s.m_damages.m_blunt = 12f);
+    // Weapons cost their wielder: a swing its attack stamina, a bow its draw stamina drain per second.
+    Add("Club", Type.OneHandedWeapon, 1, 2f, s => { s.m_damages.m_blunt = 12f; s.m_attack.m_attackStamina = 8f; });
     Add("ArrowWood", Type.Ammo, 100, 0.1f, s => { s.m_ammoType = "$ammo_arrows"; s.m_skillType = Skills.SkillType.Bows; s.m_damages.m_pierce = 22f; });
     foreach (var (id, pierce) in new[] { ("Bow", 22f), ("BowFineWood", 32f), ("BowHuntsman", 42f) })
       Add(id, Type.Bow, 1, 1.5f, s => {
         s.m_skillType = Skills.SkillType.Bows; s.m_ammoType = "$ammo_arrows"; s.m_damages.m_pierce = pierce; s.m_maxQuality = 4;
         s.m_useDurability = true; s.m_maxDurability = 100f; s.m_durabilityPerLevel = 50f;
-        s.m_attack.m_attackType = Attack.AttackType.Projectile; s.m_attack.m_bowDraw = true;
+        s.m_attack.m_attackType = Attack.AttackType.Projectile; s.m_attack.m_bowDraw = true; s.m_attack.m_drawStaminaDrain = 10f;
       });
     // Armour sets: set name, base armour, then helmet, chest and legs prefabs.
     foreach (var (set, armor, helmet, chest, legs) in new[] {

@@ -6,12 +6,12 @@ using UnityEngine;
 
 /// <summary>
 /// Prefabs by name hash, and the live object of each ZDO. Each frame it creates objects for ZDOs inside the
-/// active area around ZNet's reference position and removes objects whose ZDO was destroyed or that left the area.
+/// active area (ZoneSystem's, the zones it loads) around ZNet's reference position and removes objects whose ZDO was destroyed or that left the area.
 /// </summary>
 public partial class ZNetScene : MonoBehaviour {
   public static ZNetScene instance;
   public List<GameObject> m_prefabs = new List<GameObject>();
-  public int m_activeArea = 2, m_activeDistantArea = 4; // in zones around the reference zone
+  public int m_activeDistantArea = 4; // in zones around the reference zone
   internal readonly Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
   internal readonly Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
 
@@ -52,7 +52,8 @@ public partial class ZNetScene : MonoBehaviour {
     return false;
   }
   [MethodImpl(MethodImplOptions.NoInlining)]
-  public static bool PointInsideActiveArea(Vector2s sector, Vector3 refPoint) => InArea(sector, refPoint, instance ? instance.m_activeArea : 2);
+  public static bool PointInsideActiveArea(Vector2s sector, Vector3 refPoint) => InArea(sector, refPoint, ActiveArea);
+  static int ActiveArea => ZoneSystem.instance ? ZoneSystem.instance.m_activeArea : 2;
   static bool InArea(Vector2s sector, Vector3 refPoint, int area) {
     Vector2s center = ZoneSystem.GetZone(refPoint);
     return Math.Abs(sector.x - center.x) <= area && Math.Abs(sector.y - center.y) <= area;
@@ -76,7 +77,7 @@ public partial class ZNetScene : MonoBehaviour {
       if (!gone && !zdo.Persistent && zdo.IsOwner()) man.DestroyZDO(zdo);
     }
     Vector2s center = ZoneSystem.GetZone(refPoint);
-    int r = Math.Max(m_activeArea, m_activeDistantArea);
+    int r = Math.Max(ActiveArea, m_activeDistantArea);
     for (int y = center.y - r; y <= center.y + r; y++)
       for (int x = center.x - r; x <= center.x + r; x++) {
         List<ZDO> sector = man.SectorObjects(new Vector2s(x, y));

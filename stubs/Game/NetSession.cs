@@ -1,6 +1,7 @@
 // Stand-in for the game's (Valheim's) network session: ZDOMan, ZNet, ZNetPeer (ISocket, ZSocket, ZRpc), ZRoutedRpc. A listen server in one process.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -52,6 +53,27 @@ public partial class ZDOMan {
     if (Math.Abs(zone.x) >= c_sectorWidth / 2 || Math.Abs(zone.y) >= c_sectorWidth / 2) return null;
     return m_objectsBySector[(zone.y + c_sectorWidth / 2) * c_sectorWidth + zone.x + c_sectorWidth / 2];
   }
+  const int c_saveVersion = 1;
+  /// <summary>The world's .db: [int version][int count], then each ZDO's id and its Serialize data.</summary>
+  internal static byte[] SaveData(ICollection<ZDO> zdos) {
+    var pkg = new ZPackage(); pkg.Write(c_saveVersion); pkg.Write(zdos.Count);
+    foreach (ZDO zdo in zdos) { var data = new ZPackage(); zdo.Serialize(data); pkg.Write(zdo.m_uid); pkg.Write(data); }
+    return pkg.GetArray();
+  }
+  /// <summary>The persistent ZDOs (a player's character is not).</summary>
+  internal byte[] GetSaveData() => SaveData(new List<ZDO>(m_objectsByID.Values).FindAll(zdo => zdo.Persistent));
+  /// <summary>Loads a world's save: each ZDO keeps its id and data, and this session, the server, owns it.</summary>
+  internal void Load(byte[] save) {
+    var pkg = new ZPackage(save);
+    if (save.Length < 8 || pkg.ReadInt() != c_saveVersion) return;
+    for (int n = pkg.ReadInt(); n > 0; n--) {
+      var zdo = new ZDO { m_uid = pkg.ReadZDOID(), m_zdoMan = this };
+      m_objectsByID[zdo.m_uid] = zdo;
+      zdo.Deserialize(pkg.ReadPackage());
+      zdo.SetOwner(m_sessionID);
+      if (zdo.m_uid.UserID == m_sessionID) m_nextUid = Math.Max(m_nextUid, zdo.m_uid.ID + 1);
+    }
+  }
   internal void UpdateSector(ZDO zdo) {
     if (zdo.m_zdoMan != this || !m_objectsByID.ContainsKey(zdo.m_uid)) return;
     int sector = SectorIndex(zdo.GetPosition());
@@ -89,7 +111,8 @@ public partial class ZNetPeer {
 
 /// <summary>
 /// The session, as a listen server with the host's player. The host sets <see cref="m_world"/> (and optionally
-/// <see cref="m_hostUID"/>) and adds the component; Awake creates the world's ZDOMan and ZRoutedRpc.
+/// <see cref="m_hostUID"/>) and adds the component; Awake creates the world's ZDOMan, loads the world's saved objects
+/// into it, and creates ZRoutedRpc.
 /// </summary>
 public partial class ZNet : MonoBehaviour {
   public static ZNet instance;
@@ -108,6 +131,7 @@ public partial class ZNet : MonoBehaviour {
     long uid = m_hostUID != 0L ? m_hostUID : 1L + (new System.Random().NextInt64() & 0x7FFFFFFFFFFFL);
     new ZDOMan(uid);
     new ZRoutedRpc(m_isServer);
+    if (m_world != null && m_isServer) ZDOMan.instance.Load(File.ReadAllBytes(m_world.GetRootPath() + ".db"));
   }
   void OnDestroy() {
     if (instance != this) return;
@@ -132,7 +156,11 @@ public partial class ZNet : MonoBehaviour {
     if (peer == null || !m_peers.Remove(peer)) return;
     Debug.Log("ZNet: disconnected peer " + peer.m_uid + " (" + peer.m_socket?.GetHostName() + ")");
   }
-  public void Save(bool sync, bool saveOtherPlayerProfiles = false, bool waitForNextFrame = false) { m_saveCount++; Debug.Log("ZNet: world saved (" + m_saveCount + ")"); }
+  /// <summary>Writes the world's objects to its .db (see ZDOMan.SaveData).</summary>
+  public void Save(bool sync, bool saveOtherPlayerProfiles = false, bool waitForNextFrame = false) {
+    if (m_world != null && ZDOMan.instance != null) File.WriteAllBytes(m_world.GetRootPath() + ".db", ZDOMan.instance.GetSaveData());
+    m_saveCount++; Debug.Log("ZNet: world saved (" + m_saveCount + ")");
+  }
   public bool IsSaving() => false;
   [MethodImpl(MethodImplOptions.NoInlining)]
   public void Shutdown(bool save = true) {

@@ -19,7 +19,7 @@ public partial class World {
     Directory.CreateDirectory(folder);
     string root = Path.Combine(folder, m_name);
     if (!File.Exists(root + ".fwl")) File.WriteAllText(root + ".fwl", m_name + "\n" + m_seedName + "\n" + m_seed + "\n" + m_uid + "\n");
-    if (!File.Exists(root + ".db")) File.WriteAllBytes(root + ".db", System.BitConverter.GetBytes(m_uid));
+    if (!File.Exists(root + ".db")) File.WriteAllBytes(root + ".db", ZDOMan.SaveData(new ZDO[0]));
     return root;
   }
   public List<string> GetSavePaths() => new List<string> { GetRootPath() + ".db" };

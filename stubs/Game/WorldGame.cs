@@ -18,6 +18,11 @@ public partial class Game : MonoBehaviour {
 
   void Awake() { instance = this; }
   void OnDestroy() { if (instance == this) instance = null; }
+  /// <summary>Leaves the world: saves the map with the profile, then shuts the session down (saving the world).</summary>
+  public void Logout() {
+    if (Minimap.instance) Minimap.instance.SaveMapData();
+    if (ZNet.instance) ZNet.instance.Shutdown();
+  }
 
   void Update() {
     if (m_respawnAt < 0f || Time.unscaledTime < m_respawnAt || !FindSpawnPoint(out Vector3 point, out bool usedLogoutPoint, Time.deltaTime)) return;

@@ -9,7 +9,8 @@ using UnityEngine.UI;
 
 /// <summary>
 /// A size×size map of the world, pixel (x, z) covering world (x - size/2, z - size/2)·m_pixelSize. Start loads the cached
-/// textures or generates them (biome colours, heights, masks), then loads the exploration saved beside the world.
+/// textures or generates them (biome colours, heights, masks), then loads the exploration saved beside the world
+/// (Game.Logout saves it).
 /// Exploration lives in two bit layers (own, others'); the fog texture mirrors them (red: unexplored, green: not by others).
 /// Map data: int version 8, then a compressed block [int size][size² own bytes][size² others' bytes][saved pins].
 /// Shared map data: [int version 3][int size²][size² bytes].
@@ -60,7 +61,7 @@ public partial class Minimap : MonoBehaviour {
     SetMapMode(MapMode.Small);
   }
   static GameObject Panel(string name, Transform parent) { var go = new GameObject(name, typeof(RectTransform)); go.transform.SetParent(parent, false); return go; }
-  void OnDestroy() { SaveMapData(); if (instance == this) instance = null; }
+  void OnDestroy() { if (instance == this) instance = null; }
 
   [MethodImpl(MethodImplOptions.NoInlining)]
   void Start() {

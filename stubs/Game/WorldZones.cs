@@ -26,7 +26,7 @@ public partial class ZoneSystem : MonoBehaviour {
 
   public static ZoneSystem instance;
   public float m_zoneSize = 64f;
-  public int m_activeArea = 1;
+  public int m_activeArea = 2; // in zones around the reference zone; ZNetScene's active area too
   public float m_zoneTTL = 4f;
   public List<ZoneVegetation> m_vegetation = new List<ZoneVegetation>();
   public SpawnSystemList m_spawnList;

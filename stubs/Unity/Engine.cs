@@ -77,7 +77,7 @@ public static class Engine {
     Each(m => m.LateUpdate);
     GUI.BeginFrame();
     Each(m => m.OnGUI);
-    Input.EndFrame();
+    GUI.EndFrame(); Input.EndFrame();
     FlushDestroyed();
   }
 

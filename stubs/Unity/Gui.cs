@@ -52,7 +52,8 @@ public sealed class GUILayoutOption {
 /// <summary>
 /// Draws nothing. Every text given to Box, Label and Button in the frame is appended to <see cref="Drawn"/>; the frame loop
 /// clears it with <see cref="BeginFrame"/> before the OnGUI pass. A button returns true once for each press queued by
-/// <see cref="Press"/> whose text equals the button's text or, failing that, with which the button's text starts.
+/// <see cref="Press"/> whose text equals the button's text or, failing that, with which the button's text starts; a press
+/// that no button of the frame's OnGUI pass matched is dropped by <see cref="EndFrame"/>.
 /// </summary>
 public static class GUI {
   public static readonly List<string> Drawn = new List<string>();
@@ -61,9 +62,10 @@ public static class GUI {
   static readonly List<string> presses = new List<string>();
   static GUISkin defaultSkin;
 
-  /// <summary>Queues a click for the next button showing this text (or starting with it).</summary>
+  /// <summary>Queues a click for a button of the next OnGUI pass showing this text (or starting with it).</summary>
   public static void Press(string text) { if (text != null) presses.Add(text); }
   internal static void BeginFrame() { Drawn.Clear(); Boxes.Clear(); }
+  internal static void EndFrame() => presses.Clear();
   internal static void Draw(string text) { if (text != null) Drawn.Add(text); }
   internal static bool Click(string text) {
     Draw(text);
