@@ -31,7 +31,7 @@ namespace ValhallaRealms {
                 Vector3 c=(Vector3)Center.GetValue(__0);int w=(int)Width.GetValue(__0);float step=(float)Scale.GetValue(__0);var h=(List<float>)Heights.GetValue(__0);Color[]m=(Color[])Mask.GetValue(__0);int n=w+1;if(h==null||h.Count!=n*n)return;double min=c.x-w*step*.5,mz=c.z-w*step*.5;
                 // Points outside every region are changed only when they are exterior sea, which
                 // is lowered to -60.
-                for(int row=0;row<=w;row++)for(int col=0;col<=w;col++){double px=min+col*step,pz=mz+row*step;int region=RealmTerrain.Region(px,pz);if(region==0&&!RealmTerrain.ExteriorSea(px,pz))continue;int i=row*n+col;if(region==0)h[i]=-60f;else h[i]=(float)RealmTerrainUpgrade.ApplyForWorld(g,px,pz,RealmTerrain.Height(px,pz,g.m_world.m_seed,region));if(m!=null&&i<m.Length)m[i]=RealmsPlugin.TerrainMask(g,region,(float)px,(float)pz,g.m_world.m_seed);
+                for(int row=0;row<=w;row++)for(int col=0;col<=w;col++){double px=min+col*step,pz=mz+row*step;int region=RealmTerrain.Region(px,pz);if(region==0&&!RealmTerrain.ExteriorSea(px,pz))continue;int i=row*n+col;if(region==0)h[i]=-60f;else h[i]=(float)RealmTerrainUpgrade.ApplyForWorld(g,px,pz,RealmPoisonSea.Ground((float)px,(float)pz,(float)RealmTerrain.Height(px,pz,g.m_world.m_seed,region)));if(m!=null&&i<m.Length)m[i]=RealmsPlugin.TerrainMask(g,region,(float)px,(float)pz,g.m_world.m_seed);
                 }
             }
         }

@@ -2,10 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
-using System.Reflection;
 using BepInEx;
-using HarmonyLib;
 using NecronnirPoison;
 using UnityEngine;
 
@@ -43,41 +40,12 @@ namespace ValhallaRealms
         public static double PlanningHeight(double x, double z, int seed, int region) { return RealmTerrain.Height(x, z, seed, region); }
 
         /// <summary>
-        /// While a layout exists, region 1's terrain is the layout ground, the value RealmPoisonOcean.Wet
-        /// reads, before RealmTerrainUpgrade applies: it runs ahead of that postfix.
+        /// Region 1's terrain from the un-basined height (HeightPatch's and RealmGroundRepair's): while a layout
+        /// exists, the layout ground that RealmPoisonOcean.Wet reads, before RealmTerrainUpgrade applies.
         /// </summary>
-        [HarmonyPatch(typeof(WorldGenerator), nameof(WorldGenerator.GetBiomeHeight))]
-        static class BasinHeight
+        internal static float Ground(float x, float z, float original)
         {
-            [HarmonyPriority(Priority.High)]
-            static void Postfix(float __1, float __2, ref float __result)
-            {
-                if (Layout != null && RealmPoisonOcean.Valid() && RealmTerrain.Region(__1, __2) == 1) __result = Layout.Ground(__1, __2, __result);
-            }
-        }
-        /// <summary>
-        /// RealmGroundRepair rebuilds every realm point of a heightmap from the un-basined height; this
-        /// runs after it and lowers the region-1 points inside a basin the same way.
-        /// </summary>
-        [HarmonyPatch(typeof(HeightmapBuilder), "Build")]
-        static class BasinHeightmap
-        {
-            static readonly Type Data = AccessTools.Inner(typeof(HeightmapBuilder), "HMBuildData");
-            static readonly FieldInfo World = AccessTools.Field(Data, "m_worldGen"), Center = AccessTools.Field(Data, "m_center"), Width = AccessTools.Field(Data, "m_width"), Scale = AccessTools.Field(Data, "m_scale"), Heights = AccessTools.Field(Data, "m_baseHeights");
-            [HarmonyPriority(Priority.Low)]
-            static void Postfix(object __0)
-            {
-                WorldGenerator g = (WorldGenerator)World.GetValue(__0);
-                if (Layout == null || !RealmPoisonOcean.Valid() || g != WorldGenerator.instance) return;
-                Vector3 c = (Vector3)Center.GetValue(__0); int w = (int)Width.GetValue(__0), n = w + 1; float step = (float)Scale.GetValue(__0);
-                var h = (List<float>)Heights.GetValue(__0); if (h == null || h.Count != n * n) return;
-                for (int row = 0; row <= w; row++) for (int col = 0; col <= w; col++)
-                {
-                    float x = c.x - w * step * 0.5f + col * step, z = c.z - w * step * 0.5f + row * step;
-                    if (Layout.At(x, z) != null && RealmTerrain.Region(x, z) == 1)
-                        h[row * n + col] = (float)RealmTerrainUpgrade.ApplyForWorld(g, x, z, Layout.Ground(x, z, BaseHeight(x, z)));
-                }
-            }
+            return Layout != null && RealmPoisonOcean.Valid() && RealmTerrain.Region(x, z) == 1 ? Layout.Ground(x, z, original) : original;
         }
 
         void Update()

@@ -56,6 +56,6 @@ public sealed class RealmsPlugin : BaseUnityPlugin {
  /// <summary>
  /// Exterior sea is flattened to -60 with a black mask. The first argument is not used.
  /// </summary>
- [HarmonyPatch(typeof(WorldGenerator),nameof(WorldGenerator.GetBiomeHeight))]static class HeightPatch{static bool Prefix(WorldGenerator __instance,float __1,float __2,ref Color __3,ref float __result){if(!Applies(__instance))return true;int regionIndex=RealmTerrain.Region(__1,__2);if(regionIndex==0){if(!RealmTerrain.ExteriorSea(__1,__2))return true;__result=-60;__3=Color.black;return false;}__result=(float)RealmTerrain.Height(__1,__2,__instance.m_world.m_seed,regionIndex);__3=RealmsPlugin.TerrainMask(__instance,regionIndex,__1,__2,__instance.m_world.m_seed);return false;}}
+ [HarmonyPatch(typeof(WorldGenerator),nameof(WorldGenerator.GetBiomeHeight))]static class HeightPatch{static bool Prefix(WorldGenerator __instance,float __1,float __2,ref Color __3,ref float __result){if(!Applies(__instance))return true;int regionIndex=RealmTerrain.Region(__1,__2);if(regionIndex==0){if(!RealmTerrain.ExteriorSea(__1,__2))return true;__result=-60;__3=Color.black;return false;}__result=RealmPoisonSea.Ground(__1,__2,(float)RealmTerrain.Height(__1,__2,__instance.m_world.m_seed,regionIndex));__3=RealmsPlugin.TerrainMask(__instance,regionIndex,__1,__2,__instance.m_world.m_seed);return false;}}
 }
 }
