@@ -127,13 +127,14 @@ namespace ValhallaRealms
                 // Previous catalog delegates are captured so every region other than 1 still
                 // reaches its earlier handler.
                 gfOldReady=WorldBossArenaCatalog.Ready; gfOldContains=WorldBossArenaCatalog.Contains; gfOldSpawnPoint=WorldBossArenaCatalog.SpawnPoint; gfOldMap=WorldBossArenaCatalog.MapPoint; gfOldSpawn=WorldBossArenaCatalog.Spawn; gfOldResolve=WorldBossArenaCatalog.Resolve; gfOldRenew=WorldBossArenaCatalog.Renew;
-                WorldBossArenaCatalog.Ready=(long uid,int r)=>r==1?GroundReady(uid):gfOldReady(uid,r);
-                WorldBossArenaCatalog.Contains=(long uid,int r,Vector3 p)=>r==1?GroundContains(uid,p):gfOldContains(uid,r,p);
-                WorldBossArenaCatalog.SpawnPoint=(long uid,int r)=>r==1?gfSpawn:gfOldSpawnPoint(uid,r);
-                WorldBossArenaCatalog.MapPoint=(long uid,int r)=>r==1?(!GroundReady(uid)?(Vector3?)null:RealmGroundFinalLayout.Entrance(gfCenter)):gfOldMap(uid,r);
-                WorldBossArenaCatalog.Spawn=(long uid,int r,string token)=>r==1?GroundSpawn(uid,token):gfOldSpawn(uid,r,token);
-                WorldBossArenaCatalog.Resolve=(long uid,int r,string token)=>r==1?HelResolveActor(uid,r,token):gfOldResolve(uid,r,token);
-                WorldBossArenaCatalog.Renew=(long uid,int r,long cycle)=>r==1?RealmCampRotation.QueueWorldBossCycle(uid,r,cycle):gfOldRenew(uid,r,cycle);
+                var oldReady=gfOldReady; var oldContains=gfOldContains; var oldSpawnPoint=gfOldSpawnPoint; var oldMap=gfOldMap; var oldSpawn=gfOldSpawn; var oldResolve=gfOldResolve; var oldRenew=gfOldRenew;
+                WorldBossArenaCatalog.Ready=(long uid,int r)=>r==1?GroundReady(uid):oldReady(uid,r);
+                WorldBossArenaCatalog.Contains=(long uid,int r,Vector3 p)=>r==1?GroundContains(uid,p):oldContains(uid,r,p);
+                WorldBossArenaCatalog.SpawnPoint=(long uid,int r)=>r==1?gfSpawn:oldSpawnPoint(uid,r);
+                WorldBossArenaCatalog.MapPoint=(long uid,int r)=>r==1?(!GroundReady(uid)?(Vector3?)null:RealmGroundFinalLayout.Entrance(gfCenter)):oldMap(uid,r);
+                WorldBossArenaCatalog.Spawn=(long uid,int r,string token)=>r==1?GroundSpawn(uid,token):oldSpawn(uid,r,token);
+                WorldBossArenaCatalog.Resolve=(long uid,int r,string token)=>r==1?HelResolveActor(uid,r,token):oldResolve(uid,r,token);
+                WorldBossArenaCatalog.Renew=(long uid,int r,long cycle)=>r==1?RealmCampRotation.QueueWorldBossCycle(uid,r,cycle):oldRenew(uid,r,cycle);
             }
             // The RPC is registered again whenever the routed RPC instance is replaced.
             if (!ReferenceEquals(gfRpc,ZRoutedRpc.instance)) { gfRpc=ZRoutedRpc.instance; gfRpc.Register<ZPackage>(GroundArenaRpc,GroundPacket); }
