@@ -305,18 +305,18 @@ namespace ValhallaRealms {
 
     [HarmonyPatch] static class NoNativeSong {
       /// <summary>
-      /// In the world, every StartMusic call is skipped and reports false.
+      /// In the world, while the mod's music is on or a raid runs, every StartMusic call is skipped and reports false.
       /// </summary>
-      static bool Prefix(ref bool __result) { if (!RealmContent.InWorld()) return true; __result = false; return false; }
+      static bool Prefix(ref bool __result) { if (!RealmContent.InWorld() || (RealmMusic.Instance && !RealmMusic.Instance.enabledMusic.Value && !RealmRaids.Active)) return true; __result = false; return false; }
       /// <summary>
       /// This patches every public instance overload named StartMusic.
       /// </summary>
       static IEnumerable<System.Reflection.MethodBase> TargetMethods() { var methods = typeof(MusicMan).GetMethods(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public); for (int i = 0; i < methods.Length; i++) if (methods[i].Name == "StartMusic") yield return methods[i]; }
     }
     /// <summary>
-    /// This re-mutes vanilla sources after each of their updates.
+    /// While the mod's music is on or a raid runs, this re-mutes vanilla sources after each of their updates.
     /// </summary>
-    [HarmonyPatch(typeof(MusicMan), "UpdateMusic")] static class NativeSilence { static void Postfix() { if (RealmContent.InWorld() && RealmMusic.Instance) RealmMusic.Instance.MuteVanilla(); } }
+    [HarmonyPatch(typeof(MusicMan), "UpdateMusic")] static class NativeSilence { static void Postfix() { if (RealmContent.InWorld() && RealmMusic.Instance && (RealmMusic.Instance.enabledMusic.Value || RealmRaids.Active)) RealmMusic.Instance.MuteVanilla(); } }
     [HarmonyPatch(typeof(Character), "Damage")] static class FightPatch {
       static void Prefix(Character __instance, HitData __0) { var attacker = __0.GetAttacker(); if (attacker != Player.m_localPlayer || !RealmContent.Instance) return;
         var view = __instance.GetComponent<ZNetView>(); if (!view || !view.IsValid()) return;

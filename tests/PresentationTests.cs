@@ -52,6 +52,8 @@ public class PresentationTests : WorldTest {
     Start(Harbour3);
     Run(5f);
     Assert.DoesNotContain("Valhalla music started", Log);
+    Assert.True(MusicMan.instance.StartMusic("morning")); Run(0.5f);     // switched off, the game's own songs play
+    Assert.False(MusicMan.instance.m_musicSource.mute);
     string file = Path.Combine(Config, "ValhallaMusic.cfg");
     File.WriteAllText(file, File.ReadAllText(file).Replace("Enabled = false", "Enabled = true")); // the player switches it on
     Assert.True(Await("Valhalla music started: zona:Mare degli Abissi#1 from=0 until=30", 10));
