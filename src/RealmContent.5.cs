@@ -126,8 +126,7 @@ namespace ValhallaRealms
                 }
                 // Previous catalog delegates are captured so every region other than 1 still
                 // reaches its earlier handler.
-                gfOldReady=WorldBossArenaCatalog.Ready; gfOldContains=WorldBossArenaCatalog.Contains; gfOldSpawnPoint=WorldBossArenaCatalog.SpawnPoint; gfOldMap=WorldBossArenaCatalog.MapPoint; gfOldSpawn=WorldBossArenaCatalog.Spawn; gfOldResolve=WorldBossArenaCatalog.Resolve; gfOldRenew=WorldBossArenaCatalog.Renew;
-                var oldReady=gfOldReady; var oldContains=gfOldContains; var oldSpawnPoint=gfOldSpawnPoint; var oldMap=gfOldMap; var oldSpawn=gfOldSpawn; var oldResolve=gfOldResolve; var oldRenew=gfOldRenew;
+                var oldReady=WorldBossArenaCatalog.Ready; var oldContains=WorldBossArenaCatalog.Contains; var oldSpawnPoint=WorldBossArenaCatalog.SpawnPoint; var oldMap=WorldBossArenaCatalog.MapPoint; var oldSpawn=WorldBossArenaCatalog.Spawn; var oldResolve=WorldBossArenaCatalog.Resolve; var oldRenew=WorldBossArenaCatalog.Renew;
                 WorldBossArenaCatalog.Ready=(long uid,int r)=>r==1?GroundReady(uid):oldReady(uid,r);
                 WorldBossArenaCatalog.Contains=(long uid,int r,Vector3 p)=>r==1?GroundContains(uid,p):oldContains(uid,r,p);
                 WorldBossArenaCatalog.SpawnPoint=(long uid,int r)=>r==1?gfSpawn:oldSpawnPoint(uid,r);

@@ -62,13 +62,6 @@ namespace ValhallaRealms {
         ConfigEntry<bool> helValidation;
         Vector3? helSeed;
         float gfNext, gfSend;
-        Func<long, int, bool> gfOldReady;
-        Func<long, int, Vector3, bool> gfOldContains;
-        Func<long, int, Vector3> gfOldSpawnPoint;
-        Func<long, int, Vector3?> gfOldMap;
-        Func<long, int, string, ZDOID> gfOldSpawn;
-        Func<long, int, string, WorldBossResolution> gfOldResolve;
-        Func<long, int, long, bool> gfOldRenew;
         Vector3 gfDryPoint;
         float gfDryHeight, gfDryRange;
         bool gfVerified, gfSkullSummonAuthorized;
