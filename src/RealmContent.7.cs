@@ -318,8 +318,9 @@ namespace ValhallaRealms
                     !WBCommit(() => { record.Active = claim.Token; record.Actor = claim.Actor; record.Pending = ""; })) return;
                 if (boss) WBRecordDefeat(claim.Region, claim.Token, claim.Actor);
                 // A boss claim is removed only once the defeat actually advanced the cycle or
-                // cleared the active token. Otherwise it is retried.
-                if (boss && wbHealthy && (wb[claim.Region - 1].Cycle != claim.Cycle || wb[claim.Region - 1].Active != claim.Token)) WBCommit(() => wbClaims.Remove(claim));
+                // cleared the active token. Otherwise, and while its token is still pending, it is
+                // retried.
+                if (boss && wbHealthy && (wb[claim.Region - 1].Cycle != claim.Cycle || wb[claim.Region - 1].Active != claim.Token && wb[claim.Region - 1].Pending != claim.Token)) WBCommit(() => wbClaims.Remove(claim));
                 else if (!boss && z.GetInt("vr_region", 0) == claim.Region) WBCommit(() => { wbSeen.Add(key); if (claim.Category == 1) record.Enemies = Math.Min(10, record.Enemies + 1); else if (claim.Category == 3) record.Bosses = Math.Min(1, record.Bosses + 1); else record.Minis = Math.Min(2, record.Minis + 1); wbClaims.Remove(claim); });
             }
         }
