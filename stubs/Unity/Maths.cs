@@ -14,7 +14,7 @@ namespace UnityEngine
     {
         public float x, y;
         public Vector2(float x, float y) { this.x = x; this.y = y; }
-        // Not in Unity: src passes doubles (RealmTerrain's centres, src/RealmContent_Ground.cs:151).
+        // Not in Unity: src passes doubles (RealmTerrain's centres, src/RealmContent.GroundSurvey.cs:151).
         public Vector2(double x, double y) { this.x = (float)x; this.y = (float)y; }
 
         public static Vector2 zero { get { return new Vector2(0f, 0f); } }
