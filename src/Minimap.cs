@@ -72,9 +72,9 @@ namespace ValhallaRealms
             {
                 for (int x = 0; x < size; x++)
                 {
-                    int destination = z * size + x;
+                    int cell = z * size + x;
                     bool active = false;
-                    for (int layer = 0; layer < arrays; layer++) if (data[offset + layer * area + destination] != 0) { active = true; break; }
+                    for (int layer = 0; layer < arrays; layer++) if (data[offset + layer * area + cell] != 0) { active = true; break; }
                     if (!active) continue;
                     // Cell edges x±0.5 are measured from the centre, scaled by ratio and clamped
                     // to the grid. With size 2048 and ratio 0.5, cell 1100 lands on 1062 and cell
@@ -85,7 +85,7 @@ namespace ValhallaRealms
                     int maximumZ = Math.Min(size - 1, (int)Math.Ceiling((z - size / 2.0 + 0.5) * ratio + size / 2.0 - 0.5));
                     for (int layer = 0; layer < arrays; layer++)
                     {
-                        if (data[offset + layer * area + destination] == 0) continue;
+                        if (data[offset + layer * area + cell] == 0) continue;
                         for (int targetZ = minimumZ; targetZ <= maximumZ; targetZ++)
                             for (int targetX = minimumX; targetX <= maximumX; targetX++)
                                 result[offset + layer * area + targetZ * size + targetX] = 1;

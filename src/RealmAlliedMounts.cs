@@ -187,7 +187,7 @@ namespace ValhallaRealms
                         grant.Peer != sender ||
                         grant.Token != token ||
                         Time.unscaledTime > grant.Until ||
-                        count < 0 || count > 2)
+                        count < 0 || count > RealmAlliedMountPreparation.MaximumPerSite)
                         return;
                     int validMask = 0;
                     for (int i = 0; i < count; i++)
@@ -254,7 +254,7 @@ namespace ValhallaRealms
                         z.GetString("vr_mount_site", "") == site)
                     {
                         int slot = z.GetInt("vr_mount_slot", -1);
-                        if (slot >= 0 && slot < 2) mask |= 1 << slot;
+                        if (slot >= 0 && slot < RealmAlliedMountPreparation.MaximumPerSite) mask |= 1 << slot;
                     }
                     // Yields once 2 ms of work have passed in this frame.
                     if (frame.Elapsed.TotalMilliseconds >= 2)
@@ -326,7 +326,7 @@ namespace ValhallaRealms
             if (!RealmAlliedMountPreparation.SupportsRiding(prefab))
                 prefab = ZNetScene.instance.GetPrefab("Lox");
             bool rideable = RealmAlliedMountPreparation.SupportsRiding(prefab);
-            for (int slot = 0; rideable && slot < 2; slot++)
+            for (int slot = 0; rideable && slot < RealmAlliedMountPreparation.MaximumPerSite; slot++)
             {
                 if ((g.Mask & (1 << slot)) == 0) continue;
                 Vector3 placed = Vector3.zero;

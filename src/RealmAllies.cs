@@ -461,8 +461,8 @@ public sealed class RealmAllies : MonoBehaviour
         if (mine)
         {
             // The value is in seconds. For example, 61 s shows as 2 minutes after Math.Ceiling.
-            double minutes = view.GetZDO().GetLong("vr_ally_until") / 1E+07 - ZNet.instance.GetTimeSeconds();
-            if (minutes > 0) GUILayout.Label("Reclutamento: " + Math.Ceiling(minutes / 60) + " minuti rimanenti");
+            double seconds = view.GetZDO().GetLong("vr_ally_until") / 1E+07 - ZNet.instance.GetTimeSeconds();
+            if (seconds > 0) GUILayout.Label("Reclutamento: " + Math.Ceiling(seconds / 60) + " minuti rimanenti");
         }
         if (owner == 0 || mine)
             if (GUILayout.Button(owner == 0 ? "Recluta e seguimi" : "Seguimi", GUILayout.Height(38))) Send(1);

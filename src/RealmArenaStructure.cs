@@ -11,21 +11,21 @@ namespace ValhallaRealms
         /// </summary>
         private static bool Arena(WearNTear piece)
         {
-            var z = piece
+            var view = piece
                 ? piece.GetComponent<ZNetView>()
                 : null;
-            if (!z || !z.IsValid())
+            if (!view || !view.IsValid())
             {
                 return false;
             }
-            var zdo = z.GetZDO();
+            var zdo = view.GetZDO();
             int region = zdo.GetInt(
                 "vr_worldboss_arena_region", 0);
             return region >= 1
                 && region <= 8
                 && zdo.GetInt(
                     "vr_worldboss_arena_version", 0)
-                    == 1
+                    == RealmHelArenaGeometry.Version
                 && zdo.GetInt(
                     "vr_worldboss_arena_part", 0) > 0
                 && zdo.GetLong("creator", 0L) == 0L;

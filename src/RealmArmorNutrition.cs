@@ -55,11 +55,11 @@ internal static class RealmArmorNutrition
 	{
 		PrepareCatalog();
 		string k = (Slot(item) == 3 ? "Cape" : Profile(Identity(item))) + Slot(item);
-		maximumArmor.TryGetValue(k, out float old);
+		maximumArmor.TryGetValue(k, out float best);
 		// This is armour relative to the best of its key: 40 against a maximum of 80 gives 0.5.
 		// With no positive maximum it falls back to 0.15. RealmArmorRanks uses it only when the
 		// tier is 0.
-		float baseArmor = old > 0f ? Mathf.Max(0f, item.GetArmor(item.m_shared.m_maxQuality, 0f)) / old : .15f;
+		float baseArmor = best > 0f ? Mathf.Max(0f, item.GetArmor(item.m_shared.m_maxQuality, 0f)) / best : .15f;
 		return RealmArmorRanks.Scale(RealmArmorRanks.Tier(Identity(item)), item.m_quality, item.m_shared.m_maxQuality, baseArmor);
 	}
 	internal static string Profile(string name)
@@ -77,8 +77,8 @@ internal static class RealmArmorNutrition
 	{
 		// The class comes from the chest, else the helmet, else the legs. A cape never decides it,
 		// and the result is null with none of the three worn.
-		ItemDrop.ItemData n = Chest.GetValue(p) as ItemDrop.ItemData ?? Helmet.GetValue(p) as ItemDrop.ItemData ?? Legs.GetValue(p) as ItemDrop.ItemData;
-		return n == null ? null : Profile(Identity(n));
+		ItemDrop.ItemData deciding = Chest.GetValue(p) as ItemDrop.ItemData ?? Helmet.GetValue(p) as ItemDrop.ItemData ?? Legs.GetValue(p) as ItemDrop.ItemData;
+		return deciding == null ? null : Profile(Identity(deciding));
 	}
 	internal struct Bonus { public float HP, Stamina, Eitr, Regen; public int Pieces; public bool Cape; }
 	internal static Bonus For(Player p)
@@ -93,14 +93,14 @@ internal static class RealmArmorNutrition
 			float w = (s == 1 ? .5f : .25f) * Scale(items[s]);
 			// Base HP is left out because the Stats postfix adds it back, and 25 is the cape's
 			// share.
-			b.HP += Mathf.Max(0f, t.HP - p.m_baseHP - 25f) * w;
-			b.Stamina += Mathf.Max(0f, t.Stamina - p.m_baseStamina - 25f) * w;
-			b.Eitr += Mathf.Max(0f, t.Eitr - 25f) * w;
+			b.HP += Mathf.Max(0f, t.HP - p.m_baseHP - RealmClassRules.CapeHP) * w;
+			b.Stamina += Mathf.Max(0f, t.Stamina - p.m_baseStamina - RealmClassRules.CapeStamina) * w;
+			b.Eitr += Mathf.Max(0f, t.Eitr - RealmClassRules.CapeEitr) * w;
 			b.Regen += 18f * w; ++b.Pieces;
 		}
 		ItemDrop.ItemData cape = Cape.GetValue(p) as ItemDrop.ItemData;
 		b.Cape = cape != null;
-		if(b.Cape) { float f = Scale(cape!); b.HP += 25f * f; b.Stamina += 25f * f; b.Eitr += 25f * f; b.Regen += f; }
+		if(b.Cape) { float f = Scale(cape!); b.HP += RealmClassRules.CapeHP * f; b.Stamina += RealmClassRules.CapeStamina * f; b.Eitr += RealmClassRules.CapeEitr * f; b.Regen += f; }
 		string selected = Class(p);
 		// The total, cape included, is capped by the deciding piece's class. With a target of 150
 		// HP and base 25, the bonus stays at or below 125.

@@ -63,8 +63,8 @@ private static class PersistentFire
    // commits survive a lost config file.
    if(!recovered)
    {
-    recovered=true;var field=AccessTools.Field(typeof(ZDOMan),"m_objectsByID");
-    var objects=(Dictionary<ZDOID,ZDO>)field.GetValue(ZDOMan.instance);
+    recovered=true;
+    var objects=(Dictionary<ZDOID,ZDO>)AccessTools.Field(typeof(ZDOMan),"m_objectsByID").GetValue(ZDOMan.instance);
     foreach(var z in objects.Values)
     {
      int r=z.GetInt("vr_atmos",0);
@@ -187,12 +187,12 @@ private static class PersistentFire
    if(!prefab)prefab=ZNetScene.instance.m_prefabs.Find(delegate(GameObject x){return x&&string.Equals(x.name,part.Prefab,StringComparison.OrdinalIgnoreCase);});
    // Never spawns characters, containers, ships or items.
    if(!prefab||!prefab.GetComponent<ZNetView>()||prefab.GetComponent<Character>()||prefab.GetComponent<Container>()||prefab.GetComponent<Ship>()||prefab.GetComponent<ItemDrop>())continue;
-   var value=UnityEngine.Object.Instantiate(prefab,at,Quaternion.Euler(0,part.Yaw,0));
-   var nview=value.GetComponent<ZNetView>();
+   var placed=UnityEngine.Object.Instantiate(prefab,at,Quaternion.Euler(0,part.Yaw,0));
+   var nview=placed.GetComponent<ZNetView>();
    if(nview&&nview.IsValid())
    {
     var z=nview.GetZDO();
-    z.Set("vr_atmos",region);z.Set("vr_atoken",token);RealmSettlements.Protect(value.GetComponent<WearNTear>());ids.Add(z.m_uid);
+    z.Set("vr_atmos",region);z.Set("vr_atoken",token);RealmSettlements.Protect(placed.GetComponent<WearNTear>());ids.Add(z.m_uid);
    }
    // Yields a frame whenever the placed count is a multiple of 16.
    if(ids.Count%16==0)yield return null;

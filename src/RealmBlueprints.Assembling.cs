@@ -40,8 +40,7 @@ namespace ValhallaRealms
                         all.Add(part.Id);
                 foreach (string id in all)
                 {
-                    GameObject prefab = Resolve(id);
-                    if (prefab) continue;
+                    if (Resolve(id)) continue;
                     missing++;
                     UnityEngine.Debug.LogWarning("BEST blueprint prefab missing: " + id);
                 }

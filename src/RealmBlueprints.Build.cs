@@ -109,7 +109,7 @@ namespace ValhallaRealms
                 // Samples are at most 6 units apart. A 50-unit span gives ceil(8.33) = 9
                 // intervals, which is 10 samples per axis. The minimum of 1 avoids dividing by
                 // zero on a flat span.
-                int terrainSamples = Math.Max(1, (int)Math.Ceiling((maxX - minX) / 6f));
+                int terrainSamplesX = Math.Max(1, (int)Math.Ceiling((maxX - minX) / 6f));
                 int terrainSamplesZ = Math.Max(1, (int)Math.Ceiling((maxZ - minZ) / 6f));
                 List<Bounds> personalFit = hostile ? PersonalFitBounds() : null;
                 foreach (Vector3 footprintOffset in FitOffsets(model == 4))
@@ -120,26 +120,26 @@ namespace ValhallaRealms
                         // rotations in the same order.
                         Quaternion rotation = Quaternion.Euler(0f, ((uint)key + turn) % 4 * 90f, 0f);
                         Vector3 footprintCenter = center + footprintOffset;
-                        float local = float.MaxValue, maximum = float.MinValue;
+                        float lowest = float.MaxValue, maximum = float.MinValue;
                         bool loaded = true;
                         // A rejected candidate still yields, so each candidate costs at most one
                         // frame.
                         if (personalFit != null && !PersonalFitClear(footprintCenter, rotation, minX, maxX, minZ, maxZ, personalFit)) { yield return null; continue; }
                         // The inner break only leaves the z loop; the loaded test stops the x loop
                         // as well.
-                        for (int ix = 0; ix <= terrainSamples && loaded; ix++)
+                        for (int ix = 0; ix <= terrainSamplesX && loaded; ix++)
                             for (int iz = 0; iz <= terrainSamplesZ; iz++)
                         {
-                            Vector3 world = footprintCenter + rotation * new Vector3(minX + (maxX - minX) * ix / terrainSamples, 0f, minZ + (maxZ - minZ) * iz / terrainSamplesZ);
+                            Vector3 world = footprintCenter + rotation * new Vector3(minX + (maxX - minX) * ix / terrainSamplesX, 0f, minZ + (maxZ - minZ) * iz / terrainSamplesZ);
                             // An unloaded zone or a missing ground height discards the candidate
                             // rather than guessing a height.
                             if (!ZoneSystem.instance.IsZoneLoaded(world) || !ZoneSystem.instance.GetGroundHeight(world, out float height)) { loaded = false; break; }
                             if (height < (volcanicSite ? 30.1f : 32f)) { loaded = false; break; }
-                            local = Mathf.Min(local, height); maximum = Mathf.Max(maximum, height);
+                            lowest = Mathf.Min(lowest, height); maximum = Mathf.Max(maximum, height);
                         }
                         // Spread is the highest sample minus the lowest. On volcanic sites the top
                         // is clamped to at least 32.
-                        if (loaded && maximum - local < bestRange) { bestRange = maximum - local; bestCenter = footprintCenter; bestTop = (volcanicSite ? Mathf.Max(maximum, 32f) : maximum) - minimumFloorY; bestRotation = rotation; }
+                        if (loaded && maximum - lowest < bestRange) { bestRange = maximum - lowest; bestCenter = footprintCenter; bestTop = (volcanicSite ? Mathf.Max(maximum, 32f) : maximum) - minimumFloorY; bestRotation = rotation; }
                         yield return null;
                     }
                     // The scan stops at the first offset with a spread under 0.75, after all four
@@ -192,19 +192,19 @@ namespace ValhallaRealms
                 foreach (Vector3 offset in ordered)
                 {
                     Vector3 alternate = center + offset;
-                    float local = float.MaxValue, maximum = float.MinValue;
+                    float lowest = float.MaxValue, maximum = float.MinValue;
                     // With extent 24 this samples 9 by 9 points; with extent 45 it samples 16 by
                     // 16.
                     for (float dx = -extent; dx <= extent; dx += 6f)
                         for (float dz = -extent; dz <= extent; dz += 6f)
                     {
                         float height = WorldGenerator.instance.GetHeight(alternate.x + dx, alternate.z + dz);
-                        local = Mathf.Min(local, height); maximum = Mathf.Max(maximum, height);
+                        lowest = Mathf.Min(lowest, height); maximum = Mathf.Max(maximum, height);
                     }
                     // A candidate whose lowest sample is below the minimum is never chosen. If
                     // none qualifies, the spread stays at MaxValue and the build fails below.
-                    if (local >= minimum && maximum - local < bestRange)
-                    { bestRange = maximum - local; bestCenter = alternate; bestTop = volcanicSite ? Mathf.Max(maximum, 32f) : maximum; }
+                    if (lowest >= minimum && maximum - lowest < bestRange)
+                    { bestRange = maximum - lowest; bestCenter = alternate; bestTop = volcanicSite ? Mathf.Max(maximum, 32f) : maximum; }
                     if (bestRange < 2f) break;
                 }
                 if (bestRange > 14f)
@@ -227,7 +227,7 @@ namespace ValhallaRealms
             RealmBlueprints.centers[key] = center;
             RealmBlueprints.rotations[key] = bestRotation;
             Bounds footprint = new Bounds(center, Vector3.zero);
-            foreach (Part point in parts) footprint.Encapsulate(center + bestRotation * point.Position);
+            foreach (Part part in parts) footprint.Encapsulate(center + bestRotation * part.Position);
             footprints[key] = footprint;
 
             int count = 0;
@@ -289,16 +289,16 @@ namespace ValhallaRealms
                         foreach (Renderer sibling in renderers) bounds.Encapsulate(sibling.bounds);
                         // Stretches the pillar to span the gap. A gap of 6 with a mesh 4 high
                         // gives scale 1.5. The 0.1 floor avoids dividing by a near-zero height.
-                        float groundSupported = needed / Mathf.Max(.1f, bounds.size.y);
+                        float stretch = needed / Mathf.Max(.1f, bounds.size.y);
                         // Offset of the mesh bottom from the pivot, measured before scaling. The
                         // pivot is then shifted so the scaled bottom meets the terrain.
-                        float exposed = bounds.min.y - support.transform.position.y;
+                        float bottomOffset = bounds.min.y - support.transform.position.y;
                         ZNetView pillar = support.GetComponent<ZNetView>();
                         if (pillar && pillar.IsValid())
                         {
-                            pillar.SetLocalScale(new Vector3(1f, groundSupported, 1f));
+                            pillar.SetLocalScale(new Vector3(1f, stretch, 1f));
                             Vector3 stand = support.transform.position;
-                            stand.y = terrain - exposed * groundSupported;
+                            stand.y = terrain - bottomOffset * stretch;
                             support.transform.position = stand;
                             // Keeps the stored network position in step with the moved transform.
                             pillar.GetZDO().SetPosition(stand);
@@ -321,14 +321,14 @@ namespace ValhallaRealms
                 tiers.TryGetValue(tierKey, out int width); tiers[tierKey] = ++width;
                 if (width > tierWidth) { tierWidth = width; tierY = tierKey; }
             }
-            List<Vector3> shrines = new List<Vector3>();
+            List<Vector3> guards = new List<Vector3>();
             foreach (Part floorPart in floorParts)
-                if (Math.Abs(floorPart.Position.y - tierY * .5f) < .6f) shrines.Add(center + bestRotation * floorPart.Position);
+                if (Math.Abs(floorPart.Position.y - tierY * .5f) < .6f) guards.Add(center + bestRotation * floorPart.Position);
             // Model 4 uses its layout's guard spots instead. On a terrain plan each spot is lifted
             // to ground + 0.5, and spots without a ground height are dropped.
             if (model == 4)
             {
-                shrines.Clear();
+                guards.Clear();
                 foreach (Vector3 soulSpot in RealmSoulForgeLayout.GuardSpots())
                 {
                     Vector3 world = center + bestRotation * soulSpot;
@@ -337,10 +337,10 @@ namespace ValhallaRealms
                         if (!ZoneSystem.instance.GetGroundHeight(world, out float ground)) continue;
                         world.y = ground + .5f;
                     }
-                    shrines.Add(world);
+                    guards.Add(world);
                 }
             }
-            guardPoints[key] = shrines;
+            guardPoints[key] = guards;
 
             Debug.Log("Valhalla BEST blueprint placed: " + (model == 10 ? "Starter House - Builder One" : model == 9 ? "OGvillagev2 - Builder Two" : model == 6 ? "Swamp Fort - Builder Three" : model == 7 ? "Village Black Forge and Eitr Refinery - Builder Four / Builder Five" : model == 8 ? "Grausten House - Builder Six" : model == 5 ? "Deep North Base for 10 Players - Builder Seven" : model == 4 ? "Soul Forge bastion - original Valhalla adaptation inspired by Builder Eight / Necronnir" : model == 2 ? "Fortress Kvatch - Builder Ten / Builder Eleven" : model == 3 ? "Mini Castle by Builder Twelve - Builder One" : grandBase ? "Hall of the Dragon King - Builder Thirteen" : "Efficient Solo Base - Builder Seven") + " objects=" + count + " site=" + key);
             complete(true);

@@ -515,9 +515,9 @@ namespace ValhallaRealms
         private int encounterParty = 1;
         private double sessionOrigin = -1.0;
         private readonly Dictionary<long, float> organized = new Dictionary<long, float>();
-        private bool gl() { return GroundVerified(world); }
+        private bool GroundProbesAuthorized() { return GroundVerified(world); }
 
-        private static string gm(int r) { return r == 1 ? Boss[0] : null; }
+        private static string GroundBossPrefab(int r) { return r == 1 ? Boss[0] : null; }
 
         private List<WorldBossDeathClaim> wbClaims = new List<WorldBossDeathClaim>();
         private HashSet<string> wbSeen = new HashSet<string>();

@@ -112,8 +112,8 @@ namespace NecronnirPoison
         public float Ground(float x, float z, float original)
         {
             Basin basin=At(x,z); if(basin==null) return original;
-            float dx=x-basin.X,dz=z-basin.Z,alongEdge=1f-(float)Math.Sqrt(dx*dx+dz*dz)/basin.Radius;
-            float falloff=Math.Max(0f,Math.Min(1f,alongEdge*5f))*Open(x,z); falloff=falloff*falloff*(3-2*falloff);
+            float dx=x-basin.X,dz=z-basin.Z,inset=1f-(float)Math.Sqrt(dx*dx+dz*dz)/basin.Radius;
+            float falloff=Math.Max(0f,Math.Min(1f,inset*5f))*Open(x,z); falloff=falloff*falloff*(3-2*falloff);
             return original+(Math.Max(original-12f,Math.Min(original,basin.Surface-5f))-original)*falloff;
         }
 
