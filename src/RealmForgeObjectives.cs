@@ -36,8 +36,8 @@ internal static class RealmForgeObjectives
     {
         internal ZDOID Core;
         internal ZDOID Boss;
-        internal ZDOID[] Targets = new ZDOID[24];
-        internal List<ZDOID>[] PillarParts = new List<ZDOID>[8];
+        internal ZDOID[] Targets = new ZDOID[RealmForgeObjectivePolicy.Total];
+        internal List<ZDOID>[] PillarParts = new List<ZDOID>[RealmForgeObjectivePolicy.Pillars];
         internal int Initialized;
         internal int Broken;
         internal long LastBossOwner;
@@ -125,7 +125,7 @@ internal static class RealmForgeObjectives
         int staged = core.GetInt("vr_forge_targets", -1);
         // Bits 0-7 are pillars and bits 8-23 are seals, so a valid staged mask fits in 24 bits. A
         // wider value is ignored and the state starts empty.
-        if (staged >= 0 && (staged & ~0xFFFFFF) == 0)
+        if (staged >= 0 && (staged & ~RealmForgeObjectivePolicy.All) == 0)
         {
             state.Broken = staged;
             state.Initialized = staged;
@@ -299,7 +299,7 @@ internal static class RealmForgeObjectives
             }
         }
         int prefab = "blackmarble_2x2x2".GetStableHashCode();
-        for (int i = 0; i < 8; i++)
+        for (int i = 0; i < RealmForgeObjectivePolicy.Pillars; i++)
         {
             if ((state.Initialized & (1 << i)) != 0) continue;
             Vector3 expected = Point(core, Target(i));
@@ -325,7 +325,7 @@ internal static class RealmForgeObjectives
         }
         // Bind exactly bottom-to-top pieces. A partial pillar or missing
         // required marble counts as broken rather than accepting a loose pile.
-        for (int i = 0; i < 8; i++)
+        for (int i = 0; i < RealmForgeObjectivePolicy.Pillars; i++)
         {
             state.PillarParts[i] = new List<ZDOID>();
             Vector3 plinth = Target(i);
@@ -386,14 +386,14 @@ internal static class RealmForgeObjectives
             removed++;
         }
         // Preserve pillar outcomes after the visible seals are removed.
-        int beforePillars = state.Broken;
+        int brokenBefore = state.Broken;
         // Seal bits 8-23 become both initialized and broken, so only pillar bits 0-7 can still
         // hold back the boss. Existing pillar bits are kept.
-        state.Initialized |= 0xFFFF00;
-        state.Broken |= 0xFFFF00;
+        state.Initialized |= RealmForgeObjectivePolicy.RetiredSeals;
+        state.Broken |= RealmForgeObjectivePolicy.RetiredSeals;
         // Seal ids are cleared so the Tick scan no longer looks them up.
         for (int i = 8; i < state.Targets.Length; i++) state.Targets[i] = ZDOID.None;
-        if (state.Broken != beforePillars || removed > 0) Save(key, state, file);
+        if (state.Broken != brokenBefore || removed > 0) Save(key, state, file);
         // This is set only after a successful save. If Save throws, the flag stays false and
         // retirement runs again on the next tick.
         state.SealsRetired = true;
@@ -453,8 +453,8 @@ internal static class RealmForgeObjectives
         // The boss faces opposite the forge yaw.
         data.SetRotation(Quaternion.Euler(0f, core.GetFloat("vr_forge_yaw", 0f) + 180f, 0f));
         // m_type is not public, so reflection copies the prefab's object type onto the new record.
-        var type = AccessTools.Field(typeof(ZNetView), "m_type");
-        data.SetType((ZDO.ObjectType)type.GetValue(prefab.GetComponent<ZNetView>()));
+        var typeField = AccessTools.Field(typeof(ZNetView), "m_type");
+        data.SetType((ZDO.ObjectType)typeField.GetValue(prefab.GetComponent<ZNetView>()));
         data.Set("vr_outpost", key);
         data.Set("vr_region", core.GetInt("vr_region", 1));
         data.Set("vr_forge_boss_for", key);
@@ -508,7 +508,7 @@ internal static class RealmForgeObjectives
             if (data == null || data.GetFloat(ZDOVars.s_health, 1f) <= 0f)
                 state.Broken |= 1 << i;
         }
-        for (int pillar = 0; pillar < 8; pillar++)
+        for (int pillar = 0; pillar < RealmForgeObjectivePolicy.Pillars; pillar++)
         {
             // PillarParts stays null until Index has run, so those pillars are not checked before
             // then.
@@ -583,8 +583,8 @@ internal static class RealmForgeObjectives
         State state = Load(core, file);
         if (state.Invalid || state.Defeated) return false;
         // Setting all 24 bits makes every pillar and seal count as initialized and broken.
-        state.Initialized = 0xFFFFFF;
-        state.Broken = 0xFFFFFF;
+        state.Initialized = RealmForgeObjectivePolicy.All;
+        state.Broken = RealmForgeObjectivePolicy.All;
         // Stage only; the caller's outer metadata transaction saves the file.
         file.Bind("ForgeObjectives", core.GetInt("vr_outpost", 0).ToString(), "", "")
             .Value = Encode(state);
@@ -634,7 +634,7 @@ internal static class RealmForgeObjectives
     {
         int broken = core.GetInt("vr_forge_targets", 0);
         int stage = core.GetInt("vr_forge_boss_stage", 0);
-        int remaining = RealmForgeObjectivePolicy.Remaining(broken, 0, 8);
+        int remaining = RealmForgeObjectivePolicy.Remaining(broken, 0, RealmForgeObjectivePolicy.Pillars);
         return "Pilastri: " + remaining + " | " +
             (stage == 2 ? "Boss sconfitto" :
             stage == 1 ? "Sconfiggi il Custode nella corte" :

@@ -18,7 +18,7 @@ internal static class RealmForgeTerrain {
  {plan=null;float low;if(!Ground(origin,out low))return false;origin.y=low;float[] h=new float[25];for(int i=0;i<25;i++){if(i>=8&&i<24){h[i]=origin.y;continue;}Vector3 center=origin+yaw*Anchor(i);float lo=float.MaxValue,hi=float.MinValue;foreach(float dx in new[]{-2f,0f,2f})foreach(float dz in new[]{-2f,0f,2f}){float v;if(!Ground(center+new Vector3(dx,0,dz),out v))return false;lo=Mathf.Min(lo,v);hi=Mathf.Max(hi,v);}if(hi-lo>1.2f)return false;h[i]=hi+.15f;}
   // Every pillar must be reachable from the gate with no step rising more than 0.75 m. Samples are
   // at most 1.5 m apart, so a pillar 10 m away gives n=7 segments and 8 samples.
-  Vector3 gate=origin+yaw*Anchor(24);for(int t=0;t<8;t++){Vector3 side=origin+yaw*Anchor(t);int n=System.Math.Max(1,(int)System.Math.Ceiling(Vector3.Distance(gate,side)/1.5f));float prev=0;for(int k=0;k<=n;k++)if(!Ground(Vector3.Lerp(gate,side,k/(float)n),out float g)||(k>0&&Mathf.Abs(g-prev)>.75f))return false;else prev=g;}
+  Vector3 gate=origin+yaw*Anchor(24);for(int t=0;t<RealmForgeObjectivePolicy.Pillars;t++){Vector3 pillar=origin+yaw*Anchor(t);int n=System.Math.Max(1,(int)System.Math.Ceiling(Vector3.Distance(gate,pillar)/1.5f));float prev=0;for(int k=0;k<=n;k++)if(!Ground(Vector3.Lerp(gate,pillar,k/(float)n),out float g)||(k>0&&Mathf.Abs(g-prev)>.75f))return false;else prev=g;}
   plan=new Plan{Origin=origin,Yaw=yaw,Heights=h};return true;}
  internal static void Remember(int key,Plan plan){plans[key]=plan;}
  /// <summary>
@@ -38,7 +38,7 @@ internal static class RealmForgeTerrain {
  static void Add(List<RealmBlueprints.Part> parts,string id,float x,float y,float z,Vector3 scale){parts.Add(new RealmBlueprints.Part{Id=id,Position=new Vector3(x,y,z),Rotation=Quaternion.identity,Scale=scale});}
  internal static List<RealmBlueprints.Part> Parts()
  {var parts=new List<RealmBlueprints.Part>();
-  for(int p=0;p<8;p++){var c=Anchor(p);
+  for(int p=0;p<RealmForgeObjectivePolicy.Pillars;p++){var c=Anchor(p);
    Add(parts,"blackmarble_2x2x2",c.x,1,c.z,new Vector3(1.8f,.75f,1.8f));
    for(int lift=1;lift<=5;lift++)Add(parts,"blackmarble_2x2x2",c.x,lift*2f,c.z,Vector3.one);
    for(int pole=0;pole<7;pole++)Add(parts,"woodiron_pole",c.x,pole*2f,c.z,Vector3.one);

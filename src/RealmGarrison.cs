@@ -9,7 +9,7 @@ public sealed class RealmGarrison:MonoBehaviour{
  {if(plans.TryGetValue(key,out var p)&&Time.unscaledTime<p.Until){inside=p.Inside;outside=p.Outside;return inside.Count>=3&&outside.Count>=3;}inside=new();outside=new();
   // The outer ring radius is at least 24 m. Past that it is the largest |dx| or |dz| to any floor,
   // plus 8.
-  ZNetView[] floors=Object.FindObjectsByType<ZNetView>(FindObjectsSortMode.None);var list=new List<ZNetView>();float roof=float.MaxValue,rOut=24f;int mask=LayerMask.GetMask("terrain","piece","static_solid","Default");foreach(var v in floors){if(!FloorOf(v,key,kind))continue;list.Add(v);Vector3 g=v.transform.position;rOut=Mathf.Max(rOut,Mathf.Max(Mathf.Abs(g.x-center.x),Mathf.Abs(g.z-center.z))+8f);}
+  ZNetView[] views=Object.FindObjectsByType<ZNetView>(FindObjectsSortMode.None);var list=new List<ZNetView>();float roof=float.MaxValue,rOut=24f;int mask=LayerMask.GetMask("terrain","piece","static_solid","Default");foreach(var v in views){if(!FloorOf(v,key,kind))continue;list.Add(v);Vector3 g=v.transform.position;rOut=Mathf.Max(rOut,Mathf.Max(Mathf.Abs(g.x-center.x),Mathf.Abs(g.z-center.z))+8f);}
   // Floors are sorted lowest first, then nearest the center, so guards stand on the ground floor.
   list.Sort((a,b)=>{int h=a.transform.position.y.CompareTo(b.transform.position.y);return h!=0?h:(a.transform.position-center).sqrMagnitude.CompareTo((b.transform.position-center).sqrMagnitude);});
   // Once the first spot sets roof, seeds more than 1.2 m above it are skipped.
@@ -72,10 +72,10 @@ public sealed class RealmGarrison:MonoBehaviour{
  {try{if(!RealmContent.InWorld())return;string kind=p.ReadString();
   // Only the server may mark a site complete.
   if(kind=="ready"){if(sender==Server())complete.Add(p.ReadInt());return;}
-  int ctx=p.ReadInt(),x=p.ReadInt(),z=p.ReadInt();if(!Resolve(ctx,x,z,out int key,out int region,out Vector3 point,out string name))return;
+  int siteKind=p.ReadInt(),x=p.ReadInt(),z=p.ReadInt();if(!Resolve(siteKind,x,z,out int key,out int region,out Vector3 point,out string name))return;
   // This client builds each token at most once, so a repeated grant packet never spawns a second
   // set.
-  if(kind=="grant"){if(sender!=Server()||!Player.m_localPlayer||Vector3.Distance(Player.m_localPlayer.transform.position,point)>220f)return;int token=p.ReadInt(),mask=p.ReadInt();if(mask<0||mask>63||!used.Add(token))return;StartCoroutine(Build(new Grant{Kind=ctx,X=x,Z=z,Key=key,Region=region,Point=point,Name=name,Token=token,Mask=mask}));return;}
+  if(kind=="grant"){if(sender!=Server()||!Player.m_localPlayer||Vector3.Distance(Player.m_localPlayer.transform.position,point)>220f)return;int token=p.ReadInt(),mask=p.ReadInt();if(mask<0||mask>63||!used.Add(token))return;StartCoroutine(Build(new Grant{Kind=siteKind,X=x,Z=z,Key=key,Region=region,Point=point,Name=name,Token=token,Mask=mask}));return;}
   if(!ZNet.instance.IsServer()||!RealmContent.PeerReady(sender))return;
   // The requester's character, or its reference position when no character ZDO exists, must be
   // within 220 m of the site. The host has no peer entry and uses its local player.
@@ -89,9 +89,9 @@ public sealed class RealmGarrison:MonoBehaviour{
    if(mask==63){complete.Add(key);file.Bind<bool>("Ready",key.ToString(),false).Value=true;file.Save();return;}
    // Only missing slots are granted, so existing 0b000101 gives mask 58. Random.Range excludes its
    // upper bound, so the token is at least 1.
-   var grant=new Grant{Peer=sender,Kind=ctx,X=x,Z=z,Key=key,Region=region,Point=point,Name=name,Token=Random.Range(1,int.MaxValue),Mask=63&~mask,Until=Time.unscaledTime+100f};
+   var grant=new Grant{Peer=sender,Kind=siteKind,X=x,Z=z,Key=key,Region=region,Point=point,Name=name,Token=Random.Range(1,int.MaxValue),Mask=63&~mask,Until=Time.unscaledTime+100f};
    grants[key]=grant;
-   ZPackage g=new();g.Write("grant");g.Write(ctx);g.Write(x);g.Write(z);g.Write(grant.Token);g.Write(grant.Mask);
+   ZPackage g=new();g.Write("grant");g.Write(siteKind);g.Write(x);g.Write(z);g.Write(grant.Token);g.Write(grant.Mask);
    rpc.InvokeRoutedRPC(sender,Rpc,g);return;}
   if(kind=="ack")
   {int token=p.ReadInt(),count=p.ReadInt();if(!grants.TryGetValue(key,out var g)||g.Peer!=sender||g.Token!=token||g.Objects!=null||count<0||count>6)return;
@@ -108,11 +108,11 @@ public sealed class RealmGarrison:MonoBehaviour{
  IEnumerator Build(Grant grant)
  {var mine=new List<ZDOID>();bool ready=GroundPlan(grant.Key,grant.Kind,grant.Point,out var inside,out var outside);var prefab=ZNetScene.instance.GetPrefab("Dverger");if(!ready)Debug.LogWarning("Allied ground-floor plan postponed: key="+grant.Key+" inside="+inside.Count+" outside="+outside.Count);
  if(ready&&prefab)for(int i=0;i<6;i++)
-  {if((grant.Mask&1<<i)==0)continue;var pos=i<3?inside:outside;Vector3 at=pos[i%3];var obj=Object.Instantiate(prefab,at,Quaternion.identity);var view=obj.GetComponent<ZNetView>();var character=obj.GetComponent<Character>();if(!view||!view.IsValid()||!character){if(obj)ZNetScene.instance.Destroy(obj);continue;}
+  {if((grant.Mask&1<<i)==0)continue;var spots=i<3?inside:outside;Vector3 at=spots[i%3];var obj=Object.Instantiate(prefab,at,Quaternion.identity);var view=obj.GetComponent<ZNetView>();var character=obj.GetComponent<Character>();if(!view||!view.IsValid()||!character){if(obj)ZNetScene.instance.Destroy(obj);continue;}
    // Each route has three stops starting at the guard's own spot, so guards on the same list start
    // their rounds staggered.
-   ZDO z=view.GetZDO();z.Set("vr_garrison",grant.Key);z.Set("vr_guard_slot",i);z.Set("vr_guard_token",grant.Token);z.Set("vr_guard_kind",grant.Kind);z.Set("vr_guard_center",grant.Point);z.Set("vr_region",grant.Region);z.Set("vr_kind",(int)RealmKind.Guard);z.Set("vr_name",(i<3?"Guardia interna di ":"Sentinella di ronda di ")+grant.Name);for(int stop=0;stop<3;stop++)z.Set("vr_guard_route"+stop,pos[(i+stop)%pos.Count]);RealmDifficulty.Apply(z,(int)RealmKind.Guard,1);RealmDifficulty.Initialize(character,z);
-   var creature=obj.AddComponent<RealmCreature>();var guard=obj.AddComponent<RealmGuardPatrol>();
+   ZDO z=view.GetZDO();z.Set("vr_garrison",grant.Key);z.Set("vr_guard_slot",i);z.Set("vr_guard_token",grant.Token);z.Set("vr_guard_kind",grant.Kind);z.Set("vr_guard_center",grant.Point);z.Set("vr_region",grant.Region);z.Set("vr_kind",(int)RealmKind.Guard);z.Set("vr_name",(i<3?"Guardia interna di ":"Sentinella di ronda di ")+grant.Name);for(int stop=0;stop<3;stop++)z.Set("vr_guard_route"+stop,spots[(i+stop)%spots.Count]);RealmDifficulty.Apply(z,(int)RealmKind.Guard,1);RealmDifficulty.Initialize(character,z);
+   obj.AddComponent<RealmCreature>();obj.AddComponent<RealmGuardPatrol>();
    // Guards spawn one per frame.
    mine.Add(z.m_uid);yield return null;}
  int expected=0;for(int i=0;i<6;i++)if((grant.Mask&1<<i)!=0)expected++;

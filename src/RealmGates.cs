@@ -226,7 +226,7 @@ namespace ValhallaRealms
 
             // Signed gates beyond the eight original harbours, each leaving
             // from the nearest original realm towards the new harbour.
-            for (int realm = 9; realm <= 19; realm++)
+            for (int realm = 9; realm <= RealmTerrain.Count; realm++)
             {
                 if (!RealmTopology.Active(realm)) continue;
                 Vector3 site = new Vector3(RealmTerrain.CenterX(realm), 0f, RealmTerrain.CenterZ(realm));
@@ -254,8 +254,8 @@ namespace ValhallaRealms
                 bool safe = true;
                 // Both gates and both arrival points must be over water. Otherwise this pair is
                 // skipped entirely.
-                foreach (Vector3 gate in new Vector3[] { source, source - heading * 140f, target, target + normal * 140f })
-                    if (WorldGenerator.instance.GetHeight(gate) > 15f) safe = false;
+                foreach (Vector3 point in new Vector3[] { source, source - heading * 140f, target, target + normal * 140f })
+                    if (WorldGenerator.instance.GetHeight(point) > 15f) safe = false;
                 if (!safe) { log.LogWarning("Outer gate postponed: unsafe water for " + RealmTerrain.Names[realm - 1]); continue; }
                 gates.Add(new Gate { Name = "Verso " + RealmTerrain.Names[realm - 1], Source = source, Destination = target + normal * 140f, Normal = heading });
                 gates.Add(new Gate { Name = "Ritorno da " + RealmTerrain.Names[realm - 1], Source = target, Destination = source - heading * 140f, Normal = -normal });
@@ -427,10 +427,10 @@ namespace ValhallaRealms
                     ZNetView view = ship.GetComponent<ZNetView>();
                     // Only the peer that owns the named ship's object may start a transfer for it.
                     if (!view || !view.IsValid() || view.GetZDO().m_uid != shipId || view.GetZDO().GetOwner() != sender) return;
-                    bool source = false;
+                    bool matched = false;
                     foreach (Gate gate in gates)
-                        if (Vector3.Distance(from, gate.Source) < 100f && Vector3.Distance(to, gate.Destination) < 2f) source = true;
-                    if (!source) return;
+                        if (Vector3.Distance(from, gate.Source) < 100f && Vector3.Distance(to, gate.Destination) < 2f) matched = true;
+                    if (!matched) return;
 
                     Pending next = new Pending
                     {

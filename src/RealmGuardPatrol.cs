@@ -14,7 +14,7 @@ if(z.GetLong("vr_ally_owner",0)!=0 || z.GetZDOID("vr_shipcrew")!=ZDOID.None){if(
 // garrison 100007. Assignment waits at least 12 seconds after the last reset.
 if(z.GetInt("vr_garrison",0)==0){if(Time.unscaledTime-stuck<12 || (!character.m_name.StartsWith("Guardia",StringComparison.Ordinal)&&character.m_name.IndexOf("Esploratore alleato",StringComparison.Ordinal)<0))return;int village=z.GetInt("vr_village",0);int garrison=village>0?(100000+village):z.GetInt("vr_outpost",0);Vector3 home=village>0?RealmSettlements.Center(village):z.GetVec3("vr_ally_home",transform.position);
 // A failed plan resets the timer, so the next attempt comes 12 seconds later.
-List<Vector3> points;List<Vector3> candidates;if(garrison==0||!RealmGarrison.GroundPlan(garrison,village>0?0:1,home,out points,out candidates)){stuck=Time.unscaledTime;return;}
+List<Vector3> points;List<Vector3> outside;if(garrison==0||!RealmGarrison.GroundPlan(garrison,village>0?0:1,home,out points,out outside)){stuck=Time.unscaledTime;return;}
 // Only once a ground route has been found is the guard duty stored.
 z.Set("vr_garrison",garrison);z.Set("vr_guard_kind",village>0?0:1);z.Set("vr_guard_center",home);for(int i=0;i<3;i++)z.Set("vr_guard_route"+i,points[i]);}
 // Fighting resets the timer so no unstuck or skip fires right after combat.

@@ -20,7 +20,7 @@ namespace ValhallaRealms {
         /// </summary>
         void RemovePending() {
             if(!((Temporary==null?null:Temporary.GetValue(null)) is IList pending))return;
-            for(int i=pending.Count-1;i>=0;i--){object value=pending[i];FieldInfo key=AccessTools.Field(value.GetType(),"m_key");var text=key==null?"":key.GetValue(value) as string;if(text!=null&&text.StartsWith("valhalla_chapter_",StringComparison.Ordinal))pending.RemoveAt(i);}
+            for(int i=pending.Count-1;i>=0;i--){object value=pending[i];FieldInfo keyField=AccessTools.Field(value.GetType(),"m_key");var key=keyField==null?"":keyField.GetValue(value) as string;if(key!=null&&key.StartsWith("valhalla_chapter_",StringComparison.Ordinal))pending.RemoveAt(i);}
         }
         /// <summary>
         /// Checks every 3 s. Queued texts are cleared when leaving the world, switching world or

@@ -97,9 +97,9 @@ public static partial class RealmHelArenaGeometry {
     for (int x = first.x; x <= last.x; x++)
       for (int y = first.y; y <= last.y; y++) {
         Vector2s z = new Vector2s(x, y);
-        float guard = Time.unscaledTime + 30f;
+        float deadline = Time.unscaledTime + 30f;
         while (!ZoneSystem.instance.IsZoneLoaded(z)) {
-          if (!SameWorld(j) || Time.unscaledTime >= guard)
+          if (!SameWorld(j) || Time.unscaledTime >= deadline)
             throw new InvalidOperationException(
                 "A full-footprint arena zone load timed out");
           yield return null;
@@ -152,7 +152,7 @@ public static partial class RealmHelArenaGeometry {
       // rebuilt on the next run.
       d.Persistent = true;
       d.Set(RegionTag, j.Realm);
-      d.Set(VersionTag, 1);
+      d.Set(VersionTag, Version);
       d.Set(PartTag, p.Index);
       d.Set(TransactionTag, j.Token);
       if (Personal(d))
@@ -213,7 +213,7 @@ public static partial class RealmHelArenaGeometry {
         throw new InvalidOperationException("Arena world changed while saving");
       j.Committed = true;
       UnityEngine.Debug.Log(
-          "HEL ARENA COMMITTED realm=" + j.Realm + " version=" + 1 +
+          "HEL ARENA COMMITTED realm=" + j.Realm + " version=" + Version +
           " parts=" + ExpectedPartCount + " new=" + j.New.Count +
           "; genuine Death Mountain-Hel plus Valhalla outdoor court; native physics QA still required");
     }
@@ -277,7 +277,7 @@ public static partial class RealmHelArenaGeometry {
       bool any = false;
       Bounds whole = default(Bounds);
       int count = 0;
-      Dictionary<int, Bounds> shardBounds = new Dictionary<int, Bounds>();
+      Dictionary<int, Bounds> partBounds = new Dictionary<int, Bounds>();
       foreach (Part p in Read()) {
         if (!OnMainThread || scene != ZNetScene.instance)
           throw new InvalidOperationException(
@@ -322,7 +322,7 @@ public static partial class RealmHelArenaGeometry {
         }
         if (!anyPart) throw new InvalidOperationException(
             "Empty native part footprint");
-        shardBounds.Add(p.Index, eachPart);
+        partBounds.Add(p.Index, eachPart);
         Enclose(ref whole, ref any, eachPart.min);
         Enclose(ref whole, ref any, eachPart.max);
         if (sw.ElapsedMilliseconds >= 2) {
@@ -337,7 +337,7 @@ public static partial class RealmHelArenaGeometry {
       // The cache is written only after every part has measured successfully.
       measuredScene = scene;
       measuredPrefabs = prefabs;
-      measuredParts = shardBounds;
+      measuredParts = partBounds;
       measuredBounds = whole;
       measuredReady = true;
       job.Bounds = whole;

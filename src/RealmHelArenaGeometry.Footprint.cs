@@ -213,7 +213,7 @@ namespace ValhallaRealms
                 if (!v || !v.IsValid() || !b.Contains(v.transform.position)) continue;
                 ZDO d = v.GetZDO();
                 // This realm's own tagged arena parts never block the build.
-                if (d.GetInt(RegionTag,0) == j.Realm && d.GetInt(VersionTag,0) == 1 && d.GetInt(PartTag,0) > 0) continue;
+                if (d.GetInt(RegionTag,0) == j.Realm && d.GetInt(VersionTag,0) == Version && d.GetInt(PartTag,0) > 0) continue;
                 Fish fish = v.GetComponent<Fish>();
                 // Free, unhooked, in-water fish are ignored. Other fish fall through to the checks
                 // below.
@@ -312,7 +312,7 @@ namespace ValhallaRealms
         }
         private static bool Tagged(ZDO d, int realm, int index)
         {
-            return d != null && d.GetInt(RegionTag,0) == realm && d.GetInt(VersionTag,0) == 1 &&
+            return d != null && d.GetInt(RegionTag,0) == realm && d.GetInt(VersionTag,0) == Version &&
                 d.GetInt(PartTag,0) == index;
         }
         private static ZDO Existing(Job j, Part p)
@@ -360,7 +360,7 @@ namespace ValhallaRealms
             if (!OnMainThread || data == null) return false;
             if (byOriginalIndex == null) { byOriginalIndex = new Dictionary<int,Part>(); foreach (Part q in Read()) byOriginalIndex.Add(q.Index,q); }
             Part p; if (!byOriginalIndex.TryGetValue(originalPartIndex,out p)) return false;
-            return data.GetInt(VersionTag,0) == 1 && data.GetInt(PartTag,0) == originalPartIndex &&
+            return data.GetInt(VersionTag,0) == Version && data.GetInt(PartTag,0) == originalPartIndex &&
                 data.GetPrefab() == StringExtensionMethods.GetStableHashCode(p.Id) &&
                 (data.GetPosition()-(anchor+p.Position)).sqrMagnitude <= .01f && RotationMatches(data.GetRotation(),p) &&
                 (data.GetVec3(ZDOVars.s_scaleHash, Vector3.one)-p.Scale).sqrMagnitude <= .0001f;
@@ -416,7 +416,7 @@ namespace ValhallaRealms
                 // A created ZDO is removed only if it still carries this realm, version 1 and this
                 // job's token, has no personal data, and its prefab is not a container, ship, item
                 // or character. Everything else is counted as kept.
-                if (d.GetInt(RegionTag,0)!=j.Realm || d.GetInt(VersionTag,0)!=1 || d.GetInt(TransactionTag,0)!=j.Token ||
+                if (d.GetInt(RegionTag,0)!=j.Realm || d.GetInt(VersionTag,0)!=Version || d.GetInt(TransactionTag,0)!=j.Token ||
                     Personal(d) || !authoritative || authoritative.GetComponent<Container>() || authoritative.GetComponent<Ship>() || authoritative.GetComponent<ItemDrop>() || authoritative.GetComponent<Character>()) { kept++; continue; }
                 // The server takes ownership before destroying.
                 d.SetOwner(ZNet.GetUID()); ZDOMan.instance.DestroyZDO(d); removed++;

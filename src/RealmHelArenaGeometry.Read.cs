@@ -54,14 +54,13 @@ public static partial class RealmHelArenaGeometry
         // Added parts are numbered from SourcePartCount + 1 onward.
         int extra = SourcePartCount;
         list.Add(new Part{Index=++extra,Id="blackmarble_floor",Position=new Vector3(100f,5f,0f),Rotation=Quaternion.identity,Scale=new Vector3(50f,2f,50f)});
-        // The loop value named z fills the X coordinate, and x fills Z.
-        foreach (float z in new[]{60f,100f,140f}) foreach (float x in new[]{-40f,0f,40f})
-        {list.Add(new Part{Index=++extra,Id="blackmarble_2x2x2",Position=new Vector3(z,-15f,x),Rotation=Quaternion.identity,Scale=new Vector3(3f,10f,3f)});}
+        foreach (float x in new[]{60f,100f,140f}) foreach (float z in new[]{-40f,0f,40f})
+        {list.Add(new Part{Index=++extra,Id="blackmarble_2x2x2",Position=new Vector3(x,-15f,z),Rotation=Quaternion.identity,Scale=new Vector3(3f,10f,3f)});}
         for (int i = 0; i < 6; i++)
         {list.Add(new Part{Index=++extra,Id="blackmarble_stair",Position=new Vector3(100f,i*0.8f,-60+i*2),Rotation=Quaternion.identity,Scale=new Vector3(2f,1f,1f)});}
         list.Add(new Part{Index=++extra,Id="blackmarble_floor",Position=new Vector3(100f,128f,0f),Rotation=Quaternion.identity,Scale=new Vector3(50f,2f,50f)});
-        foreach (float z in new[]{60f,100f,140f}) foreach (float x in new[]{-40f,0f,40f})
-        {list.Add(new Part{Index=++extra,Id="blackmarble_2x2x2",Position=new Vector3(z,64f,x),Rotation=Quaternion.identity,Scale=new Vector3(3f,64f,3f)});}
+        foreach (float x in new[]{60f,100f,140f}) foreach (float z in new[]{-40f,0f,40f})
+        {list.Add(new Part{Index=++extra,Id="blackmarble_2x2x2",Position=new Vector3(x,64f,z),Rotation=Quaternion.identity,Scale=new Vector3(3f,64f,3f)});}
         // Each step rises 0.8, so after 10 steps layer n is at (n+1)*8. The landing sits there,
         // and layer 15 ends at 128, level with the upper floor.
         for (int layer = 0; layer < 16; layer++)
@@ -80,8 +79,8 @@ public static partial class RealmHelArenaGeometry
         }
         list.Add(new Part{Index=++extra,Id="blackmarble_floor",Position=new Vector3(37.5f,128f,-40f),Rotation=Quaternion.identity,Scale=new Vector3(13f,2f,3f)});
         list.Add(new Part{Index=++extra,Id="blackmarble_floor",Position=new Vector3(-100f,5f,0f),Rotation=Quaternion.identity,Scale=new Vector3(50f,2f,50f)});
-        foreach (float z in new[]{-145f,-55f}) foreach (float x in new[]{-45f,45f})
-        {list.Add(new Part{Index=++extra,Id="blackmarble_2x2x2",Position=new Vector3(z,-15f,x),Rotation=Quaternion.identity,Scale=new Vector3(3f,10f,3f)});}
+        foreach (float x in new[]{-145f,-55f}) foreach (float z in new[]{-45f,45f})
+        {list.Add(new Part{Index=++extra,Id="blackmarble_2x2x2",Position=new Vector3(x,-15f,z),Rotation=Quaternion.identity,Scale=new Vector3(3f,10f,3f)});}
         for (int i = 0; i < 6; i++)
         {list.Add(new Part{Index=++extra,Id="blackmarble_stair",Position=new Vector3(-100f,i*0.8f,-60+i*2),Rotation=Quaternion.identity,Scale=new Vector3(2f,1f,1f)});}
         // The added parts total 214 (1+9+6+1+9+176+1+1+4+6).

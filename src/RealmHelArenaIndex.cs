@@ -47,7 +47,7 @@ namespace ValhallaRealms {
     /// Accepts 1..2729 minus the 16 omitted rows. Every omitted value is at most 2515, so larger
     /// indices skip the loop.
     /// </summary>
-    private static bool Expected(int index){if(index>2515)return index<=2729;if(index<=0)return false;for(int i=0;i<omitted.Length;i++)if(index==omitted[i])return false;return true;}
+    private static bool Expected(int index){if(index>RealmHelArenaGeometry.SourcePartCount)return index<=2729;if(index<=0)return false;for(int i=0;i<omitted.Length;i++)if(index==omitted[i])return false;return true;}
     private static long Revision(int realm){long r;return revisions.TryGetValue(realm,out r)?r:0L;}
     private static void Changed(int realm){revisions[realm]=Revision(realm)+1L;}
     /// <summary>Rebind and reset exactly at scan start.</summary>
@@ -97,7 +97,7 @@ namespace ValhallaRealms {
         // Malformed pieces are indexed too, so their blocked entry can be found through reverse
         // and cleared.
         set.Add(data.m_uid);reverse[data.m_uid]=new Slot(realm,part);
-        bool ok=Expected(part)&&data.GetInt(Version,0)==1;
+        bool ok=Expected(part)&&data.GetInt(Version,0)==RealmHelArenaGeometry.Version;
         if(!ok)(blocked.TryGetValue(realm,out set)?set:(blocked[realm]=new HashSet<ZDOID>())).Add(data.m_uid);
         else if(blocked.TryGetValue(realm,out set)){set.Remove(data.m_uid);if(set.Count==0)blocked.Remove(realm);}
         // Bumped even when nothing changed, so any observation aborts a running validation.
@@ -109,7 +109,7 @@ namespace ValhallaRealms {
         List<ZDOID> stale=new List<ZDOID>();List<ZDO> fresh=new List<ZDO>();int inspected=0;bool malformed=false;
         // At most 32 ids per call. Removals are deferred because the set cannot change while
         // enumerated.
-        foreach(ZDOID id in set){if(++inspected>32)break;ZDO d=manager.GetZDO(id);if(d==null||d.GetInt(Region,0)!=realm){stale.Add(id);if(d!=null)fresh.Add(d);}else{if(!Expected(d.GetInt(Part,0))||d.GetInt(Version,0)!=1){malformed=true;break;}stale.Add(id);fresh.Add(d);}}
+        foreach(ZDOID id in set){if(++inspected>32)break;ZDO d=manager.GetZDO(id);if(d==null||d.GetInt(Region,0)!=realm){stale.Add(id);if(d!=null)fresh.Add(d);}else{if(!Expected(d.GetInt(Part,0))||d.GetInt(Version,0)!=RealmHelArenaGeometry.Version){malformed=true;break;}stale.Add(id);fresh.Add(d);}}
         // Forget, then re-observe with current data, which re-files or unblocks each piece.
         for(int i=0;i<stale.Count;i++)Forget(stale[i]);for(int i=0;i<fresh.Count;i++)Observed(fresh[i]);
         if(malformed)throw new InvalidOperationException("Arena has an unsupported version or malformed original part index");
@@ -125,7 +125,7 @@ namespace ValhallaRealms {
         if(!arenas.TryGetValue(realm,out slots)||!slots.TryGetValue(originalPartIndex,out set))return ZDOID.None;
         List<ZDOID> stale=new List<ZDOID>();List<ZDO> fresh=new List<ZDO>();ZDOID found=ZDOID.None;int count=0,inspected=0;bool bounded=false;
         // Stale ids are skipped and pruned. A second live match for the same row throws.
-        foreach(ZDOID id in set){if(++inspected>32){bounded=true;break;}ZDO d=manager.GetZDO(id);if(d==null||d.GetInt(Region,0)!=realm||d.GetInt(Part,0)!=originalPartIndex){stale.Add(id);if(d!=null)fresh.Add(d);continue;}if(d.GetInt(Version,0)!=1)throw new InvalidOperationException("Existing arena part has a conflicting version");found=id;if(++count>1)throw new InvalidOperationException("Duplicate live ZDOs for arena original part "+originalPartIndex);}
+        foreach(ZDOID id in set){if(++inspected>32){bounded=true;break;}ZDO d=manager.GetZDO(id);if(d==null||d.GetInt(Region,0)!=realm||d.GetInt(Part,0)!=originalPartIndex){stale.Add(id);if(d!=null)fresh.Add(d);continue;}if(d.GetInt(Version,0)!=RealmHelArenaGeometry.Version)throw new InvalidOperationException("Existing arena part has a conflicting version");found=id;if(++count>1)throw new InvalidOperationException("Duplicate live ZDOs for arena original part "+originalPartIndex);}
         for(int i=0;i<stale.Count;i++)Forget(stale[i]);for(int i=0;i<fresh.Count;i++)Observed(fresh[i]);
         // Thrown after pruning so a retry starts from a smaller set.
         if(bounded)throw new InvalidOperationException("Arena slot pruning exceeds bounded lookup; retry required");
@@ -169,7 +169,7 @@ namespace ValhallaRealms {
             if(ws.ElapsedMilliseconds>=2L){yield return null;ws.Restart();}
         }
         // 2713 is the 2729 positive rows minus the 16 omitted.
-        if(!Ready||epoch!=start||Revision(realm)!=gen||found!=2713)throw new InvalidOperationException("Arena incomplete/changed at validation completion");
+        if(!Ready||epoch!=start||Revision(realm)!=gen||found!=RealmHelArenaGeometry.ExpectedPartCount)throw new InvalidOperationException("Arena incomplete/changed at validation completion");
         // Success is set last, so any throw leaves it false.
         result.Bounds=RealmHelArenaGeometry.LocalBounds;result.Bounds.center+=anchor;result.Success=true;LastFailure=null;
     }

@@ -67,13 +67,13 @@ public sealed class RealmHelArenaPhysics : MonoBehaviour
         // Region 3 accepts only the prefab named Serpent, because its placement depends on water
         // probes.
         if(realm==3 && prefabName!="Serpent") throw new InvalidOperationException("Region3 requires the real Serpent asset");
-        Body body=new Body(); bool any=false; var context=Matrix4x4.Scale(prefab.transform.localScale*stature); var rootWorldToLocal=prefab.transform.worldToLocalMatrix;
+        Body body=new Body(); bool any=false; var scale=Matrix4x4.Scale(prefab.transform.localScale*stature); var rootWorldToLocal=prefab.transform.worldToLocalMatrix;
         foreach(Collider collider in prefab.GetComponentsInChildren<Collider>(true)) {
             if(!collider.enabled || collider.isTrigger) continue;
             // This maps collider space into root space, cancelling the prefab's own placement and
             // then scaling by root scale times stature, so the box is measured around the root
             // pivot.
-            Matrix4x4 matrix=context*rootWorldToLocal*collider.transform.localToWorldMatrix;
+            Matrix4x4 matrix=scale*rootWorldToLocal*collider.transform.localToWorldMatrix;
             Vector3 ax=matrix.MultiplyVector(Vector3.right),ay=matrix.MultiplyVector(Vector3.up),az=matrix.MultiplyVector(Vector3.forward);
             float sx=ax.magnitude,sy=ay.magnitude,sz=az.magnitude;
             // Radii are scaled by the largest axis length below, which only bounds the shape when
@@ -239,7 +239,7 @@ public sealed class RealmHelArenaPhysics : MonoBehaviour
         ZNetView view=nearest.GetComponentInParent<ZNetView>();ZDO z=view&&view.IsValid()?view.GetZDO():null;
         // The nearest hit must have creator 0, this region, version 1, a positive part index and
         // pass IsValidatedArenaPart.
-        return z!=null && z.GetLong("creator",0)==0&&z.GetInt("vr_worldboss_arena_region")==realm&&z.GetInt("vr_worldboss_arena_version")==1&&z.GetInt("vr_worldboss_arena_part")>0&&IsValidatedArenaPart(uid,realm,z) || No("Nearest solid enclosure hit is not an exact validated Hel part");
+        return z!=null && z.GetLong("creator",0)==0&&z.GetInt("vr_worldboss_arena_region")==realm&&z.GetInt("vr_worldboss_arena_version")==RealmHelArenaGeometry.Version&&z.GetInt("vr_worldboss_arena_part")>0&&IsValidatedArenaPart(uid,realm,z) || No("Nearest solid enclosure hit is not an exact validated Hel part");
     }
     public bool ProbeContains(long uid,int realm,Vector3 anchor,Bounds arena,Vector3 at) {
         try {

@@ -258,8 +258,8 @@ namespace ValhallaRealms
                 z.Set("vr_lich_cast_until", 0L);
                 // The phase is recomputed from current health for the interval. The burst radius
                 // still uses the phase stored when the cast began, so it matches the drawn ring.
-                int done = RealmLichPolicy.Phase(hpFraction);
-                z.Set("vr_lich_next_cast", now + System.TimeSpan.FromSeconds(RealmLichPolicy.Interval(done)).Ticks);
+                int phase = RealmLichPolicy.Phase(hpFraction);
+                z.Set("vr_lich_next_cast", now + System.TimeSpan.FromSeconds(RealmLichPolicy.Interval(phase)).Ticks);
                 Burst(z);
                 return;
             }
