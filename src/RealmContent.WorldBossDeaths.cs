@@ -34,7 +34,7 @@ namespace ValhallaRealms
                     // revision is applied again, so a re-delivered snapshot is harmless. Negative
                     // revisions are always rejected.
                     if (revision < 0L || revision < wbReceived) return;
-                    bool health = p.ReadBool();
+                    bool healthy = p.ReadBool();
                     string[] incomingStatus = new string[8];
                     long[] incomingKills = new long[8];
                     string[] incomingProgress = new string[8];
@@ -63,7 +63,7 @@ namespace ValhallaRealms
                     }
                     // State is touched only after every slot passed validation.
                     wbReceived = revision;
-                    wbClientHealthy = health;
+                    wbClientHealthy = healthy;
                     for (int i = 0; i < 8; i++)
                     {
                         wbClientStatus[i] = incomingStatus[i]; wbClientKills[i] = incomingKills[i];
@@ -82,8 +82,8 @@ namespace ValhallaRealms
                 if (wbProofStore == null || wbOutbox == null || !wbProofStore.Recover()) { wbProofRecoveryReady = false; return; }
                 wbProofRecoveryReady = true;
                 int r = p.ReadInt();
-                // GFFRZ-001 durable release guard: the first target remains ground-only
-                // until a verified subsequent release replaces this guard.
+                // While the ground release is enabled, region 1 is summoned only through the arena skull
+                // (which sets gfSkullSummonAuthorized), never by a plain packet.
                 if (GroundArenaReleaseEnabled && r == 1 && !gfSkullSummonAuthorized)
                     return;
                 var actor = ActorFor(sender);
@@ -331,8 +331,8 @@ namespace ValhallaRealms
             long kills = ZNet.instance.IsServer() && wb != null ? wb[r - 1].Kills : wbClientKills[r - 1];
             // When the ledger is unhealthy, kills are shown as unavailable rather than as a
             // possibly stale number.
-            bool health = ZNet.instance.IsServer() ? wbHealthy : wbClientHealthy;
-            GUILayout.Label("Boss finale: " + BossName[r - 1] + " — Stato: " + status + " — Kill: " + (health ? kills.ToString(CultureInfo.InvariantCulture) : "non disponibili"));
+            bool healthy = ZNet.instance.IsServer() ? wbHealthy : wbClientHealthy;
+            GUILayout.Label("Boss finale: " + BossName[r - 1] + " — Stato: " + status + " — Kill: " + (healthy ? kills.ToString(CultureInfo.InvariantCulture) : "non disponibili"));
             GUILayout.Label((ZNet.instance.IsServer() && wb != null ? WBProgress(r) : wbClientProgress[r - 1] ?? "Sblocco globale: sincronizzazione in corso"));
             if (wbArenaPins[r - 1] != null && GUILayout.Button("Mostra l arena del boss finale")) Minimap.instance.ShowPointOnMap(wbArenaPins[r - 1].m_pos);
             // With the ground release enabled, region 1 is summoned from the arena skull and gets
@@ -510,7 +510,7 @@ namespace ValhallaRealms
         private readonly RealmEventPlaylist eventPlaylist = new RealmEventPlaylist(RealmLore.Battles, Environment.TickCount);
         private string queuedLabel = "";
         private readonly Dictionary<long, bool> eventAudio = new Dictionary<long, bool>();
-        private int[] local = new int[54];
+        private int[] local = new int[RealmProgress.Size];
         private int lastZone = -1;
         private int encounterParty = 1;
         private double sessionOrigin = -1.0;

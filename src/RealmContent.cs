@@ -199,7 +199,7 @@ namespace ValhallaRealms {
                 obsoleteSince.Clear(); permits.Clear(); appliedEncounters.Clear(); appliedMilestones.Clear();
                 cadence.Clear();
                 // Sized to match the 54 counters used by State.
-                local = new int[54]; lastZone = -1;
+                local = new int[RealmProgress.Size]; lastZone = -1;
                 // Progress is stored per world UID, so each world keeps separate quest files.
                 if (ZNet.instance.IsServer()) progressFile = new ConfigFile(Path.Combine(Paths.ConfigPath, "ValhallaQuests-" + world + ".cfg"), true);
                 if (ZNet.instance.IsServer()) {
@@ -368,7 +368,7 @@ namespace ValhallaRealms {
             // Cached after the first load. The camp counters are always recomputed from CampCount
             // rather than taken from the file.
             if (progress.TryGetValue(id, out values)) return values;
-            values = new int[54];
+            values = new int[RealmProgress.Size];
             ConfigEntry<string> e = progressFile.Bind("Characters", id.ToString(CultureInfo.InvariantCulture), "", "Quest counters; server managed");
             values = RealmProgress.Parse(e.Value);
             for (int c = 1; c <= 8; c++) values[RealmProgress.Camps(c)] = CampCount(id, c);

@@ -18,12 +18,12 @@ internal static class RealmCustodeMusic
         Player local = Player.m_localPlayer;
         if (!local || local.IsDead() || RealmAlliedSafeZones.Contains(local.transform.position)) return false;
         // This is a squared distance, 220 × 220, because it is compared with sqrMagnitude.
-        Character best = null; float distance = 48400f;
+        Character best = null; float bestSqrDistance = 48400f;
         foreach (Character actor in actors)
         {
             if (!actor || actor.IsDead() || !RealmForgeBoss.Matches(actor)) continue;
             float d = (actor.transform.position - local.transform.position).sqrMagnitude;
-            if (d < distance) { best = actor; distance = d; }
+            if (d < bestSqrDistance) { best = actor; bestSqrDistance = d; }
         }
         if (!best) return false;
         ZDO zdo = best.GetComponent<ZNetView>().GetZDO();

@@ -17,7 +17,7 @@ namespace ValhallaRealms
         /// </summary>
         static private RealmDiagnostics instance;
         private ConfigEntry<bool> filmMenu;
-        private bool catalog;
+        private bool catalogOpen;
         /// <summary>
         /// The lock starts on, so a ValhallaQA character is locked as soon as diagnostics are
         /// enabled.
@@ -677,10 +677,10 @@ namespace ValhallaRealms
             // The picker is hidden while a cinematic is playing. If IsPlaying cannot be found, the
             // picker is still shown.
             if (isPlaying != null && (bool)isPlaying.Invoke(cinema, null)) { return; }
-            if (!catalog)
+            if (!catalogOpen)
             {
                 if (GUI.Button(new Rect(Screen.width - 270, 40, 250, 36),
-                    "Anteprime cinematics (locale)")) { catalog = true; }
+                    "Anteprime cinematics (locale)")) { catalogOpen = true; }
                 return;
             }
 
@@ -711,7 +711,7 @@ namespace ValhallaRealms
                     // rows are drawn this frame.
                     if (GUILayout.Button(label, GUILayout.Height(34)))
                     {
-                        catalog = false;
+                        catalogOpen = false;
                         foreach (MethodInfo method in typeof(CinematicsManager).GetMethods(
                           BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance))
                         {
@@ -729,7 +729,7 @@ namespace ValhallaRealms
                 }
             }
             GUILayout.EndScrollView();
-            if (GUILayout.Button("Chiudi", GUILayout.Height(30))) { catalog = false; }
+            if (GUILayout.Button("Chiudi", GUILayout.Height(30))) { catalogOpen = false; }
             GUILayout.EndArea();
         }
     }

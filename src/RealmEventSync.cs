@@ -14,7 +14,7 @@ namespace ValhallaRealms
         /// A negative origin means it is unset and gives the full 180 s; otherwise the result never
         /// goes below 0.
         /// </summary>
-        public static double Preparation(double now, double origin) { return origin < 0d ? 180d : Math.Max(0d, origin - now); }
+        public static double Preparation(double now, double origin) { return origin < 0d ? RealmSchedule.Prepare : Math.Max(0d, origin - now); }
 
         // A recruit counts only for its own owner while allied, not crew, alive and within its lease.
         public static bool CountsRecruit(long owner, long player, bool allied, bool crew, bool dead, float health, double now, double lease)

@@ -46,7 +46,7 @@ namespace ValhallaRealms
         {
             if (region < 9) return;
             Vector3 c = region == 19 ? town + new Vector3(0, 0, -85) : town + new Vector3(-75, 0, 15);
-            Action<string, float, float, float, float> one = delegate(string id, float dx, float dz, float lift, float yaw)
+            Action<string, float, float, float, float> placePiece = delegate(string id, float dx, float dz, float lift, float yaw)
             {
                 // A missing prefab is skipped without placing anything.
                 GameObject prefab = ZNetScene.instance.GetPrefab(id); if (!prefab) return;
@@ -63,42 +63,42 @@ namespace ValhallaRealms
             {
                 // This lays a 2-unit grid clipped to a radius-16 disc: (16,0) is placed, while
                 // (12,12) gives 288 > 256 and is skipped.
-                for (x = -16; x <= 16; x += 2) for (z = -16; z <= 16; z += 2) if (x * x + z * z <= 256) one("stone_floor_2x2", x, z, .1f, 0);
+                for (x = -16; x <= 16; x += 2) for (z = -16; z <= 16; z += 2) if (x * x + z * z <= 256) placePiece("stone_floor_2x2", x, z, .1f, 0);
                 // Twelve pillars at radius 24, one every 30 degrees, with yaw turning by the same
                 // step.
-                for (i = 0; i < 12; i++) { float a = i * Mathf.PI / 6f; one("stone_pillar", Mathf.Cos(a) * 24f, Mathf.Sin(a) * 24f, 0, i * 30); }
-                foreach (int side in new[] { -1, 1 }) one("piece_groundtorch_wood", side * 20, -18, 0, 0);
+                for (i = 0; i < 12; i++) { float a = i * Mathf.PI / 6f; placePiece("stone_pillar", Mathf.Cos(a) * 24f, Mathf.Sin(a) * 24f, 0, i * 30); }
+                foreach (int side in new[] { -1, 1 }) placePiece("piece_groundtorch_wood", side * 20, -18, 0, 0);
             }
             else if (region == 9 || region == 15)
             { // A ring of pillars around a table.
                 // Region 9 gets 8 pillars and region 15 gets 12 at radius 12. In region 15,
                 // pillars with i not a multiple of 3 get a second pillar 4 higher, which is 8
                 // doubled.
-                int count = region == 9 ? 8 : 12; for (i = 0; i < count; i++) { float a = i * Mathf.PI * 2f / count; float ex = Mathf.Cos(a) * 12, ez = Mathf.Sin(a) * 12; one("stone_pillar", ex, ez, 0, 0); if (region == 15 && i % 3 != 0) one("stone_pillar", ex, ez, 4, 0); }
-                one("piece_table", 0, 0, .2f, 0);
+                int count = region == 9 ? 8 : 12; for (i = 0; i < count; i++) { float a = i * Mathf.PI * 2f / count; float ex = Mathf.Cos(a) * 12, ez = Mathf.Sin(a) * 12; placePiece("stone_pillar", ex, ez, 0, 0); if (region == 15 && i % 3 != 0) placePiece("stone_pillar", ex, ez, 4, 0); }
+                placePiece("piece_table", 0, 0, .2f, 0);
             }
-            else if (region == 10) { for (z = -16; z <= 16; z += 8) foreach (int side in new[] { -1, 1 }) { one("wood_pole", side * 5, z, 0, 0); one("wood_pole", side * 5, z, 2, 0); one("piece_groundtorch_wood", side * 7, z, 0, 0); } }
-            else if (region == 11) for (x = -8; x <= 8; x++) { one("stone_floor_2x2", x * 2, 0, 0, 0); if (x % 3 == 0) one("piece_groundtorch_wood", x * 2, 3, 0, 0); }
-            else if (region == 12 || region == 17) foreach (int side in new[] { -1, 1 }) for (i = 0; i < 4; i++) { one("stone_pillar", side * 12, 0, i * 4, 0); if (i == 3) one("piece_groundtorch_wood", side * 12, 0, i * 4 + 4, 0); }
-            else if (region == 13) { for (x = -3; x <= 3; x++) { one("stone_floor_2x2", x * 2, 0, 0, 0); one("stone_pillar", x * 4, 8, 0, 0); } one("piece_table", 0, -3, 0, 90); }
+            else if (region == 10) { for (z = -16; z <= 16; z += 8) foreach (int side in new[] { -1, 1 }) { placePiece("wood_pole", side * 5, z, 0, 0); placePiece("wood_pole", side * 5, z, 2, 0); placePiece("piece_groundtorch_wood", side * 7, z, 0, 0); } }
+            else if (region == 11) for (x = -8; x <= 8; x++) { placePiece("stone_floor_2x2", x * 2, 0, 0, 0); if (x % 3 == 0) placePiece("piece_groundtorch_wood", x * 2, 3, 0, 0); }
+            else if (region == 12 || region == 17) foreach (int side in new[] { -1, 1 }) for (i = 0; i < 4; i++) { placePiece("stone_pillar", side * 12, 0, i * 4, 0); if (i == 3) placePiece("piece_groundtorch_wood", side * 12, 0, i * 4 + 4, 0); }
+            else if (region == 13) { for (x = -3; x <= 3; x++) { placePiece("stone_floor_2x2", x * 2, 0, 0, 0); placePiece("stone_pillar", x * 4, 8, 0, 0); } placePiece("piece_table", 0, -3, 0, 90); }
             else if (region == 14)
             {
                 // The deck is 11 tiles long and two tiles wide, at z -2 and 2.
-                for (x = -5; x <= 5; x++) foreach (int side in new[] { -1, 1 }) one("wood_floor", x * 2, side * 2, 0, 0);
-                foreach (int side in new[] { -1, 1 }) one("piece_groundtorch_wood", side * 11, 0, 0, 0);
+                for (x = -5; x <= 5; x++) foreach (int side in new[] { -1, 1 }) placePiece("wood_floor", x * 2, side * 2, 0, 0);
+                foreach (int side in new[] { -1, 1 }) placePiece("piece_groundtorch_wood", side * 11, 0, 0, 0);
             }
             else if (region == 16)
             {
                 // Eight pillars every 45 degrees at radius 10 surround the forge.
-                for (i = 0; i < 8; i++) { float a = i * Mathf.PI / 4f; one("stone_pillar", Mathf.Cos(a) * 10, Mathf.Sin(a) * 10, 0, i * 45); }
-                one("forge", 0, 0, 0, 0);
+                for (i = 0; i < 8; i++) { float a = i * Mathf.PI / 4f; placePiece("stone_pillar", Mathf.Cos(a) * 10, Mathf.Sin(a) * 10, 0, i * 45); }
+                placePiece("forge", 0, 0, 0, 0);
             }
             else if (region == 18)
             {
                 // Five two-high pillars stand on each side at x ±6. The benches at z ±2 face each
                 // other, one turned 180 degrees.
-                for (int z2 = -2; z2 <= 2; z2++) foreach (int side in new[] { -1, 1 }) { one("stone_pillar", side * 6, z2 * 6, 0, 0); one("stone_pillar", side * 6, z2 * 6, 4, 0); }
-                one("piece_table", 0, 0, 0, 0); one("piece_bench01", 0, -2, 0, 0); one("piece_bench01", 0, 2, 0, 180);
+                for (int z2 = -2; z2 <= 2; z2++) foreach (int side in new[] { -1, 1 }) { placePiece("stone_pillar", side * 6, z2 * 6, 0, 0); placePiece("stone_pillar", side * 6, z2 * 6, 4, 0); }
+                placePiece("piece_table", 0, 0, 0, 0); placePiece("piece_bench01", 0, -2, 0, 0); placePiece("piece_bench01", 0, 2, 0, 180);
             }
         }
     }

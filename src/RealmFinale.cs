@@ -47,13 +47,13 @@ public sealed class RealmFinale:MonoBehaviour{
   if(a=="notice"){ if(sender==Server()&&MessageHud.instance){MessageHud.instance.ShowMessage(MessageHud.MessageType.Center,p.ReadString());} return;}
   // Fields are read in the order the server writes them: the token, then the stage index (passed
   // to Spawn as its step), then the party size, then the arena point.
-  if(a=="spawn"){ if(sender!=Server()||!Player.m_localPlayer){return;} int step=p.ReadInt();int party=p.ReadInt();int serial=p.ReadInt();Vector3 point=p.ReadVector3();
+  if(a=="spawn"){ if(sender!=Server()||!Player.m_localPlayer){return;} int token=p.ReadInt();int step=p.ReadInt();int party=p.ReadInt();Vector3 point=p.ReadVector3();
    // The second value indexes the four-entry champion chain in Spawn, so anything outside 0..3 is
    // dropped before it can be used.
-   if(party<0||party>3||RealmTerrain.Region(Player.m_localPlayer.transform.position.x,Player.m_localPlayer.transform.position.z)!=19||Vector3.Distance(Player.m_localPlayer.transform.position,point)>250){return;}
+   if(step<0||step>3||RealmTerrain.Region(Player.m_localPlayer.transform.position.x,Player.m_localPlayer.transform.position.z)!=19||Vector3.Distance(Player.m_localPlayer.transform.position,point)>250){return;}
    // The ZDO is tagged with the server's token so the server can confirm later that this object
    // came from the spawn it authorised.
-   var g=Spawn(party,serial,point);if(!g){return;} g.GetComponent<ZNetView>().GetZDO().Set("vr_finale_token",step);var pa=new ZPackage();pa.Write("spawned");pa.Write(step);pa.Write(g.GetComponent<ZNetView>().GetZDO().m_uid);rpc.InvokeRoutedRPC(Server(),Rpc,pa);return;}
+   var g=Spawn(step,party,point);if(!g){return;} g.GetComponent<ZNetView>().GetZDO().Set("vr_finale_token",token);var pa=new ZPackage();pa.Write("spawned");pa.Write(token);pa.Write(g.GetComponent<ZNetView>().GetZDO().m_uid);rpc.InvokeRoutedRPC(Server(),Rpc,pa);return;}
   if(a=="reward"){ if(sender!=Server()||!Player.m_localPlayer){return;}
     foreach(var rw in new[]{new{id="Coins",count=2000},new{id="Ruby",count=20},new{id="Crystal",count=20}}){
       var pf=ZNetScene.instance.GetPrefab(rw.id);if(!pf){continue;}
@@ -140,7 +140,7 @@ public sealed class RealmFinaleChampion:MonoBehaviour{
    if(target){RealmCombatTargets.Focus(m,target);} }
   // There are at most two helper waves, one at 65% health and one at 30%. Max(1, …) keeps the
   // ratio defined when the maximum health is zero.
-  float health=character.GetHealth()/Mathf.Max(1,character.GetMaxHealth()); if(wave>=2||health>(wave==0?.65f:.3f)){return;} wave++;
+  float healthRatio=character.GetHealth()/Mathf.Max(1,character.GetMaxHealth()); if(wave>=2||healthRatio>(wave==0?.65f:.3f)){return;} wave++;
   // Helpers copy the preview flag and expiry, so waves from a preview fight are treated as
   // previews too.
   for(int i=0;i<2;++i){var raider=ZNetScene.instance.GetPrefab("Draugr_Ranged");if(!raider){continue;}var g=UnityEngine.Object.Instantiate(raider,RealmFinale.Arena()+new Vector3(i==0?-20:20,2,15),Quaternion.identity);var z=g.GetComponent<ZNetView>();if(z&&z.IsValid()){var d=z.GetZDO();d.Set("vr_region",19);d.Set("vr_kind",1);d.Set("vr_name","Einherjar del Giudizio");if(view.GetZDO().GetInt("vr_finale_preview")>0){d.Set("vr_finale_preview",1);d.Set("vr_preview_until",view.GetZDO().GetFloat("vr_preview_until"));}d.Set("vr_scale",1f);RealmDifficulty.Apply(d,1,view.GetZDO().GetInt("vr_party",1));RealmDifficulty.Initialize(g.GetComponent<Character>(),d);g.AddComponent<RealmCreature>();}}

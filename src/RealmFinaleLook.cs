@@ -64,7 +64,7 @@ namespace ValhallaRealms {
                         for (int index = 0; index < bones.Length; index++)
                             clone.TryGetValue(skinned.bones[index], out bones[index]);
                         meshRenderer.bones = bones;
-                        if (skinned.rootBone && clone.TryGetValue(skinned.rootBone, out var root2)) meshRenderer.rootBone = root2;
+                        if (skinned.rootBone && clone.TryGetValue(skinned.rootBone, out var clonedRootBone)) meshRenderer.rootBone = clonedRootBone;
                     }
                     else {
                         var filter = renderer.GetComponent<MeshFilter>();

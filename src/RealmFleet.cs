@@ -26,17 +26,17 @@ namespace ValhallaRealms {
                 if (prefab && prefab.GetComponent<Ship>()) candidates.Add(prefab);
             }
             if (candidates.Count == 0) return;
-            int hostiles = 0;
+            int taggedShips = 0;
             // Counts every ship tagged vr_ship, allied ones included.
             foreach (var instance in Ship.Instances) {
                 var candidate = (Ship)instance;
                 var knownView = candidate.GetComponent<ZNetView>();
-                if (knownView && knownView.IsValid() && knownView.GetZDO().GetInt("vr_ship", 0) > 0) hostiles++;
+                if (knownView && knownView.IsValid() && knownView.GetZDO().GetInt("vr_ship", 0) > 0) taggedShips++;
             }
             // One extra ship for every three party members beyond the first, capped at 4 and at 8
             // minus the tagged ships already present. Party 7 gives 4, but with 5 tagged ships it
             // gives 3.
-            int wanted = Math.Min(2 + (Math.Max(1, party) - 1) / 3, Math.Min(4, 8 - hostiles));
+            int wanted = Math.Min(2 + (Math.Max(1, party) - 1) / 3, Math.Min(4, 8 - taggedShips));
             // A fleet is never spawned with fewer than two ships.
             if (wanted < 2) return;
             for (int index = 0; index < wanted; index++) {

@@ -37,14 +37,14 @@ internal static class RealmFleetLoot
         if (!cargo) return;
         tier = Mathf.Clamp(tier, 0, 3);
         bool overflow = false;
-        foreach (string token in new[] { "Coins", "Ruby", "AmberPearl" })
+        foreach (string prefabName in new[] { "Coins", "Ruby", "AmberPearl" })
         {
-            GameObject prefab = ZNetScene.instance.GetPrefab(token);
+            GameObject prefab = ZNetScene.instance.GetPrefab(prefabName);
             if (!prefab) continue;
             ItemDrop drop = prefab.GetComponent<ItemDrop>();
             if (!drop) continue;
             // Tier 0 gives 60 coins and one of each gem. Tier 3 gives 180 coins and four of each.
-            int remaining = token == "Coins" ? 60 + tier * 40 : 1 + tier;
+            int remaining = prefabName == "Coins" ? 60 + tier * 40 : 1 + tier;
             while (remaining > 0)
             {
                 // A chunk is at least 1, so the loop still ends when the max stack size is 0.

@@ -123,20 +123,20 @@ namespace ValhallaRealms
 
             if (order == 1)
             {
-                Player host = null;
+                Player ownerPlayer = null;
                 foreach (var candidate in Player.GetAllPlayers())
                 {
                     if (candidate != null && candidate.GetPlayerID() == owner &&
                         !candidate.IsDead())
                     {
-                        host = candidate;
+                        ownerPlayer = candidate;
                         break;
                     }
                 }
                 ai.ResetPatrolPoint();
-                ai.SetFollowTarget(host ? host.gameObject : null);
+                ai.SetFollowTarget(ownerPlayer ? ownerPlayer.gameObject : null);
                 // With the owner absent or dead, the ally holds its current spot.
-                if (host == null)
+                if (ownerPlayer == null)
                 {
                     Patrol.Invoke(ai, new object[] { transform.position });
                 }
@@ -218,12 +218,12 @@ namespace ValhallaRealms
             {
                 // Without a stored home, the current position is used, so the ally arrives at once
                 // and goes idle.
-                Vector3 command = z.GetVec3("vr_ally_home",
+                Vector3 homePoint = z.GetVec3("vr_ally_home",
                     transform.position);
-                if (Vector3.Distance(command, transform.position) < 5f)
+                if (Vector3.Distance(homePoint, transform.position) < 5f)
                 {
                     ai.SetFollowTarget(null);
-                    Patrol.Invoke(ai, new object[] { command });
+                    Patrol.Invoke(ai, new object[] { homePoint });
                     z.Set("vr_ally_order", 0);
                 }
                 else
@@ -233,7 +233,7 @@ namespace ValhallaRealms
                         home = new GameObject("Ritorno al campo alleato");
                         home.hideFlags = HideFlags.HideAndDontSave;
                     }
-                    home.transform.position = command;
+                    home.transform.position = homePoint;
                     ai.ResetPatrolPoint();
                     ai.SetFollowTarget(home);
                 }

@@ -133,16 +133,16 @@ public sealed class RealmForgeBoss : MonoBehaviour
         foreach (Renderer renderer in root.GetComponentsInChildren<Renderer>(true))
         {
             Material[] materials = renderer.sharedMaterials;
-            for (int primary = 0; primary < materials.Length; primary++)
+            for (int materialIndex = 0; materialIndex < materials.Length; materialIndex++)
             {
-                if (!materials[primary] || !materials[primary].HasProperty("_EmissionColor")) continue;
-                Color old = materials[primary].GetColor("_EmissionColor");
+                if (!materials[materialIndex] || !materials[materialIndex].HasProperty("_EmissionColor")) continue;
+                Color old = materials[materialIndex].GetColor("_EmissionColor");
                 float intensity = old.maxColorComponent;
                 if (intensity <= 0f) continue;
                 MaterialPropertyBlock block = new MaterialPropertyBlock();
-                renderer.GetPropertyBlock(block, primary);
+                renderer.GetPropertyBlock(block, materialIndex);
                 block.SetColor("_EmissionColor", toxic * intensity);
-                renderer.SetPropertyBlock(block, primary);
+                renderer.SetPropertyBlock(block, materialIndex);
             }
         }
     }
@@ -263,7 +263,7 @@ internal static class RealmForgeBossImpact
         if (RealmAlliedSafeZones.Contains(source)) return;
         // The cooldown lives on the ZDO so a new owner honours it. It is spent even when the
         // damage floor below proves invalid.
-        forge.Set("vr_forge_next_impact", now + TimeSpan.FromSeconds(12d).Ticks);
+        forge.Set("vr_forge_next_impact", now + TimeSpan.FromSeconds(RealmForgeImpactPolicy.Interval).Ticks);
         float damage = forge.GetFloat("vr_damagefloor", 0f);
         if (damage <= 0f || float.IsNaN(damage) || float.IsInfinity(damage)) return;
         int targets = 0, excluded = 0, outOfRange = 0, obstructed = 0;
@@ -280,14 +280,14 @@ internal static class RealmForgeBossImpact
             hit.m_point = target.GetCenterPoint();
             hit.m_dir = delta.sqrMagnitude > 0.01f ? delta.normalized : actor.transform.forward;
             hit.m_dodgeable = true; hit.m_blockable = true; hit.m_backstabBonus = 1f;
-            hit.m_staggerMultiplier = 1.4f; hit.m_pushForce = 18f; hit.m_skillRaiseAmount = 0f;
+            hit.m_staggerMultiplier = 1.4f; hit.m_pushForce = RealmForgeImpactPolicy.Push; hit.m_skillRaiseAmount = 0f;
             // A floor of 100 gives 65 blunt and 35 poison.
             hit.m_damage.m_blunt = damage * 0.65f;
             hit.m_damage.m_poison = damage * 0.35f;
             target.Damage(hit);
             targets++;
         }
-        Debug.Log("Custode native impact AoE: id=" + forge.m_uid + " radius=" + 8f + " targets=" + targets + " excluded=" + excluded + " outOfRange=" + outOfRange + " obstructed=" + obstructed + " cooldown=" + 12d + "; owner only, ordinary block/dodge/resistance, no quest changes");
+        Debug.Log("Custode native impact AoE: id=" + forge.m_uid + " radius=" + RealmForgeImpactPolicy.Radius + " targets=" + targets + " excluded=" + excluded + " outOfRange=" + outOfRange + " obstructed=" + obstructed + " cooldown=" + RealmForgeImpactPolicy.Interval + "; owner only, ordinary block/dodge/resistance, no quest changes");
     }
 
     /// <summary>

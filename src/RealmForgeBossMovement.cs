@@ -140,9 +140,9 @@ namespace ValhallaRealms {
             if (!RealmForgeObjectives.IsForge(coreZdo) ||
                 coreZdo.GetInt("vr_outpost", 0) != zdo.GetInt("vr_forge_boss_for", 0)) return;
             {
-                Vector3 performed = transform.position - lastPosition;
+                Vector3 displacement = transform.position - lastPosition;
                 // Moving more than 1 m, or having no target, resets the idle timer.
-                if (performed.sqrMagnitude > 1f || !target) {
+                if (displacement.sqrMagnitude > 1f || !target) {
                     lastPosition = transform.position;
                     lastMoved = Time.unscaledTime;
                 }
