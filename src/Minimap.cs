@@ -254,7 +254,7 @@ namespace ValhallaRealms
             AddMarker(map, new Vector3(-13500f, 30f, 0f), "Mare degli Abissi");
             AddMarker(map, new Vector3(0f, 30f, -13500f), "Terre della Cenere");
             // Region codes 5..19 index Names from 0.
-            for (int region = 5; region <= 19; region++) if (RealmTopology.Active(region)) AddMarker(map, new Vector3((float)RealmTerrain.CenterX(region), 30f, (float)RealmTerrain.CenterZ(region)), RealmTerrain.Names[region - 1]);
+            for (int region = 5; region <= RealmTerrain.Count; region++) if (RealmTopology.Active(region)) AddMarker(map, new Vector3((float)RealmTerrain.CenterX(region), 30f, (float)RealmTerrain.CenterZ(region)), RealmTerrain.Names[region - 1]);
             AddMarker(map, new Vector3(11200f, 30f, 0f), "Mare dei Rinnegati"); AddMarker(map, new Vector3(0f, 30f, 11200f), "Mare del Gelo");
             AddMarker(map, new Vector3(-11200f, 30f, 0f), "Abissi Occidentali"); AddMarker(map, new Vector3(0f, 30f, -11200f), "Mare delle Ceneri");
             Debug.Log("Valhalla M map: exterior realms revealed; original exploration and pins retained.");

@@ -405,7 +405,7 @@ namespace ValhallaRealms
                 return false;
             int region = RealmTerrain.Region(point.x, point.z);
             // Settlements protect a 180-unit radius within 80 units of height.
-            if (region >= 1 && region <= 19 && RealmSettlements.Ready(region))
+            if (region >= 1 && region <= RealmTerrain.Count && RealmSettlements.Ready(region))
             {
                 Vector3 local = point - RealmSettlements.Center(region);
                 if (Mathf.Abs(local.y) <= 80f &&

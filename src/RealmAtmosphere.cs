@@ -52,7 +52,7 @@ private static class PersistentFire
    if(ZNet.instance.IsServer())
    {
     file=new ConfigFile(Path.Combine(Paths.ConfigPath,"ValhallaAtmosphere-"+world+".cfg"),true);
-    for(int region=1;region<=19;region++)if(file.Bind("Landmarks1","Realm"+region,false,"Cinematic approach and regional lights installed").Value)done.Add(region);
+    for(int region=1;region<=RealmTerrain.Count;region++)if(file.Bind("Landmarks1","Realm"+region,false,"Cinematic approach and regional lights installed").Value)done.Add(region);
    }
   }
   // Runs at most every 5 seconds of unscaled time, so a zero time scale does not stall it.
@@ -68,7 +68,7 @@ private static class PersistentFire
     foreach(var z in objects.Values)
     {
      int r=z.GetInt("vr_atmos",0);
-     if(r>=1&&r<=19&&z.GetInt("vr_acomplete",0)==1)
+     if(r>=1&&r<=RealmTerrain.Count&&z.GetInt("vr_acomplete",0)==1)
      {
       done.Add(r);file.Bind("Landmarks1","Realm"+r,false,"").Value=true;
      }
@@ -220,7 +220,7 @@ public static class RealmAtmospherePlan
  public static List<Part> Build(int region)
  {
   var parts=new List<Part>();
-  if(region<1||region>19)return parts;
+  if(region<1||region>RealmTerrain.Count)return parts;
   string lantern=Lantern(region);
   if(region==19)
   {

@@ -134,7 +134,7 @@ namespace ValhallaRealms
                     if (sender != ServerID()) return;
                     int r = p.ReadInt(), party = p.ReadInt();
                     Vector3 c = p.ReadVector3(); bool storm = p.ReadBool(); int track = p.ReadInt();
-                    if (r >= 1 && r <= 19)
+                    if (r >= 1 && r <= RealmTerrain.Count)
                         RealmRaids.Begin(r, Math.Max(1, Math.Min(10, party)), c, false, storm, track, -1f);
                 }
                 else if (t == "ship_loot")
@@ -331,7 +331,7 @@ namespace ValhallaRealms
                                     // With a region given, the admin must stand in it. Otherwise
                                     // the current realm is used, falling back to the sea region,
                                     // then the biome theme.
-                                    if (version >= 1 && version <= 19 && current != version) { Notice(sender, "Raggiungi prima il regno richiesto."); return; }
+                                    if (version >= 1 && version <= RealmTerrain.Count && current != version) { Notice(sender, "Raggiungi prima il regno richiesto."); return; }
                                     if (current == 0 && Exterior(col.Position))
                                         current = RealmTerrain.SeaRegion(col.Position.x, col.Position.z);
                                     if (current == 0) current = NativeTheme(col.Position);
@@ -373,7 +373,7 @@ namespace ValhallaRealms
             bool ship = zdo.GetInt("vr_ship", 0) > 0;
             // Regions must be 1 to 19. Non-ship enemies need a kind of at least 1, and friendly
             // ships are never credited.
-            if (r < 1 || r > 19 || (!ship && kind < 1) || (ship && zdo.GetInt("vr_friendly", 0) > 0)) return;
+            if (r < 1 || r > RealmTerrain.Count || (!ship && kind < 1) || (ship && zdo.GetInt("vr_friendly", 0) > 0)) return;
             // The ZDO is marked counted before any side effect, so a repeated report is rejected
             // above.
             counted.Add(id); zdo.Set("vr_dead", 1);

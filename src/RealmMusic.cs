@@ -16,7 +16,7 @@ namespace ValhallaRealms {
     float nextLock;
     ConfigEntry<string> folder;
     ConfigEntry<bool> enabledMusic;
-    readonly ConfigEntry<int>[] zoneSongs = new ConfigEntry<int>[19];
+    readonly ConfigEntry<int>[] zoneSongs = new ConfigEntry<int>[RealmTerrain.Count];
     string physicalCity = "";
     string physicalZone = "";
     string playedCity = "";
@@ -50,7 +50,7 @@ namespace ValhallaRealms {
       var config = new ConfigFile(Path.Combine(Paths.ConfigPath, "ValhallaMusic.cfg"), true);
       settings = config;
       zoneMusic = config.Bind("Music", "ZoneEntry", true, "Rotate the complete ambient catalogue on zone and city visits; recent songs are not repeated. Current music finishes before the next event song.");
-      for (int zone = 0; zone < 19; zone++) zoneSongs[zone] = config.Bind("ZoneTracks", "Realm" + (zone + 1), RealmExpansion.Song(zone + 1), RealmTerrain.Names[zone] + "; YGGDRASIL chapter index 0..37.");
+      for (int zone = 0; zone < RealmTerrain.Count; zone++) zoneSongs[zone] = config.Bind("ZoneTracks", "Realm" + (zone + 1), RealmExpansion.Song(zone + 1), RealmTerrain.Names[zone] + "; YGGDRASIL chapter index 0..37.");
       folder = config.Bind("Music", "Folder", Path.Combine(Paths.ConfigPath, "ValhallaMusic"), "Local audio folder. No web player or advertisements.");
       enabledMusic = config.Bind("Music", "Enabled", true, "Use local music when available");
       source = gameObject.AddComponent<AudioSource>();

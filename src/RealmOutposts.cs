@@ -623,7 +623,7 @@ namespace ValhallaRealms
             float best = float.MaxValue;
             // Settlement ids run 1–19, and a ready settlement is the first respawn choice. A built
             // allied site in the same region replaces it only if it is closer to the death point.
-            if (region >= 1 && region <= 19 && RealmSettlements.Ready(region))
+            if (region >= 1 && region <= RealmTerrain.Count && RealmSettlements.Ready(region))
             {
                 point = RealmSettlements.Center(region);
                 name = RealmSettlements.Names[region - 1];

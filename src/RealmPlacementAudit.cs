@@ -74,7 +74,7 @@ void Update(){if(!RealmContent.InWorld()||!ZNet.instance.IsServer()||ZDOMan.inst
  /// <summary>
  /// Any missing prerequisite refuses placement. Region must be within 0..19.
  /// </summary>
- bool Clear(long uid,int region,Bounds candidate,bool arena=false,int model=-1,Vector3? knownArenaAnchor=null){if(!Bound||uid!=world||!approved||!measured||!observedComplete||failed||!RealmCampObjectIndex.Ready||region<0||region>19){if(!failed)LastFailure="placement prerequisites: bound="+Bound+" approved="+approved+" measured="+measured+" observed="+observedComplete;return false;}
+ bool Clear(long uid,int region,Bounds candidate,bool arena=false,int model=-1,Vector3? knownArenaAnchor=null){if(!Bound||uid!=world||!approved||!measured||!observedComplete||failed||!RealmCampObjectIndex.Ready||region<0||region>RealmTerrain.Count){if(!failed)LastFailure="placement prerequisites: bound="+Bound+" approved="+approved+" measured="+measured+" observed="+observedComplete;return false;}
  // probe is the candidate's XZ half-diagonal; extents 30 by 40 give 50. Camps use the larger of
  // this and the model radius, while arenas use the probe alone. Only camps must be more than rs +
  // 200 from every player. Natural circles never block. An arena ignores circles of its own region

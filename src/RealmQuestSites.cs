@@ -194,7 +194,7 @@ namespace ValhallaRealms
 
         IEnumerator Prepare(long expected, int worldSeed)
         {
-            var qualityWatch=Stopwatch.StartNew();
+            var budget=Stopwatch.StartNew();
             for(int r=1;r<=8;r++)
             {
                 var all=new List<Point>();
@@ -203,7 +203,7 @@ namespace ValhallaRealms
                 {
                     if(point!=null) all.Add(point);
                     // Gives up the frame every 32 candidates or after 2 milliseconds of work.
-                    if(++tested%32==0 || qualityWatch.ElapsedMilliseconds>=2L){ yield return null; qualityWatch.Restart(); }
+                    if(++tested%32==0 || budget.ElapsedMilliseconds>=2L){ yield return null; budget.Restart(); }
                     // Stops if Update has moved on to another world.
                     if(world!=expected) yield break;
                 }
@@ -244,7 +244,7 @@ namespace ValhallaRealms
                         }
                         if(every && (allied==null || max-min<allied.Slope))
                             allied=new Point{Region=2,X=point.X,Z=point.Z,Y=max+0.4,Slope=max-min};
-                        if(qualityWatch.ElapsedMilliseconds>=2L){ yield return null; qualityWatch.Restart(); }
+                        if(budget.ElapsedMilliseconds>=2L){ yield return null; budget.Restart(); }
                     }
                     if(allied!=null && allied.Slope<=6)
                     {
@@ -259,14 +259,14 @@ namespace ValhallaRealms
                     for(int i=0;i<all.Count;i++)
                     {
                         var point=all[i];
-                        bool separatedFromVillage=true;
+                        bool separated=true;
                         for(int j=0;j<selected.Count;j++)
                         {
                             var other=selected[j];
                             double x=point.X-other.X, z=point.Z-other.Z;
-                            if(x*x+z*z<176400d){ separatedFromVillage=false; break; }
+                            if(x*x+z*z<176400d){ separated=false; break; }
                         }
-                        if(!separatedFromVillage) continue;
+                        if(!separated) continue;
                         double min=double.MaxValue, max=double.MinValue;
                         bool every=true;
                         for(int a=-2;a<=2 && every;a++)
@@ -285,7 +285,7 @@ namespace ValhallaRealms
                         }
                         if(every && (village==null || max-min<village.Slope))
                             village=new Point{Region=1,X=point.X,Z=point.Z,Y=max+0.4,Slope=max-min};
-                        if(qualityWatch.ElapsedMilliseconds>=2L){ yield return null; qualityWatch.Restart(); }
+                        if(budget.ElapsedMilliseconds>=2L){ yield return null; budget.Restart(); }
                     }
                     if(village!=null && village.Slope<=3.5)
                     {

@@ -133,9 +133,9 @@ namespace ValhallaRealms
         internal static string Model(int family, int kind, string fallback)
         {
             if (family < 0) return fallback;
-            var result = All[family];
+            var entry = All[family];
             bool boss = kind == 5 || kind == 6;
-            string[] pool = boss ? result.Bosses : result.Mobs;
+            string[] pool = boss ? entry.Bosses : entry.Mobs;
             // The seed depends on family and kind. Family 3 with kind 5 gives 5335. The drawn
             // value is only a starting point, and the loop wraps from there.
             int start = RealmVariety.Draw(5300 + family * 10 + kind, pool.Length);
@@ -151,10 +151,10 @@ namespace ValhallaRealms
         /// </summary>
         internal static string Label(int family, int region, int kind)
         {
-            var result = All[family];
+            var entry = All[family];
             string role = kind == 5 || kind == 6 ? "Boss " : "Guerriero ";
             // Only this family is shortened, so kind 1 is labelled "Guerriero delle Braci".
-            return role + (result.Name == "Culto delle Braci" ? "delle Braci" : result.Name);
+            return role + (entry.Name == "Culto delle Braci" ? "delle Braci" : entry.Name);
         }
     }
 }

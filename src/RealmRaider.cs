@@ -145,9 +145,9 @@ public sealed class RealmRaider : MonoBehaviour
             wardThreat ? wardThreat.transform.position :
             friendly && ward ? ward.transform.position : quarry.transform.position;
         Vector3 to = at - me; to.y = 0f;
-        float distance2 = to.magnitude;
+        float targetDistance = to.magnitude;
         // Within 1 unit the bearing is unreliable, so steering stops.
-        if (distance2 < 1f) return;
+        if (targetDistance < 1f) return;
         Vector3 bearing = to.normalized;
         if (Time.unscaledTime >= nextCourse)
         {
@@ -165,7 +165,7 @@ public sealed class RealmRaider : MonoBehaviour
         AccessTools.Field(typeof(Ship), "m_speed").SetValue(ship, Ship.Speed.Half);
         // Thrust only while a route exists and beyond the stand-off, 55 when escorting and 30
         // otherwise; inside it the ship coasts to a stop.
-        float pace = route && distance2 > (escort ? 55f : 30f) ? speed : 0f;
+        float pace = route && targetDistance > (escort ? 55f : 30f) ? speed : 0f;
         Vector3 velocity = body.linearVelocity, desired = steer * pace;
         velocity.x = Mathf.MoveTowards(velocity.x, desired.x, Time.fixedDeltaTime * 2f);
         velocity.z = Mathf.MoveTowards(velocity.z, desired.z, Time.fixedDeltaTime * 2f);

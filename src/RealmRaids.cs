@@ -72,7 +72,7 @@ namespace ValhallaRealms
             if (Instance.active == null) return;
             // Computed before the token and audio fields are overwritten, so only real changes get
             // logged.
-            bool identity = Instance.eventId != token || Instance.nativeAudio != native;
+            bool identityChanged = Instance.eventId != token || Instance.nativeAudio != native;
             bool becameLeader = authority && !Instance.leader;
             // These assignments must follow Begin, because Begin resets eventId and nativeAudio.
             Instance.eventId = token; Instance.worldStarted = start; Instance.worldDeadline = end;
@@ -81,7 +81,7 @@ namespace ValhallaRealms
             Instance.nativeAudio = native;
             Instance.leader = authority;
             Instance.until = Time.unscaledTime + (float)RealmEventSync.Remaining(ZNet.instance.GetTime().Ticks, end);
-            if (identity) Debug.Log("Valhalla event synchronized: id=" + token + " track=" + song +
+            if (identityChanged) Debug.Log("Valhalla event synchronized: id=" + token + " track=" + song +
                 " elapsed=" + Elapsed + " remaining=" + Remaining + " spawnAuthority=" + authority + " nativeAudio=" + native);
             if (becameLeader)
             {

@@ -73,9 +73,9 @@ namespace ValhallaRealms
         /// Indexed by region minus one, for regions 1 to 19. On the server, built and roofs come
         /// from the per-world config. Clients learn them only through "built" replies.
         /// </summary>
-        readonly bool[] built = new bool[19];
-        readonly bool[] roofs = new bool[19];
-        readonly bool[] marked = new bool[19];
+        readonly bool[] built = new bool[RealmTerrain.Count];
+        readonly bool[] roofs = new bool[RealmTerrain.Count];
+        readonly bool[] marked = new bool[RealmTerrain.Count];
         readonly Dictionary<int, Minimap.PinData> rotationPins = new Dictionary<int, Minimap.PinData>();
         /// <summary>
         /// Region 1 is always offered. Regions 2 to 8 are offered only once built and roofed. Key
@@ -115,8 +115,8 @@ namespace ValhallaRealms
             }
             if (Instance.file != null && ZNet.instance.IsServer() == true)
             {
-                string[] legacy = { "Settlements", "Blueprint2", "RoofRepairs", "Architecture2" };
-                foreach (string section in legacy)
+                string[] sections = { "Settlements", "Blueprint2", "RoofRepairs", "Architecture2" };
+                foreach (string section in sections)
                 {
                     // Every section that can mark the region is zeroed, so the next world load
                     // does not restore it as built.
@@ -148,7 +148,7 @@ namespace ValhallaRealms
         /// A region counts as finished only when both the base village and the roof/blueprint pass
         /// are recorded.
         /// </summary>
-        internal static bool Ready(int r) => Instance && r >= 1 && r <= 19 && Instance.built[r - 1] && Instance.roofs[r - 1];
+        internal static bool Ready(int r) => Instance && r >= 1 && r <= RealmTerrain.Count && Instance.built[r - 1] && Instance.roofs[r - 1];
         float next;
         bool recovered;
         /// <summary>
@@ -183,7 +183,7 @@ namespace ValhallaRealms
                 if (ZNet.instance.IsServer() == true)
                 {
                     file = new ConfigFile(Path.Combine(Paths.ConfigPath, "ValhallaVillages-" + world + ".cfg"), true);
-                    for (int r = 1; r <= 19; r++)
+                    for (int r = 1; r <= RealmTerrain.Count; r++)
                     {
                         built[r - 1] = file.Bind("Settlements", "Realm" + r, false, "Built village; back up with the world").Value;
                         // Region 19 keeps its roof flag in its own section, matching the
@@ -224,7 +224,7 @@ namespace ValhallaRealms
                         int region = z.GetInt("vr_village", 0);
                         // Only workbenches stamped complete at commit count as proof of a built
                         // village.
-                        if (region >= 1 && region <= 19 && z.GetInt("vr_vcomplete", 0) == 1)
+                        if (region >= 1 && region <= RealmTerrain.Count && z.GetInt("vr_vcomplete", 0) == 1)
                         {
                             if (!built[region - 1])
                             {
@@ -312,9 +312,9 @@ namespace ValhallaRealms
                                         if (prefab && !prefab.GetComponent<Character>() && !prefab.GetComponent<Container>())
                                         {
                                             Vector3 delta = z.GetPosition() - Center(grant.Region);
-                                            bool shore = prefab.GetComponent<TreeBase>() && !z.GetBool("planted", false) &&
+                                            bool wildTree = prefab.GetComponent<TreeBase>() && !z.GetBool("planted", false) &&
                                                 Mathf.Abs(delta.x) < 80f && Mathf.Abs(delta.z) < 100f;
-                                            if (z.GetInt("vr_village", 0) == grant.Region || shore)
+                                            if (z.GetInt("vr_village", 0) == grant.Region || wildTree)
                                             {
                                                 RealmBlueprints.DestroyServer(z);
                                             }
@@ -378,7 +378,7 @@ namespace ValhallaRealms
             }
             if (RealmCampRotation.Synced == true && Player.m_localPlayer && Minimap.instance)
             {
-                for (int r = 1; r <= 19; r++)
+                for (int r = 1; r <= RealmTerrain.Count; r++)
                 {
                     // marked is set only when a pin was actually made, so a failed pin is retried
                     // on the next pass.
@@ -444,7 +444,7 @@ namespace ValhallaRealms
                     if (sender == Server())
                     {
                         int r = p.ReadInt();
-                        if (r >= 1 && r <= 19)
+                        if (r >= 1 && r <= RealmTerrain.Count)
                         {
                             built[r - 1] = true;
                             roofs[r - 1] = true;
@@ -499,12 +499,12 @@ namespace ValhallaRealms
                         Grant grant = new Grant { Peer = sender, Region = r, Token = UnityEngine.Random.Range(1, int.MaxValue),
                             Until = Time.unscaledTime + 240f, Roof = built[r - 1] };
                         grants[r] = grant;
-                        ZPackage ok = new ZPackage();
-                        ok.Write("grant");
-                        ok.Write(r);
-                        ok.Write(grant.Token);
-                        ok.Write(grant.Roof);
-                        registered.InvokeRoutedRPC(sender, Rpc, ok);
+                        ZPackage reply = new ZPackage();
+                        reply.Write("grant");
+                        reply.Write(r);
+                        reply.Write(grant.Token);
+                        reply.Write(grant.Roof);
+                        registered.InvokeRoutedRPC(sender, Rpc, reply);
                     }
                     else if (kind == "ack")
                     {
@@ -631,17 +631,17 @@ namespace ValhallaRealms
             {
                 foreach (ZDOID id in ids)
                 {
-                    GameObject object_ = ZNetScene.instance.FindInstance(id);
-                    if ((bool)object_)
+                    GameObject spawned = ZNetScene.instance.FindInstance(id);
+                    if ((bool)spawned)
                     {
-                        ZNetScene.instance.Destroy(object_);
+                        ZNetScene.instance.Destroy(spawned);
                     }
                 }
                 yield break;
             }
             // Unplanted wild trees inside the blueprint footprint are also queued for removal. The
             // footprint is 23 by 22 around its center, or 28 by 41 for region 19.
-            Vector3 parent = RealmBlueprints.Center(100000 + r, point);
+            Vector3 footprintCenter = RealmBlueprints.Center(100000 + r, point);
             foreach (TreeBase tree in UnityEngine.Object.FindObjectsByType<TreeBase>(FindObjectsSortMode.None))
             {
                 ZNetView tv = tree.GetComponent<ZNetView>();
@@ -649,7 +649,7 @@ namespace ValhallaRealms
                 {
                     continue;
                 }
-                Vector3 delta = tree.transform.position - parent;
+                Vector3 delta = tree.transform.position - footprintCenter;
                 if (Mathf.Abs(delta.x) < (r == 19 ? 28 : 23) && Mathf.Abs(delta.z) < (r == 19 ? 41 : 22) &&
                     !previous.Contains(tv.GetZDO().m_uid))
                 {
@@ -663,8 +663,8 @@ namespace ValhallaRealms
             {
                 for (int i = 0; i < 3; i++)
                 {
-                    Vector3 point2 = RealmBlueprints.GuardPoint(100000 + r, i, point + Vector3.up * 2f);
-                    GameObject guard = Piece("Dverger", point2, Quaternion.identity, r, token, ids);
+                    Vector3 guardPost = RealmBlueprints.GuardPoint(100000 + r, i, point + Vector3.up * 2f);
+                    GameObject guard = Piece("Dverger", guardPost, Quaternion.identity, r, token, ids);
                     if ((bool)guard)
                     {
                         ZNetView gv = guard.GetComponent<ZNetView>();

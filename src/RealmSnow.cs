@@ -275,14 +275,14 @@ namespace ValhallaRealms
                 }
                 // The first index gives x from 16 to 24 and the second gives z from -4 to 24. This
                 // forms a gallery floor at height 7 above the inner walls.
-                for (int z = 16; z <= 24; z += 2) for (int xx = -4; xx <= 24; xx += 2) Add(p, "blackmarble_floor", side * z, 7, xx);
-                for (int x = 0; x <= 20; x += 4) Add(p, "blackmarble_arch", side * 18, 4, x, 90);
+                for (int x = 16; x <= 24; x += 2) for (int z = -4; z <= 24; z += 2) Add(p, "blackmarble_floor", side * x, 7, z);
+                for (int z = 0; z <= 20; z += 4) Add(p, "blackmarble_arch", side * 18, 4, z, 90);
 
-                foreach (float x in new[] { -28f, -20, -12, -4, 4, 12 })
+                foreach (float z in new[] { -28f, -20, -12, -4, 4, 12 })
                 {
-                    Add(p, "blackmarble_2x1x1", side * 17, 1, x, 90, 1, 2, 1);
-                    Add(p, "blackmarble_1x1", side * 17, 2.6f, x, 0, 1.5f, .5f, 1.5f);
-                    Add(p, "blackmarble_1x1", side * 17, .3f, x, 0, 2, .4f, 2);
+                    Add(p, "blackmarble_2x1x1", side * 17, 1, z, 90, 1, 2, 1);
+                    Add(p, "blackmarble_1x1", side * 17, 2.6f, z, 0, 1.5f, .5f, 1.5f);
+                    Add(p, "blackmarble_1x1", side * 17, .3f, z, 0, 2, .4f, 2);
                 }
             }
             // The lintel joins the two front columns at x ±7. Poles rolled 90 degrees lie

@@ -15,8 +15,8 @@ namespace ValhallaRealms
 
         public static readonly string[] Names = RealmExpansion.Extend(new[] {"Isole dei Rinnegati", "Regno del Gelo", "Mare degli Abissi",
             "Terre della Cenere", "Bosco delle Rune", "Altopiano di Cristallo", "Palude degli Echi", "Deserto di Ossidiana"}, RealmExpansion.Names);
-        private static readonly double[] Cx = {13500.0, 0.0, -13500.0, 0.0, 11500.0, -11500.0, -11500.0, 11500.0};
-        private static readonly double[] Cz = {0.0, 13500.0, 0.0, -13500.0, 11500.0, 11500.0, -11500.0, -11500.0};
+        private static readonly double[] Cx = {CenterDistance, 0.0, -CenterDistance, 0.0, 11500.0, -11500.0, -11500.0, 11500.0};
+        private static readonly double[] Cz = {0.0, CenterDistance, 0.0, -CenterDistance, 11500.0, 11500.0, -11500.0, -11500.0};
         private static readonly double[] CentersX = MakeCenters(true);
         private static readonly double[] CentersZ = MakeCenters(false);
         private static double[] MakeCenters(bool x)

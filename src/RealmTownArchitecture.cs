@@ -20,7 +20,7 @@ internal static class RealmTownArchitecture
         // A site is rejected if a player-built piece (creator not 0) is within 16 m, if its lowest
         // sampled corner is below 32, or if the corners differ by more than 10. For corners at 35,
         // 38, 40 and 41 the floor goes to 41.25.
-        foreach(var offset in offsets){var p=town+offset;bool s=false;foreach(var piece in Object.FindObjectsByType<Piece>(FindObjectsSortMode.None))if(piece&&piece.GetCreator()!=0&&Vector3.Distance(p,piece.transform.position)<16f){s=true;break;}if(s)continue;float min=float.MaxValue,max=float.MinValue;foreach(float x in new[]{-5f,5f})foreach(float z in new[]{-6f,6f}){float h=WorldGenerator.instance.GetHeight(p.x+x,p.z+z);min=Mathf.Min(min,h);max=Mathf.Max(max,h);}if(min<32f||max-min>10f)continue;p.y=max+.25f;hall=p;found=true;break;}
+        foreach(var offset in offsets){var p=town+offset;bool blocked=false;foreach(var piece in Object.FindObjectsByType<Piece>(FindObjectsSortMode.None))if(piece&&piece.GetCreator()!=0&&Vector3.Distance(p,piece.transform.position)<16f){blocked=true;break;}if(blocked)continue;float min=float.MaxValue,max=float.MinValue;foreach(float x in new[]{-5f,5f})foreach(float z in new[]{-6f,6f}){float h=WorldGenerator.instance.GetHeight(p.x+x,p.z+z);min=Mathf.Min(min,h);max=Mathf.Max(max,h);}if(min<32f||max-min>10f)continue;p.y=max+.25f;hall=p;found=true;break;}
         if(!found){Debug.LogWarning("Valhalla architecture: no clear land for longhouse at "+town);return;}
         // Themes 4, 6 and 8 get a stone floor and stone pillars. The roof falls back to wood_roof
         // when wood_roof_45 is not registered.
@@ -30,14 +30,14 @@ internal static class RealmTownArchitecture
 Action<string,Vector3,float>Piece=(id,p,yaw)=>{if(ZNetScene.instance.GetPrefab(id))place(id,hall+p,Quaternion.Euler(0,yaw,0));};
         // Open rectangular longhouse: floor, regularly spaced support posts and roof.
         foreach(float x in new[]{-3f,-1f,1f,3f})foreach(float z in new[]{-4f,-2f,0f,2f,4f}){Piece(floor,new Vector3(x,0,z),0);float g=WorldGenerator.instance.GetHeight(hall.x+x,hall.z+z);for(float y=g;y<hall.y;y+=2f)place(theme is 4 or 6 or 8?"stone_pillar":"wood_pole",new Vector3(hall.x+x,y,hall.z+z),Quaternion.identity);Piece(roof,new Vector3(x,Mathf.Abs(x)>2?4:6,z),x<0?90:270);}
-        // The ±5 loop values go to the z axis, so these pieces close the front and back gables.
-        foreach(float x in new[]{-5f,5f})foreach(float z in new[]{-3f,-1f,1f,3f})Piece("woodwall_roof_45",new Vector3(z,Mathf.Abs(z)>2?4:6,x),z<0?0:180);
+        // These pieces close the front and back gables.
+        foreach(float z in new[]{-5f,5f})foreach(float x in new[]{-3f,-1f,1f,3f})Piece("woodwall_roof_45",new Vector3(x,Mathf.Abs(x)>2?4:6,z),x<0?0:180);
         // Two-course walls with a doorway gap at the front.
         for(int level=0;level<2;level++){foreach(float x in new[]{-3f,-1f,1f,3f})Piece("woodwall",new Vector3(x,level*2,5),0);foreach(float z in new[]{-4f,-2f,0f,2f,4f})foreach(float x in new[]{-4f,4f})Piece("woodwall",new Vector3(x,level*2,z),90);foreach(float x in new[]{-3f,3f})Piece("woodwall",new Vector3(x,level*2,-5),0);} Piece("wood_door",new Vector3(-1,0,-5),0);Piece("wood_door",new Vector3(1,0,-5),180);foreach(float x in new[]{-4f,4f})foreach(float z in new[]{-5f,5f})for(int y=0;y<4;y+=2)Piece("wood_pole",new Vector3(x,y,z),0);
         // Table, benches, beds, chests, torches and crafting stations.
         Piece("piece_table",new Vector3(0,.1f,0),0);Piece("piece_bench01",new Vector3(-1.4f,.1f,0),90);Piece("piece_bench01",new Vector3(1.4f,.1f,0),270);foreach(float x in new[]{-2.8f,2.8f}){Piece("bed",new Vector3(x,.1f,3),0);Piece("piece_chest_wood",new Vector3(x,.1f,1.5f),90);Piece("piece_groundtorch_wood",new Vector3(x,.1f,-4),0);}Piece("piece_workbench",new Vector3(-2,.1f,-2),90);Piece("piece_cauldron",new Vector3(2,.2f,-2),0);Piece("fire_pit",new Vector3(6,.1f,0),0);Piece("forge",new Vector3(6,.1f,3),0);
         // Stair from the hall entrance down to the ground (stair step height is 2m).
-        float sh=WorldGenerator.instance.GetHeight(hall.x,hall.z-7),difference=hall.y-sh;int near=Math.Min(6,Math.Max(1,(int)Math.Ceiling(difference/2)));for(int i=0;i<near;i++)Piece("wood_stair",new Vector3(0,-i*2,-6-i*2),0);
+        float sh=WorldGenerator.instance.GetHeight(hall.x,hall.z-7),difference=hall.y-sh;int stairs=Math.Min(6,Math.Max(1,(int)Math.Ceiling(difference/2)));for(int i=0;i<stairs;i++)Piece("wood_stair",new Vector3(0,-i*2,-6-i*2),0);
         Piece("sign",new Vector3(5,0,-5),0);foreach(float z in new[]{-4f,-2f,0f,2f,4f})Piece("wood_beam",new Vector3(0,8,z),0);Piece("piece_banner04",new Vector3(-3,3,-5.1f),0);Piece("piece_banner04",new Vector3(3,3,-5.1f),0);
         // Small roofed cookout platform beside the hall.
         foreach(float x in new[]{5f,7f})foreach(float z in new[]{1f,3f}){Piece("wood_floor",new Vector3(x,0,z),0);Piece("wood_roof",new Vector3(x,3,z),x<6?90:270);Piece("wood_pole",new Vector3(x,1,z),0);}

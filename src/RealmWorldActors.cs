@@ -218,7 +218,7 @@ namespace ValhallaRealms
             // At most 32 characters per second are handled round-robin, and at most two are
             // removed per pass.
             if(!RealmContent.InWorld()||!ZNetScene.instance||Time.unscaledTime<next)return;next=Time.unscaledTime+1F;
-            List<Character> all=Character.GetAllCharacters();int count=all.Count,fixedAnimals=0;
+            List<Character> all=Character.GetAllCharacters();int count=all.Count,removedWildlife=0;
             for(int n=0;n<Math.Min(32,count)&&all.Count>0;n++)
             {
                 // The cursor wraps because the list may shrink between passes.
@@ -229,7 +229,7 @@ namespace ValhallaRealms
                 ZDO data=view.GetZDO();
                 Vector3 p=actor.transform.position;
                 bool wildlife=Fauna(actor);bool protectedActor=Protected(actor,data);
-                if(fixedAnimals<2&&RealmActorPolicy.RemoveWildlife(RealmTerrain.Region(p.x,p.z),wildlife,actor.IsTamed(),protectedActor)){ZNetScene.instance.Destroy(actor.gameObject);fixedAnimals++;continue;}
+                if(removedWildlife<2&&RealmActorPolicy.RemoveWildlife(RealmTerrain.Region(p.x,p.z),wildlife,actor.IsTamed(),protectedActor)){ZNetScene.instance.Destroy(actor.gameObject);removedWildlife++;continue;}
                 if(!Raid(actor)||protectedActor||data.GetInt("vr_marine",0)!=0||RealmEncounterLife.Retiring(data))continue;
                 MonsterAI ai=actor.GetComponent<MonsterAI>();if(!ai)continue;
                 Character captured=Target.GetValue(ai)as Character;

@@ -30,12 +30,12 @@ public static class RealmWorldBossPolicy
     public static bool Defeat(RealmWorldBossState s, long world, int realm, string token, bool verifiedDead) { lock (s) { if (!verifiedDead || s.World != world || s.Realm != realm || string.IsNullOrEmpty(token) || s.Active != token || s.Kills == long.MaxValue || s.Cycle == long.MaxValue) return false; s.Kills++; s.Cycle++; s.QuestsComplete = false; s.Active = ""; return true; } }
     public static int[] ResetChapter(int[] previous, int realm)
     {
-        if (previous == null || previous.Length < 54 || realm < 1 || realm > 8) throw new System.ArgumentException("Invalid chapter state");
+        if (previous == null || previous.Length < RealmProgress.Size || realm < 1 || realm > 8) throw new System.ArgumentException("Invalid chapter state");
         // Works on a clone, so the caller's array is left unchanged.
         int[] chapter = (int[])previous.Clone();
         chapter[realm - 1] = 0; chapter[RealmProgress.Camps(realm)] = 0; chapter[RealmProgress.Mini(realm)] = 0; chapter[RealmProgress.Boss(realm)] = 0;
         // Clears bit realm-1 of slot 37. For example, realm 3 clears mask 4.
-        chapter[37] &= ~(1 << (realm - 1)); return chapter;
+        chapter[RealmProgress.Flags] &= ~(1 << (realm - 1)); return chapter;
     }
 }
 

@@ -24,7 +24,7 @@ public sealed class RealmWorldBossActor:MonoBehaviour {
   if(!ZNet.instance||!ZNet.instance.IsServer()||uid!=ZNet.instance.GetWorldUID()||!ZNetScene.instance||r<1||r>8||string.IsNullOrEmpty(token)||token.Length>64||string.IsNullOrEmpty(prefab)||!Finite(at)||Contains==null||SpawnPoint==null||RootProofReceiver==null||ServerPeerID==null||!Contains(uid,r,at))return ZDOID.None;
   // Spawning is idempotent. A live boss with the same world, region and token is returned instead
   // of a second one.
-  foreach(var existing in Character.GetAllCharacters()){var v1=existing?existing.GetComponent<ZNetView>():null;if(v1&&v1.IsValid()){var z=v1.GetZDO();if(Marked(z)&&z.GetLong("vr_worldboss_world",0L)==uid&&z.GetInt("vr_worldboss_region",0)==r&&z.GetString("vr_worldboss_token","")==token)return z.m_uid;}}
+  foreach(var existing in Character.GetAllCharacters()){var existingView=existing?existing.GetComponent<ZNetView>():null;if(existingView&&existingView.IsValid()){var z=existingView.GetZDO();if(Marked(z)&&z.GetLong("vr_worldboss_world",0L)==uid&&z.GetInt("vr_worldboss_region",0)==r&&z.GetString("vr_worldboss_token","")==token)return z.m_uid;}}
   var prefabObject=ZNetScene.instance.GetPrefab(prefab);
   if(!prefabObject||!prefabObject.GetComponent<Character>()||!prefabObject.GetComponent<ZNetView>())return ZDOID.None;
   // The staging parent is inactive, so the prefab's Awake and network registration wait until the
@@ -42,18 +42,18 @@ public sealed class RealmWorldBossActor:MonoBehaviour {
   // Throwing sends a boss whose ZDO failed to set up into the catch, which destroys the half-built
   // object.
   if(!ch||!view||!view.IsValid()||!view.IsOwner())throw new InvalidOperationException("World boss native owner/ZDO initialization failed");
-  var z2=view.GetZDO();z2.Set("vr_worldboss_world",uid);z2.Set("vr_worldboss_region",r);z2.Set("vr_worldboss_token",token);z2.Set("vr_worldboss_role",1);z2.Set("vr_region",r);z2.Set("vr_kind",2);z2.Set("vr_name",string.IsNullOrEmpty(name)?ch.m_name:name);z2.Set("vr_scale",1.35f);RealmDifficulty.Apply(z2,2,Mathf.Clamp(party,1,10));RealmDifficulty.Initialize(ch,z2);
-  ch.m_name=z2.GetString("vr_name",ch.m_name);ch.m_boss=true;ch.m_faction=Character.Faction.Boss;
+  var data=view.GetZDO();data.Set("vr_worldboss_world",uid);data.Set("vr_worldboss_region",r);data.Set("vr_worldboss_token",token);data.Set("vr_worldboss_role",1);data.Set("vr_region",r);data.Set("vr_kind",2);data.Set("vr_name",string.IsNullOrEmpty(name)?ch.m_name:name);data.Set("vr_scale",1.35f);RealmDifficulty.Apply(data,2,Mathf.Clamp(party,1,10));RealmDifficulty.Initialize(ch,data);
+  ch.m_name=data.GetString("vr_name",ch.m_name);ch.m_boss=true;ch.m_faction=Character.Faction.Boss;
   var ai=ch.GetComponent<BaseAI>();if(ai)ai.SetHuntPlayer(true);
   if(!ch.GetComponent<RealmCreature>())ch.gameObject.AddComponent<RealmCreature>();
   // The scale uses vr_stature if set, otherwise vr_scale. With only vr_scale set to 1.35, the size
   // is 1.35x.
-  g.transform.localScale*=z2.GetFloat("vr_stature",z2.GetFloat("vr_scale",1));Ensure(ch,z2);
-  RealmPoisonAura.Ensure(ch,z2);
-  z2.Persistent=true;RealmCampObjectIndex.Add(z2);
+  g.transform.localScale*=data.GetFloat("vr_stature",data.GetFloat("vr_scale",1));Ensure(ch,data);
+  RealmPoisonAura.Ensure(ch,data);
+  data.Persistent=true;RealmCampObjectIndex.Add(data);
   for(var i=0;i<renderers.Length;i++)if(renderers[i])renderers[i].enabled=enabled[i];
   // Clearing g keeps a finished boss out of the cleanup path.
-  var id=z2.m_uid;g=null;return id;
+  var id=data.m_uid;g=null;return id;
   }catch(Exception e){Debug.LogError("World boss spawn failed closed: "+e);if(g){var gv=g.GetComponent<ZNetView>();if(gv&&gv.IsValid()&&gv.IsOwner())ZNetScene.instance.Destroy(g);else UnityEngine.Object.Destroy(g);}return ZDOID.None;}
   finally{UnityEngine.Object.Destroy(stage);}
  }
@@ -138,7 +138,7 @@ internal static class RealmWorldBossActorIndex {
  /// The index counts as complete only if the world and manager are unchanged since Reset.
  /// </summary>
  internal static void Completed(long uid,ZDOMan current){complete=uid==world&&current==manager&&Bound;}
- static void Forget(ZDOID id){string key;if(!reverse.TryGetValue(id,out key))return;reverse.Remove(id);HashSet<ZDOID> owner;if(actors.TryGetValue(key,out owner)){owner.Remove(id);if(owner.Count==0)actors.Remove(key);}}
+ static void Forget(ZDOID id){string key;if(!reverse.TryGetValue(id,out key))return;reverse.Remove(id);HashSet<ZDOID> ids;if(actors.TryGetValue(key,out ids)){ids.Remove(id);if(ids.Count==0)actors.Remove(key);}}
  /// <summary>
  /// Once a ZDO has held this key and then lost its tags, the key can no longer be proven absent.
  /// </summary>
@@ -153,8 +153,8 @@ internal static class RealmWorldBossActorIndex {
   // The index accepts only 32-digit hex GUID tokens. Anything else is dropped as retagged.
   if(data.GetInt("vr_worldboss_role",0)!=1||data.GetLong("vr_worldboss_world",0L)!=world||region<1||region>8||!Guid.TryParseExact(token,"N",out guid)){ForgetRetagged(data.m_uid);return;}
   var key=Key(region,token);string oldKey;if(reverse.TryGetValue(data.m_uid,out oldKey)&&oldKey!=key)ForgetRetagged(data.m_uid);
-  HashSet<ZDOID> owner;if(!actors.TryGetValue(key,out owner)){owner=new HashSet<ZDOID>();actors[key]=owner;}
-  owner.Add(data.m_uid);reverse[data.m_uid]=key;uncertainEffects.Remove(key);
+  HashSet<ZDOID> ids;if(!actors.TryGetValue(key,out ids)){ids=new HashSet<ZDOID>();actors[key]=ids;}
+  ids.Add(data.m_uid);reverse[data.m_uid]=key;uncertainEffects.Remove(key);
  }
  static bool MetadataKey(int hash){
   return hash=="vr_worldboss_role".GetStableHashCode()
@@ -170,7 +170,7 @@ internal static class RealmWorldBossActorIndex {
  [HarmonyPatch(typeof(ZDO),"Set",new Type[]{typeof(int),typeof(string)})]private static class StringMetadataPatch{static void Postfix(ZDO __instance,int __0){if(MetadataKey(__0))Observed(__instance);}}
  internal static bool BeginSpawn(long uid,int region,string token){
   Guid guid;if(!Ready||uid!=world||region<1||region>8||!Guid.TryParseExact(token,"N",out guid))return false;
-  var key=Key(region,token);if(uncertainEffects.Contains(key))return false;HashSet<ZDOID> owner;if(actors.TryGetValue(key,out owner)&&owner.Count!=0)return false;
+  var key=Key(region,token);if(uncertainEffects.Contains(key))return false;HashSet<ZDOID> ids;if(actors.TryGetValue(key,out ids)&&ids.Count!=0)return false;
   // The key is reserved as uncertain. Later BeginSpawn calls fail until Observed sees the tagged
   // ZDO and clears it.
   uncertainEffects.Add(key);
@@ -178,8 +178,8 @@ internal static class RealmWorldBossActorIndex {
  }
  internal static WorldBossResolution Resolve(long uid,int region,string token){
   var r=new WorldBossResolution();Guid guid;if(!Ready||uid!=world||region<1||region>8||!Guid.TryParseExact(token,"N",out guid))return r;
-  var key=Key(region,token);HashSet<ZDOID> owner;int live=0;ZDOID found=ZDOID.None;
-  if(actors.TryGetValue(key,out owner))foreach(var id in owner){var z=manager.GetZDO(id);if(z==null||z.GetInt("vr_worldboss_role",0)!=1||z.GetLong("vr_worldboss_world",0L)!=uid||z.GetInt("vr_worldboss_region",0)!=region||z.GetString("vr_worldboss_token","")!=token)return r;found=id;if(++live>1)return r;}
+  var key=Key(region,token);HashSet<ZDOID> ids;int live=0;ZDOID found=ZDOID.None;
+  if(actors.TryGetValue(key,out ids))foreach(var id in ids){var z=manager.GetZDO(id);if(z==null||z.GetInt("vr_worldboss_role",0)!=1||z.GetLong("vr_worldboss_world",0L)!=uid||z.GetInt("vr_worldboss_region",0)!=region||z.GetString("vr_worldboss_token","")!=token)return r;found=id;if(++live>1)return r;}
   // Absence is proven only when the index is complete, holds no live actor and the key is not
   // reserved or uncertain. A stale entry or two live actors returns neither answer.
   if(live==1){r.Actor=found;return r;}if(!uncertainEffects.Contains(key))r.ProvenAbsent=true;

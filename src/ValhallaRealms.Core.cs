@@ -16,7 +16,7 @@ public static class RealmBossHudPolicy
         bool worldBoss, bool player, bool tamed)
     {
         // Regions 1 to 19 are inclusive. Players and tamed characters never qualify.
-        return !player && !tamed && region >= 1 && region <= 19 &&
+        return !player && !tamed && region >= 1 && region <= RealmTerrain.Count &&
             (kind is 2 or 6 || eventBoss || forgeBoss || worldBoss);
     }
 }
