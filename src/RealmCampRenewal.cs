@@ -267,10 +267,10 @@ namespace ValhallaRealms
         {
             foreach (ZNetPeer peer in ZNet.instance.GetPeers())
             {
-                ZDO ghost = ZDOMan.instance.GetZDO(peer.m_characterID);
+                ZDO character = ZDOMan.instance.GetZDO(peer.m_characterID);
                 // The character object's position is used when it exists, otherwise the peer's
                 // reference position.
-                if (Vector3.Distance(ghost == null ? peer.m_refPos : ghost.GetPosition(), center) < 200f)
+                if (Vector3.Distance(character == null ? peer.m_refPos : character.GetPosition(), center) < 200f)
                     return true;
             }
             return false;

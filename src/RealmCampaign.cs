@@ -21,7 +21,7 @@ namespace ValhallaRealms {
     /// RealmProgress.Chapter holds for every chapter from 1 through 8.
     /// </summary>
     public static bool Ready(int[] state) {
-      if (state == null || state.Length < 54) return false;
+      if (state == null || state.Length < RealmProgress.Size) return false;
       for (int r=1;r<=8;r++) if(!RealmProgress.Chapter(state,r)) return false;
       return true;
     }

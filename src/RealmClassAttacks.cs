@@ -110,9 +110,9 @@ namespace ValhallaRealms
                 // is dropped and the shot adds nothing.
                 if (Current != null && Current.ArcherShot && !Current.Paid && Current.Rolled)
                 {
-                    if (Current.Owner.GetEitr() >= 20f)
+                    if (Current.Owner.GetEitr() >= RealmArcherPolicy.ShotCost)
                     {
-                        Current.Owner.UseEitr(20f);
+                        Current.Owner.UseEitr(RealmArcherPolicy.ShotCost);
                         Current.Paid = true;
                     }
                     else
@@ -362,7 +362,7 @@ namespace ValhallaRealms
             }
             // Mage 15 stamina, archer roles 20 eitr, all others 10 eitr. The archer value matches
             // the 20 taken at fire time.
-            return RealmArcherReserve.IsArcher(role) ? 20f : 10f;
+            return RealmArcherReserve.IsArcher(role) ? RealmArcherPolicy.ShotCost : 10f;
         }
 
         internal static float Extra(float damage)

@@ -198,7 +198,7 @@ namespace ValhallaRealms
                 gfSpawn=spawn; GroundSave(); GroundSend(0);
                 // The forwarded packet is rewound so WorldBossPacket reads it from the start as
                 // region 1.
-                ZPackage summon=new ZPackage(); summon.Write("summon"); summon.Write(world); summon.Write((int)1); summon.SetPos(0);
+                ZPackage summon=new ZPackage(); summon.Write("summon"); summon.Write(world); summon.Write(1); summon.SetPos(0);
                 gfSkullSummonAuthorized=true;
                 // The authorization flag is raised only for this call. finally clears it even if
                 // the handler throws.

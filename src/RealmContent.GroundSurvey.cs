@@ -90,7 +90,7 @@ namespace ValhallaRealms
             // Cached state is reset first; gfWorking is cleared in the finally block on every
             // exit.
             GroundInvalidate();
-            ZDOMan z = ZDOMan.instance; Stopwatch untilYield = Stopwatch.StartNew();
+            ZDOMan manager = ZDOMan.instance; Stopwatch untilYield = Stopwatch.StartNew();
             try
             {
                 if (gfSelected && !GroundConfigFinite())
@@ -105,7 +105,7 @@ namespace ValhallaRealms
                 {
                     // Stops if the world or the ZDO manager changed while this coroutine was
                     // suspended.
-                    if (world != expected || z != ZDOMan.instance)
+                    if (world != expected || manager != ZDOMan.instance)
                         yield break;
                     if (obj.GetInt("vr_groundarena", 0) == 1)
                     {
@@ -300,7 +300,7 @@ namespace ValhallaRealms
                                 "BuildCandidate is false; no additional objects created");
                             yield break;
                         }
-                        if (world != expected || z != ZDOMan.instance) yield break;
+                        if (world != expected || manager != ZDOMan.instance) yield break;
                         // An existing slot is reused only if it matches the layout part. A
                         // mismatch aborts instead of placing a second object.
                         ZDO current = gfParts.TryGetValue(part.Index, out ZDOID id) ?

@@ -305,7 +305,7 @@ namespace ValhallaRealms
             if(wbWorld!=world)
             {
                 // Stale visuals are cleaned before any load/write failure can return.
-                for(int old=1;old<=8;old++)WBArenaPin(old,false,Vector3.zero);
+                for(int region=1;region<=8;region++)WBArenaPin(region,false,Vector3.zero);
                 // wbHealthy starts false, so no commit can run before the load below succeeds.
                 wbWorld=world;wbSequence=wbReceived=0;wbHealthy=false;wbClientHealthy=false;wbSeen.Clear();wbClaims.Clear();wbClaimCursor=0;
                 wb=new WorldBossRecord[8];for(int i=0;i<8;i++){wb[i]=new WorldBossRecord();wbClientStatus[i]="Bloccato";wbClientKills[i]=0;wbClientProgress[i]=null;}

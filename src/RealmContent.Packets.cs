@@ -77,16 +77,16 @@ namespace ValhallaRealms
                     if (sender != ServerID() || !Player.m_localPlayer) return;
                     int token = p.ReadInt();
                     int targetRegion = p.ReadInt();
-                    bool localCopy = p.ReadBool();
+                    bool boss = p.ReadBool();
                     // HashSet.Add returns false for a token already applied, so a repeated
                     // encounter packet starts nothing. The unread rest of the packet is discarded.
                     if (!RealmTopology.Active(targetRegion) || !appliedEncounters.Add(token)) return;
-                    int trackValue = p.ReadInt();
+                    int party = p.ReadInt();
                     // The position is read only to advance the stream.
                     p.ReadVector3();
-                    bool grid = p.ReadBool();
-                    int gridPat = p.ReadInt();
-                    StartCoroutine(StartEncounter(token, targetRegion, localCopy, trackValue, grid, gridPat));
+                    bool storm = p.ReadBool();
+                    int track = p.ReadInt();
+                    StartCoroutine(StartEncounter(token, targetRegion, boss, party, storm, track));
                 }
                 else if (t == "raid_rank")
                 {
@@ -153,7 +153,7 @@ namespace ValhallaRealms
                     // Rewards 1 to 18 use the scaled table in Reward, 19 is the final bundle, and
                     // any other value drops nothing.
                     if (q >= 1 && q <= 18) Reward(at, q);
-                    if (q == 19)
+                    if (q == RealmProgress.FinalReward)
                     {
                         Drop("Coins", 1000, at); Drop("Ruby", 20, at); Drop("SurtlingCore", 10, at);
                     }
@@ -182,7 +182,7 @@ namespace ValhallaRealms
                         // ignored.
                         Permit permit; if (!permits.TryGetValue(token, out permit) || permit.Peer != sender) return;
                         permits.Remove(token);
-                        Actor col = ActorFor(sender);
+                        Actor actor = ActorFor(sender);
                         log.LogInfo("Encounter spawn acknowledged peer=" + sender + " success=" + ok);
                         if (ok)
                         {
@@ -195,7 +195,7 @@ namespace ValhallaRealms
                             // The end is kept both as local unscaledTime and as network ticks,
                             // because clients compute remaining time from ticks.
                             runningRaid = new RunningRaid { Leader = sender, Joined = new HashSet<long>(permit.Peers), Region = permit.Region, Party = permit.Party, Track = permit.Track, Storm = permit.Storm, Center = permit.Center, Ends = Time.unscaledTime + RealmLore.Duration(permit.Track), Token = token, StartedTicks = ZNet.instance.GetTime().Ticks, EndsTicks = ZNet.instance.GetTime().AddSeconds(RealmLore.Duration(permit.Track)).Ticks, NativeAudio = false };
-                            Vector3 point = col == null ? permit.Center : col.Position; RaidRegion(point);
+                            Vector3 point = actor == null ? permit.Center : actor.Position; RaidRegion(point);
                             int milestone = cadence.Confirm(token, Time.unscaledTime, sessionOrigin);
                             // A boss raid keeps only bit 1 of the milestone: 3 becomes 1, and 2
                             // becomes 0, which sends no rank packet.
@@ -213,9 +213,9 @@ namespace ValhallaRealms
                             // When the spawn fails, an automatic retry is queued at the actor's
                             // position. With no known actor, the track is released back to the
                             // playlist.
-                            if (col != null) pendingRaids.Add(new PendingRaid { Peer = sender, Peers = new[] { sender }, Region = RaidRegion(col.Position), Track = permit.Track, Boss = permit.Boss, Automatic = true, Origin = col.Position, Since = Time.unscaledTime });
+                            if (actor != null) pendingRaids.Add(new PendingRaid { Peer = sender, Peers = new[] { sender }, Region = RaidRegion(actor.Position), Track = permit.Track, Boss = permit.Boss, Automatic = true, Origin = actor.Position, Since = Time.unscaledTime });
                             else eventPlaylist.Release(permit.Track);
-                            if (col != null) Notice(sender, "Incursione in attesa di terreno navigabile o calpestabile: nuovo tentativo nella tua zona.");
+                            if (actor != null) Notice(sender, "Incursione in attesa di terreno navigabile o calpestabile: nuovo tentativo nella tua zona.");
                         }
                     }
                     else if (t == "raid_ended")
@@ -238,30 +238,30 @@ namespace ValhallaRealms
                         else if (t == "assault")
                         {
                             ZDO ruin = ZDOMan.instance.GetZDO(p.ReadZDOID());
-                            Actor asaulter = ActorFor(sender);
+                            Actor assaulter = ActorFor(sender);
                             // An assault needs an outpost id, a kind other than 4, an eligible
                             // peer, and a distance within 600 units.
-                            if (ruin == null || asaulter == null || !Eligible(sender) || ruin.GetInt("vr_outpost", 0) == 0 || ruin.GetInt("vr_kind", 0) == 4 || Vector3.Distance(asaulter.Position, ruin.GetPosition()) > 600f) return;
+                            if (ruin == null || assaulter == null || !Eligible(sender) || ruin.GetInt("vr_outpost", 0) == 0 || ruin.GetInt("vr_kind", 0) == 4 || Vector3.Distance(assaulter.Position, ruin.GetPosition()) > 600f) return;
                             string cid = "fort:" + ruin.GetInt("vr_outpost", 0);
                             // Each outpost has a 300-second cooldown shared by all peers.
                             float until; if (cooldown.TryGetValue(cid, out until) && until > Time.unscaledTime) return;
                             cooldown[cid] = Time.unscaledTime + 300f;
-                            Dispatch(asaulter, Mathf.Clamp(ruin.GetInt("vr_region", 1), 1, 19), false, -1, true, false, false);
+                            Dispatch(assaulter, Mathf.Clamp(ruin.GetInt("vr_region", 1), 1, 19), false, -1, true, false, false);
                         }
                         else
                         {
-                            Actor col = ActorFor(sender);
-                            if (col == null) return;
+                            Actor actor = ActorFor(sender);
+                            if (actor == null) return;
                             // The first int is reused per message: client version for sync,
                             // chapter for claim, track index for music_event, and target region
                             // for event and boss.
-                            int version = p.ReadInt();
-                            int[] state = State(col.Id);
+                            int argument = p.ReadInt();
+                            int[] state = State(actor.Id);
                             if (t == "sync")
                             {
                                 // Unsupported versions get the upgrade notice once, until the peer
                                 // syncs with 975.
-                                if (version > 900 && version != 975)
+                                if (argument > 900 && argument != RealmVillageRequirements.CurrentProtocol)
                                 {
                                     if (!obsoleteSince.ContainsKey(sender))
                                     {
@@ -270,7 +270,7 @@ namespace ValhallaRealms
                                     }
                                     return;
                                 }
-                                if (version == 975)
+                                if (argument == RealmVillageRequirements.CurrentProtocol)
                                 {
                                     eventAudio[sender] = p.ReadBool();
                                     obsoleteSince.Remove(sender);
@@ -297,45 +297,45 @@ namespace ValhallaRealms
                             }
                             else if (t == "claim")
                             {
-                                if (WorldBossResetting(version)) return;
+                                if (WorldBossResetting(argument)) return;
                                 if (!ready.Contains(sender)) { Notice(sender, "Aggiorna il client alla versione 0.9.75 e installa le dipendenze del villaggio."); return; }
-                                if (version >= 1 && version <= 8)
+                                if (argument >= 1 && argument <= 8)
                                 {
                                     // Shift binds looser than subtraction, so this is 1 <<
                                     // (version - 1): chapter 3 gives bit 4. Bits 0 to 7 of
                                     // state[37] mark claimed chapters, and 262144 (bit 18) marks
                                     // the final claim.
-                                    int bit = 1 << version - 1;
-                                    if (!RealmProgress.Chapter(state, version) || (state[37] & bit) != 0) return;
+                                    int bit = 1 << argument - 1;
+                                    if (!RealmProgress.Chapter(state, argument) || (state[RealmProgress.Flags] & bit) != 0) return;
                                     // The claimed bit is set and saved before the reward is sent,
                                     // so a repeated claim fails the bit test above and grants
                                     // nothing.
-                                    state[37] |= bit; Save(col.Id, state); SendReward(sender, version); Sync(sender, state);
-                                    Notice(sender, (version <= 8 ? "Runa ottenuta: " : "Capitolo completato: ") + RealmTerrain.Names[version - 1] + ". Ricompense ai tuoi piedi.");
+                                    state[RealmProgress.Flags] |= bit; Save(actor.Id, state); SendReward(sender, argument); Sync(sender, state);
+                                    Notice(sender, (argument <= 8 ? "Runa ottenuta: " : "Capitolo completato: ") + RealmTerrain.Names[argument - 1] + ". Ricompense ai tuoi piedi.");
                                 }
-                                if (version == 19 && RealmCampaign.Ready(state) && (state[37] & 262144) == 0)
+                                if (argument == RealmProgress.FinalReward && RealmCampaign.Ready(state) && (state[RealmProgress.Flags] & RealmProgress.Epilogue) == 0)
                                 {
-                                    state[37] |= 262144; Save(col.Id, state); SendReward(sender, 19); Sync(sender, state);
+                                    state[RealmProgress.Flags] |= RealmProgress.Epilogue; Save(actor.Id, state); SendReward(sender, RealmProgress.FinalReward); Sync(sender, state);
                                     Notice(sender, "Le Otto Rune sono riunite. Il Mare Spezzato e di nuovo aperto.");
                                 }
                             }
                             else if (t == "music_event" && Admin(sender))
                             {
-                                if (version >= 0 && version < RealmLore.Battles.Length) Dispatch(col, RaidRegion(col.Position), false, version, true, false, false);
+                                if (argument >= 0 && argument < RealmLore.Battles.Length) Dispatch(actor, RaidRegion(actor.Position), false, argument, true, false, false);
                             }
                             else if (t == "event" || t == "boss")
                             {
                                 if (Admin(sender))
                                 {
-                                    int current = RealmTerrain.Region(col.Position.x, col.Position.z);
+                                    int current = RealmTerrain.Region(actor.Position.x, actor.Position.z);
                                     // With a region given, the admin must stand in it. Otherwise
                                     // the current realm is used, falling back to the sea region,
                                     // then the biome theme.
-                                    if (version >= 1 && version <= RealmTerrain.Count && current != version) { Notice(sender, "Raggiungi prima il regno richiesto."); return; }
-                                    if (current == 0 && Exterior(col.Position))
-                                        current = RealmTerrain.SeaRegion(col.Position.x, col.Position.z);
-                                    if (current == 0) current = NativeTheme(col.Position);
-                                    Dispatch(col, current, t == "boss", -1, true, false, false);
+                                    if (argument >= 1 && argument <= RealmTerrain.Count && current != argument) { Notice(sender, "Raggiungi prima il regno richiesto."); return; }
+                                    if (current == 0 && Exterior(actor.Position))
+                                        current = RealmTerrain.SeaRegion(actor.Position.x, actor.Position.z);
+                                    if (current == 0) current = NativeTheme(actor.Position);
+                                    Dispatch(actor, current, t == "boss", -1, true, false, false);
                                 }
                             }
                         }
@@ -396,9 +396,9 @@ namespace ValhallaRealms
             }
             // Region 19 kills stop here and give no quest credit.
             if (r == 19) return;
-            Vector3 z = zdo.GetPosition(); bool nativeDeath = Exterior(z);
-            bool countsQuest = RealmQuestPolicy.EnemyBelongs(r, RealmTerrain.Region(z.x, z.z), nativeDeath,
-                RealmTerrain.SeaRegion(z.x, z.z));
+            Vector3 position = zdo.GetPosition(); bool nativeDeath = Exterior(position);
+            bool countsQuest = RealmQuestPolicy.EnemyBelongs(r, RealmTerrain.Region(position.x, position.z), nativeDeath,
+                RealmTerrain.SeaRegion(position.x, position.z));
             if (!ship && WorldBossResetting(r)) return;
             if (!ship) WorldBossCreditDeath(zdo, r, kind, countsQuest);
             foreach (Actor participant in Actors())
@@ -408,7 +408,7 @@ namespace ValhallaRealms
                 int[] q = State(participant.Id);
                 // Counters: index 36 counts ships, Boss(r) counts bosses, Mini(r) counts
                 // minibosses, and r - 1 counts regular kills.
-                if (ship) q[36]++;
+                if (ship) q[RealmProgress.Ships]++;
                 else if (countsQuest && kind == 2) { q[RealmProgress.Boss(r)]++; }
                 else
                 {
@@ -470,23 +470,23 @@ namespace ValhallaRealms
             if (!AllowNativeRaid() || NativeRaid() != null) return;
             List<Vector3> active = new List<Vector3>();
             List<Actor> actorsHere = Actors();
-            foreach (Actor col in actorsHere)
+            foreach (Actor actor in actorsHere)
             {
                 // Unless original events are enabled, actors within 11000 units of the origin are
                 // skipped (121000000 = 11000 squared).
-                if (!originalEvents.Value && col.Position.x * col.Position.x + col.Position.z * col.Position.z <= 121000000f) continue;
-                if (!Eligible(col.Peer) || raidLocks.RestRemaining(col.Peer, Time.unscaledTime) > 0d) continue;
+                if (!originalEvents.Value && actor.Position.x * actor.Position.x + actor.Position.z * actor.Position.z <= 121000000f) continue;
+                if (!Eligible(actor.Peer) || raidLocks.RestRemaining(actor.Peer, Time.unscaledTime) > 0d) continue;
                 // Anyone resting within 540 units blocks a patrol for this actor.
-                bool shared = actorsHere.Exists(other => Vector3.Distance(col.Position, other.Position) < 540f && raidLocks.RestRemaining(other.Peer, Time.unscaledTime) > 0d);
-                if (shared || Mathf.Abs(col.Position.x) > 32568f || Mathf.Abs(col.Position.z) > 32568f) continue;
-                bool overlap = false; foreach (Vector3 p in active) if (Vector3.Distance(col.Position, p) < 1080f) { overlap = true; break; }
-                if (overlap) continue; active.Add(col.Position);
-                int nearby = actorsHere.FindAll(other => Vector3.Distance(col.Position, other.Position) < 540f).Count;
-                int r = RealmTerrain.Region(col.Position.x, col.Position.z);
-                if (r == 0) r = Exterior(col.Position) ? RealmTerrain.SeaRegion(col.Position.x, col.Position.z) : NativeTheme(col.Position);
+                bool shared = actorsHere.Exists(other => Vector3.Distance(actor.Position, other.Position) < 540f && raidLocks.RestRemaining(other.Peer, Time.unscaledTime) > 0d);
+                if (shared || Mathf.Abs(actor.Position.x) > 32568f || Mathf.Abs(actor.Position.z) > 32568f) continue;
+                bool overlap = false; foreach (Vector3 p in active) if (Vector3.Distance(actor.Position, p) < 1080f) { overlap = true; break; }
+                if (overlap) continue; active.Add(actor.Position);
+                int nearby = actorsHere.FindAll(other => Vector3.Distance(actor.Position, other.Position) < 540f).Count;
+                int r = RealmTerrain.Region(actor.Position.x, actor.Position.z);
+                if (r == 0) r = Exterior(actor.Position) ? RealmTerrain.SeaRegion(actor.Position.x, actor.Position.z) : NativeTheme(actor.Position);
                 // The loop stops at the first successful dispatch, so at most one native raid
                 // starts per cycle.
-                if (r != 19 && Dispatch(col, r, false, -1, false, false, false)) break;
+                if (r != 19 && Dispatch(actor, r, false, -1, false, false, false)) break;
             }
         }
 

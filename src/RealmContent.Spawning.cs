@@ -429,7 +429,7 @@ namespace ValhallaRealms
                 GUI.Label(new Rect(4f, (rune - 1) * 29, width - 104f, 28f), RealmTerrain.Names[rune - 1], runeStyle);
                 // Bit rune - 1 of local[37] is the same claimed-reward bit the journal tests for
                 // each chapter.
-                GUI.Label(new Rect(width - 94f, (rune - 1) * 29, 48f, 28f), (local[37] & (1 << (rune - 1))) != 0 ? "OK" : "—", runeStyle);
+                GUI.Label(new Rect(width - 94f, (rune - 1) * 29, 48f, 28f), (local[RealmProgress.Flags] & (1 << (rune - 1))) != 0 ? "OK" : "—", runeStyle);
             }
             GUI.EndScrollView();
         }
@@ -591,7 +591,7 @@ namespace ValhallaRealms
                 GUILayout.Label("Nemici del regno: " + Math.Min(10, local[chapter - 1]) + "/10   Boss degli eventi: " + Math.Min(2, local[RealmProgress.Mini(chapter)]) + "/2");
                 WorldBossJournalRow(chapter);
                 int bit = 1 << (chapter - 1);
-                if ((local[37] & bit) != 0)
+                if ((local[RealmProgress.Flags] & bit) != 0)
                 {
                     GUILayout.Label("Ricompensa del capitolo riscossa.");
                 }
@@ -631,14 +631,14 @@ namespace ValhallaRealms
             GUILayout.Space(15f);
             GUILayout.Label("Accampamenti conquistati nel mondo: " + RealmOutposts.ConqueredCount);
             GUILayout.Label("Elimina la guarnigione, poi distruggi il Nucleo del comando per conquistare un accampamento. Le strutture restano utilizzabili e i difensori non ricompaiono.", bodyStyle);
-            GUILayout.Label("Navi nemiche affondate: " + local[36]);
+            GUILayout.Label("Navi nemiche affondate: " + local[RealmProgress.Ships]);
             // 262144 is 1 << 18, the bit the chapter rule 1 << (n - 1) gives for n = 19, the id
             // the epilogue claim sends.
-            if (RealmCampaign.Ready(local) && (local[37] & 262144) == 0 && GUILayout.Button("Epilogo: riunisci le Otto Rune"))
+            if (RealmCampaign.Ready(local) && (local[RealmProgress.Flags] & RealmProgress.Epilogue) == 0 && GUILayout.Button("Epilogo: riunisci le Otto Rune"))
             {
-                Request("claim", 19);
+                Request("claim", RealmProgress.FinalReward);
             }
-            if ((local[37] & 262144) != 0)
+            if ((local[RealmProgress.Flags] & RealmProgress.Epilogue) != 0)
             {
                 GUILayout.Label("Epilogo completato. Le rotte di Valhalla sono nuovamente aperte.");
             }
