@@ -52,7 +52,7 @@ public static class RealmHelLoadedParts{
   if(expected==null){
    expected=new HashSet<int>(RealmHelArenaGeometry.PartIndices);
    // Reset to null so the next call rebuilds the set instead of keeping a bad one.
-   if(expected.Count!=2713){expected=null;return No("Hel original-part set mismatch");}
+   if(expected.Count!=RealmHelArenaGeometry.ExpectedPartCount){expected=null;return No("Hel original-part set mismatch");}
   }
   return true;
  }
@@ -145,7 +145,7 @@ public static class RealmHelLoadedParts{
    a.CheckedFrame=Time.frameCount;a.CheckedGeneration=a.Generation;a.Checked=false;
    // With this count equal to the expected count and every expected slot present, no extra slots
    // can exist.
-   if(a.Slots.Count!=2713)return No("Missing or extra loaded Hel slots");
+   if(a.Slots.Count!=RealmHelArenaGeometry.ExpectedPartCount)return No("Missing or extra loaded Hel slots");
    foreach(var slot in expected){
     HashSet<int> set;if(!a.Slots.TryGetValue(slot,out set)||set.Count!=1)return No("Missing or duplicate loaded Hel part");
     // The set holds exactly one key here; the loop just reads it.
@@ -252,7 +252,7 @@ public sealed class RealmHitBudget{
   if(damage<=0||maxHealth<=0)return 0;if(now>=end){end=now+1.5;spent=0;}
   // Per hit at most 45% (boss) or 30% of max health, and 60% per window. With max health 1000 and
   // no boss, hits of 500 give 300, 300, then 0 until the window ends.
-  float cap=Math.Min(maxHealth*(boss?0.45f:0.3f),maxHealth*0.6f-spent),hit=(float)Math.Max(0,Math.Min(damage,cap));spent+=hit;return hit;
+  float cap=Math.Min(maxHealth*(boss?0.45f:0.3f),maxHealth*0.6f-spent),hit=Math.Max(0,Math.Min(damage,cap));spent+=hit;return hit;
  }
 }
 internal static class RealmIdentities{

@@ -59,7 +59,7 @@ namespace ValhallaRealms
         // Length of a battle track: it ends where the next one begins, or, for the
         // last track of an album (15, 30, 47), at that album's recorded length.
         public static float Duration(int track) {
-            if (track >= 48) return RealmEventAudioCatalogue.Length(track);
+            if (track >= RealmEventAudioCatalogue.Legacy) return RealmEventAudioCatalogue.Length(track);
             // Example: track 5 lasts 1409 − 1214 = 195; track 47 lasts 3500.4082 − 3197 =
             // 303.4082. A negative track throws.
             return (track == 47 ? 3500.4082f : track == 30 ? 3804f : track == 15 ? 3801f : BattleStarts[track + 1]) -
@@ -68,7 +68,7 @@ namespace ValhallaRealms
 
         // Source album for a battle track.
         public static string AudioAlbum(int track) {
-            if (track >= 48) return RealmEventAudioCatalogue.Album(track);
+            if (track >= RealmEventAudioCatalogue.Legacy) return RealmEventAudioCatalogue.Album(track);
             // Tracks 0–15 are vikings, 16–30 ragnarok and 31–47 darkpower.
             if (track >= EventFirst) return track < 31 ? "ragnarok" : "darkpower";
           return "vikings";

@@ -106,13 +106,13 @@ namespace ValhallaRealms {
       if (RealmFinale.FightActive) { id = "finale:" + RealmFinale.Serial; path = Battle(RealmFinale.MusicTrack, out songStart, out songEnd); }
       else if (custode) { id = "custode:" + custodeToken; path = Battle(custodeTrack, out songStart, out songEnd); for (int i = 1; i < RealmLore.Battles.Length && string.IsNullOrEmpty(path); i++) path = Battle((custodeTrack + i) % RealmLore.Battles.Length, out songStart, out songEnd); joinStarted = false; }
       else if (RealmRaids.Active) { id = "evento:" + (RealmRaids.EventId != 0 ? RealmRaids.EventId : RealmRaids.Serial) + ":custom"; if (RealmRaids.EventId != 0) { path = Battle(RealmRaids.Track, out songStart, out songEnd); if (string.IsNullOrEmpty(path) && priorityAttempt != id) { priorityAttempt = id; Debug.LogWarning("Valhalla event soundtrack unavailable locally: track=" + RealmRaids.Track + "; event continues without native music."); } } }
-      else if (RealmIntro.Active) { id = "intro:" + RealmIntro.Serial; path = Locate("yggdrasil"); songEnd = 36f; }
+      else if (RealmIntro.Active) { id = "intro:" + RealmIntro.Serial; path = Locate("yggdrasil"); songEnd = RealmIntro.Duration; }
       else if (navigationRequested) { id = "navigazione"; path = Locate("navigation"); }
       else if (zonePending) { id = "zona:" + physicalZone; int native = zone > 0 ? zone : RealmContent.NativeTheme(p); path = Locate("zone_" + native.ToString("00")); if (path == null) { path = Locate("yggdrasil"); songStart = RealmLore.VillageStarts[entrySong]; songEnd = entrySong + 1 < RealmLore.VillageStarts.Length ? RealmLore.VillageStarts[entrySong + 1] : 0; } }
       else if (RealmOutposts.NearbyName != null && RealmOutposts.NearbyHostile) { id = "citta ostile:" + RealmOutposts.NearbyName; path = Battle(hostileSong, out songStart, out songEnd); }
       else if (FriendlyVillage(out var friendlyZone)) { id = "citta alleata:" + (RealmOutposts.NearbyName ?? friendlyZone.ToString()); path = Locate("village_" + friendlyZone.ToString("00")); if (path == null) { path = Locate("yggdrasil"); songStart = RealmLore.VillageStarts[citySong]; songEnd = citySong + 1 < RealmLore.VillageStarts.Length ? RealmLore.VillageStarts[citySong + 1] : 0; } }
       else if (Navigating()) { id = "navigazione"; path = Locate("navigation"); }
-      else if (zoneMusic.Value) { var pos = Player.m_localPlayer.transform.position; int z = RealmTerrain.Region(pos.x, pos.z); string currentArea = RealmContent.Area(pos); int native = z > 0 ? z : RealmContent.NativeTheme(pos); if (currentArea == null) currentArea = WorldGenerator.instance.GetBiome(pos.x, pos.z).ToString(); id = "zona:" + currentArea; int entrySong = this.entrySong; path = Locate("zone_" + native.ToString("00")); if (path == null) { path = Locate("yggdrasil"); songStart = RealmLore.VillageStarts[entrySong]; songEnd = entrySong + 1 < RealmLore.VillageStarts.Length ? RealmLore.VillageStarts[entrySong + 1] : 0; } }
+      else if (zoneMusic.Value) { var pos = Player.m_localPlayer.transform.position; int region = RealmTerrain.Region(pos.x, pos.z); string currentArea = RealmContent.Area(pos); int native = region > 0 ? region : RealmContent.NativeTheme(pos); if (currentArea == null) currentArea = WorldGenerator.instance.GetBiome(pos.x, pos.z).ToString(); id = "zona:" + currentArea; int entrySong = this.entrySong; path = Locate("zone_" + native.ToString("00")); if (path == null) { path = Locate("yggdrasil"); songStart = RealmLore.VillageStarts[entrySong]; songEnd = entrySong + 1 < RealmLore.VillageStarts.Length ? RealmLore.VillageStarts[entrySong + 1] : 0; } }
       // While an event is active, anything not already playing this event's token is cut at once,
       // and the cooldown is cleared so the event track can start on this tick.
       if (playing && id.StartsWith("evento:") && !playingToken.StartsWith(id + "#")) { Stop(false); musicReadyAt = 0; }
@@ -216,9 +216,9 @@ namespace ValhallaRealms {
         joinStarted = true; source.Stop(); source.clip = clip;
         // This resumes where the 80s theme would be. For example, 30s remaining starts at 50s,
         // capped at 0.05s before the clip end.
-        source.time = Mathf.Min(clip.length - .05f, Mathf.Max(0f, 80f - remaining));
+        source.time = Mathf.Min(clip.length - .05f, Mathf.Max(0f, RealmJoinThemePolicy.Duration - remaining));
         source.loop = false; source.volume = Mathf.Clamp01(MusicMan.m_masterMusicVolume); source.Play();
-        playing = true; playingToken = "ingresso:Pelbedor#" + joinToken; key = joinPath; segmentEnd = Mathf.Min(clip.length, 80f);
+        playing = true; playingToken = "ingresso:Pelbedor#" + joinToken; key = joinPath; segmentEnd = Mathf.Min(clip.length, RealmJoinThemePolicy.Duration);
         Debug.Log("Valhalla Pelbedor theme started; remaining=" + remaining + " seconds.");
       }
       source.volume = Mathf.Clamp01(MusicMan.m_masterMusicVolume);

@@ -123,9 +123,9 @@ namespace ValhallaRealms
         [HarmonyPatch(typeof(SpawnSystem), "Spawn")] static class NaturalSpawn {
             static bool Prefix(SpawnSystem.SpawnData __0, Vector3 __1) {
                 if (!RealmContent.InWorld() || RealmTerrain.Region(__1.x,__1.z) != 1 || !__0.m_prefab) return true;
-                Character victim = __0.m_prefab.GetComponent<Character>(); if (!victim || victim.m_boss || victim is Player) return true;
+                Character prefabCharacter = __0.m_prefab.GetComponent<Character>(); if (!prefabCharacter || prefabCharacter.m_boss || prefabCharacter is Player) return true;
                 // Hazard spots and AnimalsVeg spawns produce nothing here.
-                if (RealmPoisonSea.Hazard(__1.x,__1.z)) return false; bool hare = victim.m_faction == Character.Faction.AnimalsVeg; if (hare) return false;
+                if (RealmPoisonSea.Hazard(__1.x,__1.z)) return false; bool hare = prefabCharacter.m_faction == Character.Faction.AnimalsVeg; if (hare) return false;
                 // Counts living themed enemies within 180 m. At 10 or more the spawn is dropped.
                 int count=0; foreach(Character c in Character.GetAllCharacters()){ ZNetView v=c?c.GetComponent<ZNetView>():null; if(v&&v.IsValid()&&v.GetZDO().GetInt("vr_region")==1&&v.GetZDO().GetInt("vr_kind")==(hare?3:1)&&!c.IsDead()&&Vector3.Distance(c.transform.position,__1)<180f)count++; }
                 if(count>=(hare?5:10))return false; string prefabName=hare?(RealmVariety.Draw(1201,2)==0?"Hare":"Neck"):RealmVariety.Enemy(1,"Draugr"); GameObject prefab=ZNetScene.instance.GetPrefab(prefabName); if(!prefab)return false;

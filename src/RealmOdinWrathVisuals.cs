@@ -138,8 +138,7 @@ namespace ValhallaRealms
             // Searches at most every 30 s, and stops once any clip has been found.
             if (thunder.Count > 0 || Time.unscaledTime < nextAudioSearch) return;
             nextAudioSearch = Time.unscaledTime + 30f;
-            Thunder[] thunders = Resources.FindObjectsOfTypeAll<Thunder>();
-            foreach (Thunder t in thunders)
+                        foreach (Thunder t in Resources.FindObjectsOfTypeAll<Thunder>())
             {
                 EffectList list = ThunderEffects == null ? null : ThunderEffects.GetValue(t) as EffectList;
                 if (list == null || list.m_effectPrefabs == null) continue;
@@ -186,19 +185,19 @@ namespace ValhallaRealms
                 if (shader) { boltMaterial = new Material(shader) { name = "Odino - luce celeste locale", renderQueue = 3100 }; }
                 else if (!warnedShader) { warnedShader = true; Debug.LogWarning("Odin wrath lightning shader unavailable; runtime visuals QA required."); }
             }
-            GameObject gameObject = new GameObject("Lampo e tuono - solo visuale");
+            GameObject boltObject = new GameObject("Lampo e tuono - solo visuale");
             // The object stays inactive until Configure has run, because the bolt's Awake reads
             // impact, delay and clip to compute its lifetime.
-            gameObject.SetActive(false);
-            gameObject.transform.SetParent(transform, false);
-            RealmOdinWrathBolt bolt = gameObject.AddComponent<RealmOdinWrathBolt>();
+            boltObject.SetActive(false);
+            boltObject.transform.SetParent(transform, false);
+            RealmOdinWrathBolt bolt = boltObject.AddComponent<RealmOdinWrathBolt>();
             AudioClip clip = thunder.Count == 0 ? null : thunder[random.Next(thunder.Count)];
             Vector3 source = target + new Vector3(-35f + (float)random.NextDouble() * 70f, 220f + (float)random.NextDouble() * 100f, -35f + (float)random.NextDouble() * 70f);
             // Thunder lags the flash by distance over 343 m/s, so a strike 343 m away is heard 1 s
             // after impact.
             float delay = Vector3.Distance(target, Player.m_localPlayer.transform.position) / 343f;
             bolt.Configure(source, target, impact, delay, clip, mixer, boltMaterial, random.Next());
-            gameObject.SetActive(true);
+            boltObject.SetActive(true);
         }
 
         private void OnDestroy()

@@ -285,7 +285,7 @@ namespace ValhallaRealms
             // The lane uses floor, so it is correct for negative addresses. For example, z = -3
             // gives lane -2 and (z & 1) = 1, which is a hostile column.
             int wx = -100000 - x, lane = (int)System.Math.Floor(z / 2.0);
-            bool column = (z & 1) == 0;
+            bool allied = (z & 1) == 0;
             // Unlike the grid camps, native placement mixes in the world seed, so native camps
             // move between worlds while grid camps stay fixed per address.
             uint h = Hash(x ^ WorldGenerator.instance.m_world.m_seed, z);
@@ -296,7 +296,7 @@ namespace ValhallaRealms
                 // Allied sites (even z) fall in the cell's x range +80..+319 and hostile ones in
                 // +680..+919, so the two columns of one lane never overlap. For example, wx = 2
                 // gives allied x 2080–2319. The z range is lane*1000 + 80..919.
-                float px = wx * 1000 + 80 + (column ? 0 : 600) + (s % 240), pz = lane * 1000 + 80 + ((s >> 12) % 840);
+                float px = wx * 1000 + 80 + (allied ? 0 : 600) + (s % 240), pz = lane * 1000 + 80 + ((s >> 12) % 840);
                 Vector3 p = new Vector3(px, 0, pz);
                 float dd = px * px + pz * pz;
                 // Keep the point between 800 m and about 9800 m from the origin (9.604e7 = 9800²)
@@ -325,9 +325,9 @@ namespace ValhallaRealms
                 // the highest sample.
                 p.y = water ? 34f : high + 0.4f;
                 int song = (int)(h % RealmLore.Villages.Length);
-                return new Site { X = x, Z = z, Key = key, Theme = RealmContent.NativeTheme(p), Song = song, Allied = column, Point = p,
-                    Name = (water ? "Piattaforma " : "Accampamento ") + (column ? "alleato - " : "ostile - ") + biome + " - " +
-                        (column ? RealmLore.Villages[song] : RealmLore.Battles[RealmLore.OutpostTrack(h)]) };
+                return new Site { X = x, Z = z, Key = key, Theme = RealmContent.NativeTheme(p), Song = song, Allied = allied, Point = p,
+                    Name = (water ? "Piattaforma " : "Accampamento ") + (allied ? "alleato - " : "ostile - ") + biome + " - " +
+                        (allied ? RealmLore.Villages[song] : RealmLore.Battles[RealmLore.OutpostTrack(h)]) };
             }
             return null;
         }
@@ -550,13 +550,13 @@ namespace ValhallaRealms
         /// </summary>
         private static List<Site> Around(Vector3 from, int reach)
         {
-            List<Site> log = new List<Site>();
+            List<Site> sites = new List<Site>();
             int x0 = (int)System.Math.Floor(from.x / 1000f);
             int z0 = (int)System.Math.Floor(from.z / 1000f);
             for (int x = x0 - reach; x <= x0 + reach; x++)
                 for (int z = z0 - reach; z <= z0 + reach; z++)
                 {
-                    Site p = Candidate(x, z); if (p != null) log.Add(p);
+                    Site p = Candidate(x, z); if (p != null) sites.Add(p);
                 }
             // Native villages live on a lattice, not every camp grid address.
             // Keep that native lattice live without changing its coordinates.
@@ -565,25 +565,25 @@ namespace ValhallaRealms
                     for (int k = 0; k < 2; k++)
                     {
                         Site p = Candidate(-100000 - x, z * 2 + k);
-                        if (p != null) log.Add(p);
+                        if (p != null) sites.Add(p);
                     }
             int here = RealmTerrain.Region(from.x, from.z);
             if (here >= 1 && here <= 8)
                 for (int i = 0; i < 5; i++)
                 {
                     Site p = Candidate(-90000 - here, i);
-                    if (p != null) log.Add(p);
+                    if (p != null) sites.Add(p);
                 }
-            if (here == 1) { Site p = Candidate(-91001, 0); if (p != null) log.Add(p); }
-            if (here == 2) { Site p = Candidate(-91002, 0); if (p != null) log.Add(p); }
+            if (here == 1) { Site p = Candidate(-91001, 0); if (p != null) sites.Add(p); }
+            if (here == 2) { Site p = Candidate(-91002, 0); if (p != null) sites.Add(p); }
             // An exact active site beyond the nine-cell band must never remain
             // invisible merely because the player is a few meters farther away.
             foreach (RealmCampRotation.Entry entry in RealmCampRotation.Nearby(from))
             {
                 Site extra = Candidate(entry.X, entry.Z);
-                if (extra != null && !log.Exists(a => a.Key == extra.Key)) log.Add(extra);
+                if (extra != null && !sites.Exists(a => a.Key == extra.Key)) sites.Add(extra);
             }
-            return log;
+            return sites;
         }
         internal static bool FriendlySite(int x, int z, out int key, out int region, out Vector3 point, out string name)
         {
@@ -642,8 +642,8 @@ namespace ValhallaRealms
                 if (site == null || !site.Allied ||
                     RealmTerrain.Region(site.Point.x, site.Point.z) != region)
                     continue;
-                float distance = (site.Point - death).sqrMagnitude;
-                if (distance < best) { best = distance; point = site.Point; name = site.Name; }
+                float sqrDistance = (site.Point - death).sqrMagnitude;
+                if (sqrDistance < best) { best = sqrDistance; point = site.Point; name = site.Name; }
             }
             return name != null;
         }
@@ -933,8 +933,8 @@ namespace ValhallaRealms
                     if (site == null || site.Allied ||
                         RealmTerrain.Region(site.Point.x, site.Point.z) != 1 ||
                         marked.Contains(site.Key) || !pinState.Visible(site.Key, false)) continue;
-                    Minimap.PinData native = NativeRealmMap.AddMarker(Minimap.instance, site.Point, "Ostili: " + site.Name);
-                    if (native != null) { marked.Add(site.Key); pins[site.Key] = native; }
+                    Minimap.PinData pin = NativeRealmMap.AddMarker(Minimap.instance, site.Point, "Ostili: " + site.Name);
+                    if (pin != null) { marked.Add(site.Key); pins[site.Key] = pin; }
                 }
             }
             foreach (Site site in Around(home, 1))
@@ -990,8 +990,8 @@ namespace ValhallaRealms
             if (site.Allied || conquered.Contains(site.Key) ||
                 !RealmCampObjectIndex.Ready)
                 return false;
-            bool finished = false, forgeFinished = false, anyCore = false, altarBoss = false;
-            int smallObjectCount = 0;
+            bool plainCore = false, forgeFinished = false, anyCore = false, altarBoss = false;
+            int pieceCount = 0;
             foreach (ZDO value in RealmCampObjectIndex.ForCamp(site.Key))
             {
                 if (value == null || value.GetLong("creator", 0L) != 0L ||
@@ -1005,12 +1005,12 @@ namespace ValhallaRealms
                     else if (RealmCampCorePrefab.Supported(value) &&
                         value.GetInt("vr_site_x", int.MaxValue) == site.X &&
                         value.GetInt("vr_site_z", int.MaxValue) == site.Z)
-                        finished = true;
+                        plainCore = true;
                 }
                 GameObject prefab = ZNetScene.instance.GetPrefab(
                     value.GetPrefab());
                 if (prefab && prefab.GetComponent<Piece>() &&
-                    !prefab.GetComponent<Container>()) ++smallObjectCount;
+                    !prefab.GetComponent<Container>()) ++pieceCount;
             }
             // The two named fortresses are rebuilt once, unless the altar boss is present. The
             // flag set at commit time ends that rebuild.
@@ -1025,8 +1025,8 @@ namespace ValhallaRealms
             // plain core or because it has no core and fewer than 128 pieces.
             if (RealmTerrain.Region(site.Point.x, site.Point.z) == 1)
                 return !forgeFinished &&
-                    (finished || (!anyCore && smallObjectCount < 128));
-            return !anyCore && smallObjectCount == 0;
+                    (plainCore || (!anyCore && pieceCount < 128));
+            return !anyCore && pieceCount == 0;
         }
 
         private void Packet(long sender, ZPackage p)
@@ -1055,7 +1055,7 @@ namespace ValhallaRealms
                     int count = p.ReadInt();
                     // Reject snapshots for another world, and counts above 100000, before
                     // allocating the list.
-                    if (snapshotWorld != world || count < 0 || count > 100000) return;
+                    if (snapshotWorld != world || count < 0 || count > RealmCampPinState.MaxSnapshotKeys) return;
                     List<int> keys = new List<int>(count);
                     for (int i = 0; i < count; i++) keys.Add(p.ReadInt());
                     if (pinState.ApplySnapshot(snapshotWorld, keys))
@@ -1362,12 +1362,12 @@ namespace ValhallaRealms
                         p = site.Point + new Vector3((k % 3 - 1) * 4f, 1f, (k / 3 - 1) * 4f);
                     }
                     p = RealmBlueprints.GuardPoint(site.Key, k, p);
-                    GameObject choice = Put(
+                    GameObject guardObject = Put(
                         site.Allied ? RealmVariety.Friendly(site.Theme) : RealmIdentities.Guard(site.Theme, k),
                         p, Quaternion.identity, site, token, ids);
-                    if (choice)
+                    if (guardObject)
                     {
-                        ZNetView spawned = choice.GetComponent<ZNetView>();
+                        ZNetView spawned = guardObject.GetComponent<ZNetView>();
                         if (spawned && spawned.IsValid())
                         {
                             ZDO value = spawned.GetZDO();
@@ -1383,8 +1383,8 @@ namespace ValhallaRealms
                             RealmDifficulty.Apply(value, site.Allied ? 4 :
                                 (k == 0 ? 5 : 1),
                                 party);
-                            RealmDifficulty.Initialize(choice.GetComponent<Character>(), value);
-                            choice.AddComponent<RealmCreature>();
+                            RealmDifficulty.Initialize(guardObject.GetComponent<Character>(), value);
+                            guardObject.AddComponent<RealmCreature>();
                         }
                     }
                 }
@@ -1497,14 +1497,14 @@ namespace ValhallaRealms
         {
             if (site.Allied || conquered.Contains(site.Key)) return;
             Vector3 coreAnchor = RealmBlueprints.GuardPoint(site.Key, 1, site.Point);
-            float coreCeiling;
+            float groundHeight;
             // If the anchor ends up below the ground, lift it to 0.2 above the ground height.
-            if (ZoneSystem.instance.GetGroundHeight(coreAnchor, out coreCeiling) &&
-                coreAnchor.y < coreCeiling) coreAnchor.y = coreCeiling + 0.2f;
-            GameObject choice = Put("blackforge",
+            if (ZoneSystem.instance.GetGroundHeight(coreAnchor, out groundHeight) &&
+                coreAnchor.y < groundHeight) coreAnchor.y = groundHeight + 0.2f;
+            GameObject core = Put("blackforge",
                 coreAnchor, Quaternion.identity, site, token, ids);
-            if (!choice) return;
-            ZNetView view = choice.GetComponent<ZNetView>();
+            if (!core) return;
+            ZNetView view = core.GetComponent<ZNetView>();
             ZDO value = view.GetZDO();
             value.Set("vr_campcore", 1);
             // Durable site key and identity belong to the command core. After
@@ -1524,7 +1524,7 @@ namespace ValhallaRealms
                     RealmBlueprints.Rotation(site.Key).eulerAngles.y);
                 RealmForgeTerrain.Publish(site.Key, value);
             }
-            choice.AddComponent<RealmCampCore>();
+            core.AddComponent<RealmCampCore>();
         }
         /// <summary>
         /// An ack with zero objects tells the host the build failed; relocate asks it to move a
@@ -1556,9 +1556,9 @@ namespace ValhallaRealms
 
         private GameObject Put(string prefab, Vector3 pos, Quaternion rot, Site site, int token, List<ZDOID> ids)
         {
-            GameObject pieceObject = ZNetScene.instance.GetPrefab(prefab);
-            if (!pieceObject) return null;
-            GameObject spawned = UnityEngine.Object.Instantiate(pieceObject, pos, rot);
+            GameObject prefabObject = ZNetScene.instance.GetPrefab(prefab);
+            if (!prefabObject) return null;
+            GameObject spawned = UnityEngine.Object.Instantiate(prefabObject, pos, rot);
             ZNetView view = spawned.GetComponent<ZNetView>();
             // Only objects with a valid network view are tagged and reported. The spawned object
             // is returned even when its view is not valid.

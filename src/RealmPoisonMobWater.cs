@@ -45,8 +45,8 @@ namespace ValhallaRealms
             // more than 1 m below the layout ground there.
             if (!wet && RealmPoisonSea.Layout != null)
             {
-                bool explored;
-                float surface = RealmPoisonSea.VisibleSurface(p.x, p.z, out explored);
+                bool below;
+                float surface = RealmPoisonSea.VisibleSurface(p.x, p.z, out below);
                 if (surface != float.MinValue && p.y <= surface + 0.65f)
                 {
                     float ground = RealmPoisonSea.Layout.Ground(p.x, p.z, RealmPoisonSea.BaseHeight(p.x, p.z));

@@ -12,7 +12,7 @@ public sealed class RealmPoisonOcean : MonoBehaviour
     private static readonly System.Reflection.FieldInfo Surface = AccessTools.Field(typeof(WaterVolume), "m_waterSurface");
     private readonly Dictionary<Renderer, Material> originals = new();
     private readonly Dictionary<Material, Material> tints = new();
-    private float next; private float damage; private bool logged;
+    private float next; private float nextDamage; private bool logged;
 
     internal static bool Valid()
     {
@@ -44,11 +44,11 @@ public sealed class RealmPoisonOcean : MonoBehaviour
         if (!Valid() || !ZNet.instance || !ZNetScene.instance || !Player.m_localPlayer) { Restore(); return; }
         Player p = Player.m_localPlayer;
         Vector3 where = p.transform.position;
-        if (Time.unscaledTime >= damage)
+        if (Time.unscaledTime >= nextDamage)
         {
             // The poison check runs 20 times a second, while the tint scan below runs once a
             // second.
-            damage = Time.unscaledTime + 0.05f;
+            nextDamage = Time.unscaledTime + 0.05f;
             float level = p.GetLiquidLevel();
             if (Wet(where.x, where.z) && level > -1000f && where.y <= level + 0.65f && !p.IsDead() && !p.IsTeleporting() && !p.GetStandingOnShip()) RealmPoisonWaterEffect.Touch(p);
         }

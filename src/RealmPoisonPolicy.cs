@@ -19,13 +19,13 @@ namespace ValhallaRealms
             if (Single.IsNaN(total) || Single.IsInfinity(total) || total <= 0f) return false;
             blunt = Clean(blunt); slash = Clean(slash); pierce = Clean(pierce);
             // The sum is taken in double so three large floats cannot overflow.
-            double p0 = blunt + (double)slash + pierce;
+            double physical = blunt + (double)slash + pierce;
             poison = total * 0.4f;
             float rest = total - poison;
-            if (p0 > 0)
+            if (physical > 0)
             {
-                b = (float)(rest * blunt / p0);
-                s = (float)(rest * slash / p0);
+                b = (float)(rest * blunt / physical);
+                s = (float)(rest * slash / physical);
                 // Pierce takes what remains, so b + s + p equals rest despite rounding. With total
                 // 100, blunt 10, slash 30 and pierce 0: poison 40, rest 60, b 15, s 45, p 0.
                 p = Math.Max(0f, rest - b - s);
