@@ -1,5 +1,5 @@
-// Allies (jobs J72-J75): the ally menu reached by talking to a citizen, recruit life, allied mounts and safe zones of a
-// ready village; issue 11 d1 (the host's own mount request) and d8 (owner-death epochs after a restart).
+// Allies: the ally menu reached by talking to a citizen, recruit life, allied mounts and safe zones of a
+// ready village; the host's own mount request and owner-death epochs after a restart.
 using System.IO;
 using System.Linq;
 using UnityEngine;
@@ -26,7 +26,7 @@ public class AllyTests : WorldTest {
   void Login(Vector3? at = null) { Start(at); Assert.True(Await("Valhalla login rested", 5)); }
   void ReadyVillage() { Setting(Villages, "Settlements", "Realm2", "true"); Setting(Villages, "Blueprint2", "Realm2", "true"); }
 
-  [Fact] // J72
+  [Fact]
   public void MenuRecruitsAndCommandsAnAlly() {
     Login();
     Character ally = Ally(new Vector3(3, 0, 0));
@@ -49,7 +49,7 @@ public class AllyTests : WorldTest {
     Assert.Equal(0L, Data(ally).GetLong("vr_ally_owner"));
   }
 
-  [Fact] // J72 rules: the limit (an out-of-range MaxPerPlayer 0 counts as 1), the 8 m reach, a held use key
+  [Fact] // Rules: the limit (an out-of-range MaxPerPlayer 0 counts as 1), the 8 m reach, a held use key
   public void HostChecksTheLimitAndTheReach() {
     Setting("ValhallaAllies.cfg", "Recruitment", "MaxPerPlayer", "0");
     Login();
@@ -63,7 +63,7 @@ public class AllyTests : WorldTest {
     Assert.Equal(0L, Data(far).GetLong("vr_ally_owner"));
   }
 
-  [Fact] // J73
+  [Fact]
   public void RecruitsFollowAreSparedAndAreReleasedWhenTheirOwnerDies() {
     Login();
     Character ally = Ally(new Vector3(7, 0, 0)), other = Ally(new Vector3(-3, 0, 0), "Sigrid");
@@ -86,7 +86,7 @@ public class AllyTests : WorldTest {
     Assert.Contains("[OwnerDeaths_-750880413]", File.ReadAllText(Path.Combine(Config, "ValhallaAllies.cfg")));
   }
 
-  [Fact] // issue 11 d8: the epoch saved before a restart still releases the recruits of a dead owner
+  [Fact] // the epoch saved before a restart still releases the recruits of a dead owner
   public void OwnerDeathEpochIsFoundAfterARestart() {
     Setting("ValhallaAllies.cfg", "OwnerDeaths_-750880413", "1001", "5");
     Start();
@@ -98,7 +98,7 @@ public class AllyTests : WorldTest {
     Assert.Equal(0L, z.GetLong("vr_ally_owner"));
   }
 
-  [Fact] // J74 and issue 11 d1: the host's own request at its ready village
+  [Fact] // the host's own request at its ready village
   public void HostGetsTwoSaddledMountsAtItsVillage() {
     ReadyVillage();
     Start(Town2);
@@ -114,7 +114,7 @@ public class AllyTests : WorldTest {
     Assert.Contains("Valhalla allied mount placed: site=0:100002 slot=1 prefab=Asksvin", Log);
   }
 
-  [Fact] // J75
+  [Fact]
   public void ReadyVillageIsASafeZone() {
     ReadyVillage();
     Start(Town2);

@@ -1,5 +1,5 @@
 // World-boss arenas: the Hel arena of realms 2..8 and the region-1 ground arena with its skull, the summons, the boss
-// fight and the death proof (JOBS J90-J96, J100-J103; issue 9 Hel arena and ground arena; issue 11 d6 and d10).
+// fight and the death proof.
 using System;
 using System.IO;
 using System.Linq;
@@ -11,7 +11,7 @@ public class ArenaTests : BossWorldTest {
   // Realm 4's second arena proposal (RealmHelArenaProposals); realm 4 has nine campaign camps, realm 2 only four.
   static readonly Vector3 HelAnchor = new Vector3(-64f, 0f, -13184f);
 
-  [Fact] // J93 J94 J90 J103; issue 9 (Hel arena); issue 11 d6 (inside probe ignores bodies) and d10 (ForArena walks a copy)
+  [Fact] // Hel arena; the inside probe ignores bodies and ForArena walks a copy
   public void HelArenaBuiltValidatedAndSummonedWithTheHostInside() {
     ClaimCamps(4);
     Approve(); Setting("ValhallaHelValidation.cfg", "Validation", "Enabled", "true");
@@ -29,7 +29,7 @@ public class ArenaTests : BossWorldTest {
       .Where(z => z.GetInt("vr_worldboss_arena_region") == 4).ToList();
     Assert.Equal(2713, parts.Count);
 
-    // J94: arena parts ignore hits.
+    // Arena parts ignore hits.
     WearNTear floor = UnityEngine.Object.FindObjectsByType<WearNTear>(FindObjectsSortMode.None)
       .First(w => w.GetComponent<ZNetView>().GetZDO().GetInt("vr_worldboss_arena_region") == 4);
     Hit(floor, 100000f); Run(0.1f);
@@ -38,7 +38,7 @@ public class ArenaTests : BossWorldTest {
     // Once validated, the arena is pinned for the realm whose camps are all taken.
     Assert.True(Until(() => Minimap.instance.m_pins.Any(p => p.m_name == "Boss finale: Hrafn, Custode delle Braci — Arena"), 30));
     Minimap.PinData pin = Minimap.instance.m_pins.Single(p => p.m_name == "Boss finale: Hrafn, Custode delle Braci — Arena");
-    // J90, d6: the host stands on the arena floor at the pin and summons from the journal; its own body is no obstacle.
+    // The host stands on the arena floor at the pin and summons from the journal; its own body is no obstacle.
     Teleport(pin.m_pos); Run(0.5f);
     Assert.Contains(JournalRows(), r => r.StartsWith("Boss finale: Hrafn, Custode delle Braci — Stato: Evocabile"));
     GUI.Press("Evoca il boss finale nella sua arena"); Run(1f);
@@ -46,27 +46,27 @@ public class ArenaTests : BossWorldTest {
     ZDO data = boss.GetComponent<ZNetView>().GetZDO();
     Assert.Equal((4, 2, "Troll"), (data.GetInt("vr_worldboss_region"), data.GetInt("vr_kind"), boss.name.Replace("(Clone)", "")));
     Assert.Contains(JournalRows(), r => r.StartsWith("Boss finale: Hrafn, Custode delle Braci — Stato: Già attivo"));
-    Assert.Contains("Realm finale appearance: region=4", Log); // J103
+    Assert.Contains("Realm finale appearance: region=4", Log);
 
-    // d6: the tether leaves a boss inside the arena where it is, though the host stands in its body.
+    // The tether leaves a boss inside the arena where it is, though the host stands in its body.
     Vector3 inside = boss.transform.position + new Vector3(-4f, 0f, 3f);
     boss.transform.position = inside; data.SetPosition(inside); Teleport(inside);
     Run(2.5f);
     Assert.True(Vector3.Distance(boss.transform.position, inside) < 0.5f, "tethered to " + boss.transform.position);
 
-    // J91 J92, a second boss: its death is held, proven and credited to realm 4's ledger.
+    // A second boss: its death is held, proven and credited to realm 4's ledger.
     for (int i = 0; i < 20 && boss && boss.GetHealth() > 0f; i++) { Hit(boss, 1e7f); Run(1.6f); }
     Assert.True(Until(() => !boss, 4));
     Assert.Contains("Boss finale: Hrafn, Custode delle Braci — Stato: Bloccato — Kill: 1", JournalRows());
 
-    // J94: parts loaded again (the host leaves and comes back) get their stored scale back.
+    // Parts loaded again (the host leaves and comes back) get their stored scale back.
     ZDO wide = parts.First(z => z.GetVec3(ZDOVars.s_scaleHash, Vector3.one) == new Vector3(50f, 2f, 50f));
     Teleport(HelAnchor + new Vector3(600f, 80f, 0f)); Run(0.5f);
     Assert.Null(ZNetScene.instance.FindInstance(wide.m_uid));
     Teleport(inside); Run(0.5f);
     Assert.Equal(new Vector3(50f, 2f, 50f), ZNetScene.instance.FindInstance(wide.m_uid).transform.localScale);
 
-    // d10: a stray object filed under row A is re-tagged to row P, whose part was removed. Walking the realm's
+    // A stray object filed under row A is re-tagged to row P, whose part was removed. Walking the realm's
     // index prunes it into a new row; the walk goes on over a copy and still finds every remaining part.
     ZDO a = parts[0], p = parts[1];
     ZDOMan.instance.DestroyZDO(p);
@@ -77,7 +77,7 @@ public class ArenaTests : BossWorldTest {
     Assert.Equal(2712, RealmHelArenaIndex.ForArena(4).Count());
   }
 
-  [Fact] // J93 branches: the validation switch is off by default; a peer that has not synced is not "ready". J94: as the
+  [Fact] // Branches: the validation switch is off by default; a peer that has not synced is not "ready". As the
   // example runs it, a dedicated server keeps the arena's zones loaded around a ready player and builds there.
   public void HelArenaWaitsForItsSwitchAndAReadyPeerThenADedicatedServerBuildsIt() {
     Approve();
@@ -102,7 +102,7 @@ public class ArenaTests : BossWorldTest {
     Assert.True(File.Exists(Path.Combine(Config, "ValhallaHelCatalog-" + World + ".bin")));
   }
 
-  [Fact] // J95 branches: selection alone builds nothing; a switch value that is not a Boolean turns both off
+  [Fact] // Branches: selection alone builds nothing; a switch value that is not a Boolean turns both off
   public void GroundArenaSelectionAloneBuildsNothingAndSwitchesAreChecked() {
     Approve(); GroundDeployment(false);
     Start(new Vector3(13500f, 90f, 0f));
@@ -125,7 +125,7 @@ public class ArenaTests : BossWorldTest {
 
   static int Minions(ZDO boss, string prefab) => Characters(z => z.GetZDOID("vr_soul_parent") == boss.m_uid).Count(c => c.name == prefab);
 
-  [Fact] // J95 J96 J100 J101 J102 J103 J92 J91; issue 9 (ground arena and its summon skull)
+  [Fact] // the ground arena and its summon skull
   public void GroundArenaBuiltItsSkullSummonsTheLichWhoseDeathIsHeldUntilProven() {
     ClaimCamps(1);
     Approve(); GroundDeployment(true);
@@ -135,7 +135,7 @@ public class ArenaTests : BossWorldTest {
     Assert.Contains("Complete = true", Cfg("ValhallaGroundArena-" + World + ".cfg"));
     Assert.Contains("persistentParts=36 expected=36", Cfg("Valhalla-groundarena-deployment-report.txt"));
 
-    // J96: "Evoca" on a skull works within 10 m of it only.
+    // "Evoca" on a skull works within 10 m of it only.
     ZDO skull = Zdos("giant_skull").First(z => z.GetInt("vr_groundarena") == 1);
     Vector3 inward = -RealmGroundFinalLayout.Offset((skull.GetInt("vr_groundarena_part") - 1) / 6).normalized;
     Teleport(skull.GetPosition() + inward * 20f + Vector3.up * 3f); Run(0.5f);
@@ -148,7 +148,7 @@ public class ArenaTests : BossWorldTest {
     Character lich = Characters(z => z.GetInt("vr_worldboss_role") == 1).Single();
     ZDO data = lich.GetComponent<ZNetView>().GetZDO();
     Assert.Equal(("VR_NecronnirLich(Clone)", 1, 2), (lich.name, data.GetInt("vr_worldboss_region"), data.GetInt("vr_kind")));
-    // J102: a custom boss is a boss for the HUD, its strength tripled once; J103: its region's look.
+    // A custom boss is a boss for the HUD, its strength tripled once, with its region's look.
     Assert.True(lich.IsBoss());
     Assert.Equal(1, data.GetInt("vr_all_boss_strength_3"));
     float max = lich.GetMaxHealth();
@@ -165,11 +165,11 @@ public class ArenaTests : BossWorldTest {
     // The world's damage-taken rate is lowered so the host lives through the fight.
     Game.m_localDamgeTakenRate = 0.01f;
     try {
-      // J101: a blow that takes the lich to 60 % (and ends the host's login protection) calls two forge legionaries (skeletons).
+      // A blow that takes the lich to 60 % (and ends the host's login protection) calls two forge legionaries (skeletons).
       Hit(lich, max * 0.45f);
       Assert.True(Until(() => Minions(data, "Skeleton(Clone)") == 2, 4));
 
-      // J100: 10 s after its summon the lich marks the host's spot with its ritual ring, then bursts there.
+      // 10 s after its summon the lich marks the host's spot with its ritual ring, then bursts there.
       float health = Me.GetHealth();
       Assert.True(Until(() => data.GetLong("vr_lich_cast_until") > 0, 15));
       Assert.Equal(Me.transform.position, data.GetVec3("vr_lich_cast_point", Vector3.zero));
@@ -182,8 +182,8 @@ public class ArenaTests : BossWorldTest {
       Assert.True(Until(() => Minions(data, "Wraith(Clone)") == 2, 4), "health " + lich.GetHealth() / max);
       Assert.Equal(0L, Characters(z => z.GetInt("vr_forge_preview") == 1).Single().GetComponent<ZNetView>().GetZDO().GetLong("vr_lich_cast_until"));
 
-      // J92: the lethal blow leaves the body in place, dead, until the server acknowledges the death proof;
-      // J91: then the kill is credited and realm 1's chapter starts over for everyone.
+      // The lethal blow leaves the body in place, dead, until the server acknowledges the death proof;
+      // then the kill is credited and realm 1's chapter starts over for everyone.
       for (int i = 0; i < 5 && lich.GetHealth() > 0f; i++) { if (i > 0) Run(1.6f); Hit(lich, max); }
       Run(0.1f);
       Assert.True(lich && lich.GetHealth() <= 0f);

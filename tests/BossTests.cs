@@ -1,5 +1,5 @@
-// World bosses, the forge altar boss and the finale (JOBS J89, J97-J99, J101-J106; issue 7 forge objective and altar
-// summon; issue 11 d3 finale results reach the host, d4 altar boss for a lone host), started as the plug-in starts them.
+// World bosses, the forge altar boss and the finale (forge objective and altar
+// summon; finale results reach the host, altar boss for a lone host), started as the plug-in starts them.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -65,7 +65,7 @@ public class BossTests : BossWorldTest {
     .Where(d => d.m_targetPeerID == Remote && d.m_methodName == rpc)
     .Select(d => new ZPackage(d.m_parameters.GetArray()).ReadPackage()).Where(p => p.ReadString() == kind).ToList();
 
-  [Fact] // J89: the ledger journal, the snapshots to ready players, the journal rows; a damaged journal fails closed
+  [Fact] // the ledger journal, the snapshots to ready players, the journal rows; a damaged journal fails closed
   public void WorldBossLedgerJournaledAndSentToReadyPlayers() {
     Start();
     Run(1f);
@@ -92,7 +92,7 @@ public class BossTests : BossWorldTest {
     Assert.Equal(new byte[] { 7, 7, 7 }, File.ReadAllBytes(journal));
   }
 
-  [Fact] // J97 J98 J99 J102; issue 7 (forge objective, altar summon); issue 11 d4 (the altar boss spawns for a lone host)
+  [Fact] // forge objective, altar summon; the altar boss spawns for a lone host
   public void ForgePillarsFallTheAltarSummonsTheCustodeForALoneHost() {
     // A region-1 hostile camp of this world on rough ground (Fortezza Altgeir): the host walks up to it and skips the intro.
     Start(new Vector3(12536f, 90f, -1235f)); Input.Press(KeyCode.Escape);
@@ -102,7 +102,7 @@ public class BossTests : BossWorldTest {
     ZDO data = core.GetZDO(); int camp = data.GetInt("vr_outpost");
     Vector3 origin = data.GetVec3("vr_forge_origin", Vector3.zero); Quaternion yaw = Quaternion.Euler(0f, data.GetFloat("vr_forge_yaw"), 0f);
     string Label() => core.GetComponent<CraftingStation>().m_name;
-    // J97: the court's ground plan (rough ground: terrain heights, no paved base), the forge bench on it, the
+    // The court's ground plan (rough ground: terrain heights, no paved base), the forge bench on it, the
     // decorations, lights and altar skull.
     Assert.Equal(1, data.GetInt("vr_forge_ground_layout"));
     Assert.True(data.GetFloat("vr_forge_ground_24") < 0f); // the gate sits 4.5 m lower
@@ -112,7 +112,7 @@ public class BossTests : BossWorldTest {
     Assert.Equal(2, art.GetComponentsInChildren<Light>().Length);
     Assert.DoesNotContain(art.GetComponentsInChildren<LineRenderer>(), l => l.name == "Canale delle anime"); // paved courts only
     Assert.NotNull(art.GetComponentInChildren<RealmForgeAltar>());
-    // J98: eight pillars guard the altar boss; the seals are retired.
+    // Eight pillars guard the altar boss; the seals are retired.
     Assert.Equal((7, 0xFFFF00, 0), (data.GetInt("vr_forge_version"), data.GetInt("vr_forge_targets"), data.GetInt("vr_forge_boss_stage")));
     Assert.Equal("Pilastri: 8 | Boss protetto dai pilastri", Label());
     var marble = UnityEngine.Object.FindObjectsByType<WearNTear>(FindObjectsSortMode.None)
@@ -137,10 +137,10 @@ public class BossTests : BossWorldTest {
     Character boss = Characters(z => z.GetInt("vr_forge_boss_for") == camp).Single();
     ZDO bossData = boss.GetComponent<ZNetView>().GetZDO();
     Assert.Equal(("Custode dell'Ossario", 6, ZNet.GetUID()), (bossData.GetString("vr_name"), bossData.GetInt("vr_kind"), bossData.GetOwner()));
-    Assert.True(boss.IsBoss()); // J102
+    Assert.True(boss.IsBoss());
     Assert.True(Until(() => Label() == "Pilastri: 0 | Sconfiggi il Custode nella corte", 5));
     Assert.True(Until(() => !altar, 1)); // the altar skull shows while no boss was summoned
-    // J99: the Custode's swing hits those within 8 m, poison included.
+    // The Custode's swing hits those within 8 m, poison included.
     Teleport(boss.transform.position + new Vector3(0f, 1f, 3f)); Hit(boss, 1000f);
     Assert.True(Await("Custode native impact AoE: id=" + bossData.m_uid + " radius=8 targets=1", 15));
     Assert.NotNull(Me.GetSEMan().GetStatusEffect(SEMan.s_statusEffectPoison));
@@ -167,12 +167,12 @@ public class BossTests : BossWorldTest {
   }
   static void Kill(Character c) { for (int i = 0; i < 20 && c && !c.IsDead(); i++) { Hit(c, 1e6f); ValhallaExample.Host.Run(1.6f); } }
 
-  [Fact] // J104 J105 J106 J103; issue 11 d3 (the result of a judgment reaches the host at once)
+  [Fact] // the result of a judgment reaches the host at once
   public void FinaleChampionsChallengedDefeatedAndRewarded() {
     EightRunes();
     Start(Sanctuary() + new Vector3(6f, 40f, 6f));
     Run(3.5f);
-    // J104: the host's status poll fills the menu; J105: the challenge spawns Eir at the arena.
+    // The host's status poll fills the menu; the challenge spawns Eir at the arena.
     Type("vr_finale"); Run(0.2f);
     Assert.Contains("[Prossima] Eir, Ala delle Brine", GUI.Drawn);
     Character eir = Challenge(1);
@@ -185,7 +185,7 @@ public class BossTests : BossWorldTest {
     // Reinforcements at 65 %.
     Hit(eir, 0.45f * eir.GetMaxHealth());
     Assert.True(Until(() => Characters(z => z.GetString("vr_name") == "Einherjar del Giudizio").Count == 2, 3));
-    // J106, d3: the judgment is saved and the host is told at once.
+    // The judgment is saved and the host is told at once.
     Kill(eir);
     Assert.True(Await("Valchiria sconfitta: 1/3. Il prossimo giudizio attende al santuario.", 0.5f));
     Assert.Contains("Defeated = 1", Cfg("ValhallaFinale-" + World + ".cfg"));
@@ -199,7 +199,7 @@ public class BossTests : BossWorldTest {
     Character odin = Challenge(4);
     Assert.Equal("Odino, Padre di Tutti", odin.GetComponent<ZNetView>().GetZDO().GetString("vr_name"));
     Run(0.5f);
-    Assert.NotNull(odin.GetComponent<RealmFinaleLook>()); // J103
+    Assert.NotNull(odin.GetComponent<RealmFinaleLook>());
     Kill(odin);
     Assert.True(Await("Odino e stato sconfitto. Il giudizio di Valhalla e compiuto!", 0.5f));
     Type("vr_finale"); Run(0.2f);
@@ -213,7 +213,7 @@ public class BossTests : BossWorldTest {
     Assert.Contains("Ricompensa del giudizio gia riscossa.", Log);
   }
 
-  [Fact] // J105 refusals: away from the sanctuary, without the eight runes; vr_finale outside Valhalla's land opens nothing
+  [Fact] // Refusals: away from the sanctuary, without the eight runes; vr_finale outside Valhalla's land opens nothing
   public void FinaleChallengeRefusedAwayFromTheSanctuaryOrWithoutRunes() {
     Start(Sanctuary() + new Vector3(0f, 40f, 300f));
     Run(3.5f);

@@ -1,5 +1,5 @@
-// Camps, outposts, captures, rotation, renewal and the placement audit (JOBS J56-J62, J68-J71; issue 7 camp objectives,
-// issue 8 blueprints and native camps, issue 11 d1 for outposts), started as the plug-in starts them.
+// Camps, outposts, captures, rotation, renewal and the placement audit (camp objectives,
+// blueprints and native camps, the host's own outpost requests), started as the plug-in starts them.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -66,7 +66,7 @@ public partial class CampTests : WorldTest {
     Setting("ValhallaPlacementApproval.cfg", "Approval", "InventorySha256", sha);
   }
 
-  [Fact] // J56-J60, issue 8 (allied camp), issue 11 d1 (the host's own camp request)
+  [Fact] // allied camp, the host's own camp request
   public void AlliedCampIsPinnedGrantedBuiltAndCommittedForTheHost() {
     Start(Allied + new Vector3(0f, 5f, -13f));
     Assert.True(Await("Valhalla outpost committed: Skuggir Yggdrasils allied=True objects=", 60));
@@ -82,12 +82,12 @@ public partial class CampTests : WorldTest {
     Assert.Equal(3, scouts.Count);
     Assert.All(scouts, v => Assert.Equal(4, v.GetZDO().GetInt("vr_kind", 0)));
     Assert.Empty(camp.Where(v => v.GetZDO().GetInt("vr_campcore", 0) == 1)); // allied camps have no command core
-    Assert.All(camp.Select(v => v.GetComponent<WearNTear>()).Where(w => w), w => Assert.True(w.m_snowDamageImmune && !w.m_noRoofWear)); // J66: protected camp pieces
+    Assert.All(camp.Select(v => v.GetComponent<WearNTear>()).Where(w => w), w => Assert.True(w.m_snowDamageImmune && !w.m_noRoofWear)); // protected camp pieces
     string file = "ValhallaOutposts-" + World + ".cfg";
     Assert.Equal("true", Cfg(file, "Sites", "0_1"));
     Assert.Equal("true", Cfg(file, "BestBlueprint2", "0_1"));
     Assert.Equal(AlliedKey.ToString(), Cfg(file, "CampGeneration", "0_1"));
-    // issue 27: the world save keeps the camp: after a restart its pieces and tags are there again, and it is not rebuilt.
+    // The world save keeps the camp: after a restart its pieces and tags are there again, and it is not rebuilt.
     ValhallaExample.Host.Stop(); Start(Allied + new Vector3(0f, 5f, -13f)); Run(3f);
     var again = Tagged("vr_outpost", AlliedKey);
     Assert.Equal(camp.Count, again.Count);
@@ -95,8 +95,8 @@ public partial class CampTests : WorldTest {
     Assert.Equal(1, Count("Valhalla outpost committed: Skuggir Yggdrasils"));
   }
 
-  [Fact] // J57-J59 hostile, J61, J62; issue 7: guards counted down, core unlocked, break captures, core re-attached;
-  // issue 25: the host counts in the party (with four peers beside it, five players get 8 guards) and shares the capture
+  [Fact] // Hostile camp: guards counted down, core unlocked, break captures, core re-attached;
+  // the host counts in the party (with four peers beside it, five players get 8 guards) and shares the capture
   public void HostileCampCountsItsGuardsDownAndBreakingTheUnlockedCoreCapturesIt() {
     Start(Hostile + new Vector3(5f, 8f, 5f));
     for (long uid = 1; uid <= 4; uid++) ZNet.instance.m_peers.Add(new ZNetPeer(Remote + uid, "peer" + uid) { m_refPos = Me.transform.position });
@@ -142,7 +142,7 @@ public partial class CampTests : WorldTest {
     Assert.DoesNotContain("Ostili: Fortezza Jotunheim", Pins); // a captured camp is no longer marked
   }
 
-  [Fact] // J58 (ocean branch), issue 8: a native ocean camp is built as a platform through the same grant and ack
+  [Fact] // Ocean branch: a native ocean camp is built as a platform through the same grant and ack
   public void NativeOceanCampIsBuiltAsAPlatform() {
     Start(new Vector3(191f, 36f, 2832f));
     Assert.True(Await("Valhalla outpost committed: Piattaforma alleato - Ocean - Rúnar á Berki allied=True objects=108", 60));
@@ -156,7 +156,7 @@ public partial class CampTests : WorldTest {
     Assert.Equal("true", Cfg("ValhallaOutposts-" + World + ".cfg", "Sites", "-100000_4"));
   }
 
-  [Fact] // J57 and J64 rules: a ready peer near the site gets one grant; distance, an open permit, a wrong token and the cooldown after an empty ack refuse
+  [Fact] // Rules: a ready peer near the site gets one grant; distance, an open permit, a wrong token and the cooldown after an empty ack refuse
   public void RemoteRequestsAreGrantedOnceNearTheSiteAndAnEmptyAckHoldsTheCamp() {
     Start();
     ZDO remote = JoinRemote(Allied + new Vector3(0f, 0f, -20f));
@@ -188,7 +188,7 @@ public partial class CampTests : WorldTest {
     Assert.DoesNotContain("Valhalla outposts: ", Log); Assert.DoesNotContain("Valhalla settlements: System", Log);
   }
 
-  [Fact] // J68: the journal keeps the planner seed and the quest sites, and answers a client's sync with its state
+  [Fact] // the journal keeps the planner seed and the quest sites, and answers a client's sync with its state
   public void RotationJournalKeepsThePlannerAndAnswersAClient() {
     Setting("ValhallaCampRotation-" + World + ".cfg", "Planner", "RandomSeed", "424242");
     Start();
@@ -209,7 +209,7 @@ public partial class CampTests : WorldTest {
     Assert.True(state.ReadInt() >= 5);
   }
 
-  [Fact] // J69 (with J71): the requested player's login brings Odin's Fury, and realm 1's village moves at least 350 m within its realm
+  [Fact] // the requested player's login brings Odin's Fury, and realm 1's village moves at least 350 m within its realm
   public void OdinsFuryForTheRequestedPlayerRelocatesTheFirstVillage() {
     Approve("x,z,radius,reason,prefab\n5000,5000,50,protected\n");
     Setting("ValhallaCampRotation-" + World + ".cfg", "Odin", "RequestedPlayerName", "Viking");
@@ -230,7 +230,7 @@ public partial class CampTests : WorldTest {
     Assert.Equal("false", Cfg(file, "Odin", "QueueNeeded"));
   }
 
-  [Fact] // J71, issue 8 (the audit measures the blueprints): answers once the approved inventory and the index are ready
+  [Fact] // the audit measures the blueprints and answers once the approved inventory and the index are ready
   public void PlacementAuditAnswersFromTheApprovedInventory() {
     Approve("x,z,radius,reason,prefab\n3000,-5000,50,protected\n3300,-5000,50,natural-geometry\n");
     Start();
@@ -249,7 +249,7 @@ public partial class CampTests : WorldTest {
     Assert.False(clear(World, 20, free, false, false)); // no realm 20
   }
 
-  [Fact] // J70: refused until the plans are ready, then preview and apply with a verified backup; a second apply is refused, an unknown mode ignored
+  [Fact] // refused until the plans are ready, then preview and apply with a verified backup; a second apply is refused, an unknown mode ignored
   public void LegacyCampRenewalPreviewsAndAppliesAfterAVerifiedBackup() {
     Start();
     Type("vr_replace_camps bogus");

@@ -1,4 +1,4 @@
-// Combat, armour, potions, respawn and death (jobs J107-J115): the plug-in started as BepInEx does, the player's input through the game.
+// Combat, armour, potions, respawn and death: the plug-in started as BepInEx does, the player's input through the game.
 using UnityEngine;
 using ValhallaExample;
 using Xunit;
@@ -203,7 +203,7 @@ public class CombatTests : WorldTest {
     Assert.Contains(arrows, Me.GetInventory().GetAllItems());
   }
 
-  [Fact] // J112: a plate wearer short of stamina pays the rest of a club's swing from eitr
+  [Fact] // a plate wearer short of stamina pays the rest of a club's swing from eitr
   public void PlateSwingPaysTheMissingStaminaFromEitr() {
     Begin();
     Give("HelmetIron"); Give("ArmorIronChest"); Give("ArmorIronLegs"); Give("Club");

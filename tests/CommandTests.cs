@@ -1,4 +1,4 @@
-// The vr_* console commands (jobs J14-J30), typed into the game's console behind its gates, and the console's own handling of a line.
+// The vr_* console commands, typed into the game's console behind its gates, and the console's own handling of a line.
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -18,7 +18,7 @@ public class CommandTests : WorldTest {
   void StartAs(string name, bool menu = false) => Host.Start(new HostOptions { ConfigPath = Config, PlayerName = name, MainMenu = menu });
   static ZDO Place(string prefab, Vector3 at) => Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity).GetComponent<ZNetView>().GetZDO();
 
-  [Fact] // issue 12 console checks; J17 vr_tracks, J19 vr_gates, J25 vr_models
+  [Fact] // console checks; vr_tracks, vr_gates, vr_models
   public void ConsoleRunsLinesAndListsTracksGatesAndModels() {
     Start();
     int before = Console.instance.m_chatBuffer.Count;
@@ -43,7 +43,7 @@ public class CommandTests : WorldTest {
     Assert.DoesNotContain("Draugr character=", Log);
   }
 
-  [Fact] // J14
+  [Fact]
   public void QuestsTogglesTheRuneJournalOnTheLargeMap() {
     Start();
     Type("vr_quests");
@@ -54,7 +54,7 @@ public class CommandTests : WorldTest {
     Assert.DoesNotContain("Le Otto Rune - Il Giudizio di Odino", GUI.Drawn);
   }
 
-  [Fact] // J15
+  [Fact]
   public void EventAndBossNeedTheRealmYouStandIn() {
     Start(Realm1);
     Assert.True(Await("EVENT SCHEDULE", 10));
@@ -67,7 +67,7 @@ public class CommandTests : WorldTest {
     Assert.True(Await("Encounter spawn acknowledged peer=", 3));
   }
 
-  [Fact] // J16
+  [Fact]
   public void MusicEventStartsARaidOnTheChosenTrack() {
     Start();
     Assert.True(Await("EVENT SCHEDULE", 10));
@@ -77,7 +77,7 @@ public class CommandTests : WorldTest {
     Assert.True(Await("Valhalla raid started: valhalla_raid_5 ", 3));
   }
 
-  [Fact] // J18
+  [Fact]
   public void CampsListsTheFiveCampsOfTheCurrentOrGivenRealm() {
     Start(Realm3);
     Assert.True(Await("quest camp plan: region=3", 20));
@@ -87,7 +87,7 @@ public class CommandTests : WorldTest {
     Assert.Equal(5, Lines(@"\| goto "));
   }
 
-  [Fact] // J20
+  [Fact]
   public void ArmorReportsPiecesCapeAndClassStats() {
     Start();
     Type("vr_armor");
@@ -101,7 +101,7 @@ public class CommandTests : WorldTest {
     Assert.Contains("Armatura 1/3; mantello True.", Log);
   }
 
-  [Fact] // J21 vr_finale; J27 vr_previewboss (and vr_previewsea refused on land)
+  [Fact] // vr_finale; vr_previewboss (and vr_previewsea refused on land)
   public void FinaleAndBossPreviewInTheSanctuary() {
     Setting("ValhallaDiagnostics.cfg", "Preview", "CinemaMenu", "true");
     Start(Sanctuary);
@@ -121,7 +121,7 @@ public class CommandTests : WorldTest {
     Assert.Empty(Tagged("vr_finale_preview"));
   }
 
-  [Fact] // J27 vr_previewsea
+  [Fact] // vr_previewsea
   public void SeaPreviewSpawnsAMarineCreatureInOpenSea() {
     Setting("ValhallaDiagnostics.cfg", "Preview", "CinemaMenu", "true");
     Start(new Vector3(11200, 30, -3000));
@@ -133,7 +133,7 @@ public class CommandTests : WorldTest {
     Assert.Equal(1, creature.GetInt("vr_finale_preview"));
   }
 
-  [Fact] // J22
+  [Fact]
   public void IntroReplaysTheLoginCinematic() {
     Start();
     Assert.True(Await("login cinematic started", 15));
@@ -145,7 +145,7 @@ public class CommandTests : WorldTest {
     Assert.Equal(2, Lines("login cinematic started"));
   }
 
-  [Fact] // J23
+  [Fact]
   public void ReplaceCampsBacksUpPreviewsAndRemovesLegacyCamps() {
     Start();
     Type("vr_replace_camps backup");
@@ -161,7 +161,7 @@ public class CommandTests : WorldTest {
     Type("vr_replace_camps");
     Assert.True(Await("Valhalla camp renewal PREVIEW: cohorts=2 removableObjects=2 protectedCohorts=1 occupiedDeferred=0", 2));
     Assert.NotNull(ZDOMan.instance.GetZDO(legacy.m_uid));
-    // Archives are named by the wall-clock second; a second one in the same second throws (GAPS d9).
+    // Archives are named by the wall-clock second; a second one in the same second throws.
     while (File.Exists(Path.Combine(folder, "before-renewal-" + System.DateTime.UtcNow.ToString("yyyyMMdd-HHmmss") + ".zip"))) System.Threading.Thread.Sleep(20);
     Type("vr_replace_camps apply");
     Assert.True(Await("Valhalla camp renewal COMPLETE: removed=2", 5));
@@ -174,7 +174,7 @@ public class CommandTests : WorldTest {
     Assert.True(Await("migration already completed", 2));
   }
 
-  [Fact] // J24 vr_films; vr_gates, vr_models and vr_armor outside a world
+  [Fact] // vr_films; vr_gates, vr_models and vr_armor outside a world
   public void FilmsListAndPlayOnlyFromTheMainMenu() {
     Setting("ValhallaDiagnostics.cfg", "Preview", "CinemaMenu", "true");
     StartAs("Viking", menu: true);
@@ -196,7 +196,7 @@ public class CommandTests : WorldTest {
     Assert.Contains("Usa l'anteprima dei filmati dal menu principale.", Log);
   }
 
-  [Fact] // J26 vr_previewraid, vr_previewlich; J28 vr_clearraidpreview, vr_clearpreviews
+  [Fact] // vr_previewraid, vr_previewlich; vr_clearraidpreview, vr_clearpreviews
   public void RaidAndLichPreviewsOneAtATimeAndClear() {
     Start(Realm1);
     Type("devcommands");
@@ -227,7 +227,7 @@ public class CommandTests : WorldTest {
     Assert.Empty(Tagged("vr_finale_preview"));
   }
 
-  [Fact] // J29 vr_review; J30 vr_cleanupqa
+  [Fact] // vr_review; vr_cleanupqa
   public void QaReviewAndSupplyCleanup() {
     Setting("ValhallaDiagnostics.cfg", "Preview", "CinemaMenu", "true");
     StartAs("ValhallaQA");

@@ -1,4 +1,4 @@
-// The poison sea of realm 1 (JOBS.md J84-J88): the layout, the hazard, the poisoned water and the map.
+// The poison sea of realm 1: the layout, the hazard, the poisoned water and the map.
 using System.IO;
 using System.Linq;
 using NecronnirPoison;
@@ -20,7 +20,7 @@ public class PoisonSeaTests : WorldTest {
   }
   Character Spawn(string prefab, float x, float z, float y) => Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), new Vector3(x, y, z), Quaternion.identity).GetComponent<Character>();
 
-  [Fact] // J84
+  [Fact]
   public void WadingPlayerIsPoisonedAndTheWaterTurnsGreen() {
     Start(Town);
     Run(0.5f);
@@ -32,7 +32,7 @@ public class PoisonSeaTests : WorldTest {
     Assert.Equal("Necronnir native poison ocean (private)", water.name);
   }
 
-  [Fact] // J85
+  [Fact]
   public void MonstersInAPoisonBasinArePoisoned() {
     Start(Town);
     Character dry = Spawn("Draugr", Town.x + 6, Town.z, 52);
@@ -53,7 +53,7 @@ public class PoisonSeaTests : WorldTest {
     Assert.Equal(basin.Surface, liquid.GetWaterSurface(new Vector3(basin.X, 0f, basin.Z)), 3);
   }
 
-  [Fact] // J85, issue 26: a zone loaded before the layout exists is built again on the basin's ground
+  [Fact] // a zone loaded before the layout exists is built again on the basin's ground
   public void LoadedZonesAreRebuiltOnTheBasinGround() {
     Setting("ValhallaCampRotation--750880413.cfg", "Planner", "RandomSeed", "424242");
     var at = new Vector3(11412, 80, 168);                                 // a basin's centre in this planner's layout
@@ -66,7 +66,7 @@ public class PoisonSeaTests : WorldTest {
     Assert.True(ground < RealmPoisonSea.BaseHeight(at.x, at.z) - 6f);
   }
 
-  [Fact] // J86
+  [Fact]
   public void RenegadeRanksOfRealmOneHitWithPoisonAndWearAGreenAura() {
     Start(Town);
     Type("devcommands");
@@ -88,7 +88,7 @@ public class PoisonSeaTests : WorldTest {
     Assert.Equal(0f, hit.m_damage.m_fire);
   }
 
-  [Fact] // J87
+  [Fact]
   public void PoisonWaterIsPaintedOnTheMap() {
     Start(Town);
     Assert.True(Await("Necronnir poison map overlay: ", 60));
@@ -101,7 +101,7 @@ public class PoisonSeaTests : WorldTest {
       Assert.Equal("Rinnegati poison water", image.transform.GetChild(0).name);
   }
 
-  [Fact] // J88
+  [Fact]
   public void PoisonBasinsAreAHazardForSpawnsAndRespawns() {
     File.WriteAllText(Path.Combine(Config, "ValhallaPoisonSea--750880413.txt"), "not a layout");
     Start(Town);

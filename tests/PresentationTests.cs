@@ -1,5 +1,5 @@
-// Music, presentation, atmosphere, intro, guidance, diagnostics, landscape maintenance and the build HUD (JOBS.md J116-J127;
-// issue 11 d1 for landmarks and snow reports).
+// Music, presentation, atmosphere, intro, guidance, diagnostics, landscape maintenance and the build HUD, including
+// the host's landmarks and snow reports.
 using System;
 using System.IO;
 using System.Linq;
@@ -29,7 +29,7 @@ public class PresentationTests : WorldTest {
   static ZDO Place(string prefab, Vector3 at) => UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity).GetComponent<ZNetView>().GetZDO();
   int Lines(string text) => Log.Split('\n').Count(l => l.Contains(text));
 
-  [Fact] // J116
+  [Fact]
   public void LocalSoundtrackPlaysTheZoneFileAndMutesTheGame() {
     Quiet(); Song("zone_01.wav", 8);
     Start();                                                             // the spawn: meadows of the original world, theme 1
@@ -43,7 +43,7 @@ public class PresentationTests : WorldTest {
     Assert.True(MusicMan.instance.m_musicSource.mute);                   // the game's own songs stay silent in the world
   }
 
-  [Fact] // J116 second input and rules: another folder, a realm's own zone file, the switch re-read every 5 s
+  [Fact] // Second input and rules: another folder, a realm's own zone file, the switch re-read every 5 s
   public void SoundtrackFromAnotherFolderFollowsTheRealmOnceSwitchedOn() {
     string folder = Path.Combine(Config, "..", "Songs");
     Quiet(); Song("zone_03.wav", 30, folder);
@@ -61,7 +61,7 @@ public class PresentationTests : WorldTest {
     Assert.True(MusicMan.instance.m_musicSource.mute);
   }
 
-  [Fact] // J117: the F9 panel; the albums found locally go out with the sync, so a raid plays its slice of the album
+  [Fact] // the F9 panel; the albums found locally go out with the sync, so a raid plays its slice of the album
   public void MusicPanelAndEventMusicFromTheLocalAlbums() {
     Quiet(); foreach (string album in new[] { "vikings", "ragnarok", "darkpower" }) Song(album + ".wav", 3600);
     Start();
@@ -79,7 +79,7 @@ public class PresentationTests : WorldTest {
     Assert.InRange(Playing.time, 2441f, 2444f);                          // in step with the raid clock
   }
 
-  [Fact] // J117 custode selector: the nearest living forge boss within 220 m plays its battle track
+  [Fact] // Custode selector: the nearest living forge boss within 220 m plays its battle track
   public void ForgeBossNearbyPlaysItsBattleTrack() {
     Quiet(); Song("battle_05.wav", 200);
     Start();
@@ -93,7 +93,7 @@ public class PresentationTests : WorldTest {
     Assert.Null(Playing);
   }
 
-  [Fact] // J118
+  [Fact]
   public void JoinThemeGreetsTheConfiguredAccount() {
     Quiet(); Song("pegasus.wav", 100);
     Setting("ValhallaJoinTheme.cfg", "Pelbedor", "SteamID", "76561198000000042");
@@ -123,7 +123,7 @@ public class PresentationTests : WorldTest {
     ZRoutedRpc.instance.ReceiveFromPeer(uid, "Valhalla_Content_v5", sync);
   }
 
-  [Fact] // J119
+  [Fact]
   public void LoginCinematicOrbitsOnceForThisCharacterAndWorld() {
     Start();
     Assert.True(Await("Valhalla login cinematic started", 10));
@@ -144,7 +144,7 @@ public class PresentationTests : WorldTest {
     Assert.Equal(1, Lines("Valhalla login cinematic started"));
   }
 
-  [Fact] // J119 rule: for another character the cinematic is due, but a hostile within 35 m cancels it for good (still marked viewed)
+  [Fact] // Rule: for another character the cinematic is due, but a hostile within 35 m cancels it for good (still marked viewed)
   public void LoginCinematicIsCancelledByAHostileNearby() {
     Host.Start(new HostOptions { ConfigPath = Config, PlayerId = 1002 });
     Place("Draugr", Me.transform.position + new Vector3(20, 0, 0)).Set("vr_kind", 1);
@@ -153,7 +153,7 @@ public class PresentationTests : WorldTest {
     Assert.Contains(World + "_1002 = true", Cfg("ValhallaIntro.cfg"));
   }
 
-  [Fact] // J120
+  [Fact]
   public void HuginTellsEachRealmOnce() {
     Quiet(); Start();
     Run(3.1f);
@@ -173,7 +173,7 @@ public class PresentationTests : WorldTest {
   static Color Block(Renderer r, int index = -1) { var b = new MaterialPropertyBlock(); r.GetPropertyBlock(b, index); return b.GetColor("_Color"); }
   static void Near(Color expected, Color actual) { Assert.Equal(expected.r, actual.r, 3); Assert.Equal(expected.g, actual.g, 3); Assert.Equal(expected.b, actual.b, 3); }
 
-  [Fact] // J121: the realm's water palette and its enemies' tint
+  [Fact] // the realm's water palette and its enemies' tint
   public void RealmWaterAndEnemiesTakeTheRealmsColours() {
     Quiet(); Start(Harbour3);
     Run(2.1f);
@@ -189,7 +189,7 @@ public class PresentationTests : WorldTest {
     Assert.Equal(new Color(0, 0, 0, 0), Block(water));
   }
 
-  [Fact] // J121 second input: Odin's wrath brings a local storm of bolts for 900 s; the water palette switched off
+  [Fact] // Second input: Odin's wrath brings a local storm of bolts for 900 s; the water palette switched off
   public void OdinsWrathStormAndNoWaterPalette() {
     Setting("ValhallaCampRotation-" + World + ".cfg", "Odin", "RequestedPlayerName", "Viking"); // his login brings the wrath
     Setting("ValhallaVisuals.cfg", "Presentation", "RegionalOcean", "false");
@@ -204,7 +204,7 @@ public class PresentationTests : WorldTest {
     Assert.Equal(new Color(0, 0, 0, 0), Block(water));
   }
 
-  [Fact] // J122; issue 11 d1: the host within 175 m of a ready town gets its landmarks
+  [Fact] // the host within 175 m of a ready town gets its landmarks
   public void HostNearAReadyTownGetsItsLandmarks() {
     Quiet(); Start(Town1);
     Assert.True(Await("Valhalla cinematic atmosphere committed: realm=1 pieces=8", 30));
@@ -216,7 +216,7 @@ public class PresentationTests : WorldTest {
     Assert.Equal(1, parts.Count(v => v.GetZDO().GetInt("vr_acomplete") == 1));
   }
 
-  [Fact] // J123; issue 11 d1: the host in a region-2 blizzard reports it, the server keeps it, the ground whitens
+  [Fact] // the host in a region-2 blizzard reports it, the server keeps it, the ground whitens
   public void BlizzardAroundTheHostIsKeptAndWhitensTheGround() {
     Quiet(); Start(new Vector3(441, 100, 13696));                        // realm 2's town
     Mesh ground = Heightmap.FindHeightmap(Me.transform.position).GetComponent<MeshFilter>().sharedMesh;
@@ -233,7 +233,7 @@ public class PresentationTests : WorldTest {
     Assert.True(ground.colors32.Zip(bare, (now, was) => now.b > was.b).Any(whiter => whiter)); // tinted towards the snow colour
   }
 
-  [Fact] // J124
+  [Fact]
   public void RealmOneIsThemedGreenAtEveningWithItsOwnNatives() {
     Quiet(); Start(Town1);
     Run(3.1f);
@@ -255,7 +255,7 @@ public class PresentationTests : WorldTest {
     Assert.True(day >= 0.55f || day <= 0.14f, "evening " + day);
   }
 
-  [Fact] // J125: the film picker in the main menu, the console button in the world, the 30 s performance line
+  [Fact] // the film picker in the main menu, the console button in the world, the 30 s performance line
   public void DiagnosticsMenuPickerConsoleButtonAndPerformance() {
     Host.Start(new HostOptions { ConfigPath = Config, MainMenu = true });  // diagnostics off: the game's startup film, no picker
     Assert.Contains("Cinematic playing: $cinematic_intro", Log);
@@ -285,7 +285,7 @@ public class PresentationTests : WorldTest {
     File.WriteAllText(file, "[Maintenance]\nRequested = true\nApply = " + (apply ? "true" : "false") + "\n");
   }
 
-  [Fact] // J126: on an empty server, natural scenery follows the terrain plan
+  [Fact] // on an empty server, natural scenery follows the terrain plan
   public void LandscapeMaintenanceMovesSceneryOnAnEmptyServer() {
     Host.Start(new HostOptions { ConfigPath = Config, Position = Slope, Dedicated = true });
     ZDO drowned = Tree(Channel), sliding = Tree(Slope);
@@ -304,7 +304,7 @@ public class PresentationTests : WorldTest {
     Assert.Contains("Requested = false", Cfg("ValhallaLandscapeMaintenance.cfg"));
   }
 
-  [Fact] // J126 second input and rules: a player's piece in a changed footprint refuses the change; read-only reports only
+  [Fact] // Second input and rules: a player's piece in a changed footprint refuses the change; read-only reports only
   public void LandscapeMaintenanceRefusesOverPlayerPiecesAndReportsReadOnly() {
     Host.Start(new HostOptions { ConfigPath = Config, Position = Slope, Dedicated = true });
     ZDO sliding = Tree(Slope), hut = Place("Wood", Slope + new Vector3(8, 40, 0));
@@ -319,7 +319,7 @@ public class PresentationTests : WorldTest {
     Assert.Equal(before, sliding.GetPosition());
   }
 
-  [Fact] // J127
+  [Fact]
   public void BuildHudGrowsRowsForLongRecipes() {
     Quiet(); Start();
     Hud hud = Hud.instance;

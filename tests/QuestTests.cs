@@ -1,4 +1,4 @@
-// Quests and journal (J31-J42): the rune journal, zone banner, handshake, progress, kill credit, runes, claims, camp credit,
+// Quests and journal: the rune journal, zone banner, handshake, progress, kill credit, runes, claims, camp credit,
 // inventory rune panel, quest camp plan and campaign text, each started the way the plug-in is.
 using System;
 using System.Collections.Generic;
@@ -52,7 +52,7 @@ public class QuestTests : WorldTest {
     .Select(d => { ZPackage p = new ZPackage(d.m_parameters.GetArray()).ReadPackage(); return (p.ReadString(), p); }).ToList();
   static List<string> SentTo(long uid) => Packets(uid).Select(p => p.kind).ToList();
 
-  // J31: F7, vr_quests, the map opening and a villager's "Diario del regno" show the journal; game input is held while it is open.
+  // F7, vr_quests, the map opening and a villager's "Diario del regno" show the journal; game input is held while it is open.
   [Fact]
   public void JournalOpensWithF7TheConsoleAndTheMapAndHoldsGameInput() {
     StartReady();
@@ -89,7 +89,7 @@ public class QuestTests : WorldTest {
     Assert.Contains("[Center] Gli alberi ricordano il nome del traditore.", Log);
   }
 
-  // J32: entering a realm or a sea shows its banner, at most one every 4 s; a zone crossed meanwhile is not shown later.
+  // Entering a realm or a sea shows its banner, at most one every 4 s; a zone crossed meanwhile is not shown later.
   [Fact]
   public void ZoneBannerNamesTheRealmOrSeaAtMostEveryFourSeconds() {
     Start(In(3));
@@ -103,7 +103,7 @@ public class QuestTests : WorldTest {
     Assert.Contains("[Biome] Mare dei Rinnegati", Log);
   }
 
-  // J33: with the four companion mods the host syncs with 975 and is ready; a peer on another protocol above 900 gets
+  // With the four companion mods the host syncs with 975 and is ready; a peer on another protocol above 900 gets
   // the upgrade notice once and is dropped after 300 s; 975 makes a peer ready and sends it the login recovery.
   [Fact]
   public void HandshakeReadiesProtocol975AndDropsOtherVersionsAfterFiveMinutes() {
@@ -121,7 +121,7 @@ public class QuestTests : WorldTest {
     Assert.Contains(Packets(5001), p => p.kind == "notice" && p.rest.ReadString().StartsWith("Aggiornamento richiesto"));
   }
 
-  // J33 (second input): without one companion mod the host itself sends 920 and gets the upgrade notice, not readiness.
+  // Second input: without one companion mod the host itself sends 920 and gets the upgrade notice, not readiness.
   [Fact]
   public void HostWithoutACompanionModIsNotReady() {
     Start();
@@ -131,7 +131,7 @@ public class QuestTests : WorldTest {
     Assert.DoesNotContain("EVENT SCHEDULE", Log);
   }
 
-  // J34: stored counters are loaded per character (the old 18-value layout migrated) and synced to a ready peer.
+  // Stored counters are loaded per character (the old 18-value layout migrated) and synced to a ready peer.
   [Fact]
   public void ProgressIsLoadedPerCharacterAndSyncedToReadyPeers() {
     Setting(Quests, "Characters", "2002", "4,0,0,0,0,0,0,0,1,0,0,0,0,0,0,0,7,257");
@@ -142,7 +142,7 @@ public class QuestTests : WorldTest {
     Assert.Equal(4, q[0]); Assert.Equal(1, q[RealmProgress.Boss(1)]); Assert.Equal(7, q[RealmProgress.Ships]); Assert.Equal(1 | RealmProgress.Epilogue, q[RealmProgress.Flags]);
   }
 
-  // J35: a realm enemy killed within 540 m counts for its realm, is marked dead and is saved; kinds 5 count as event
+  // A realm enemy killed within 540 m counts for its realm, is marked dead and is saved; kinds 5 count as event
   // bosses; a kill 600 m away or outside any realm index counts for nobody.
   [Fact]
   public void KillsNearThePlayerCountForTheRealmAndAreSaved() {
@@ -160,7 +160,7 @@ public class QuestTests : WorldTest {
     Assert.Contains("Encounter defeated region=3 kind=1", Log);
   }
 
-  // J35 (ships, raid boss): a sunk hostile ship counts and drops 60 coins and a ruby; a raid boss adds 5 minutes of rest.
+  // Ships, raid boss: a sunk hostile ship counts and drops 60 coins and a ruby; a raid boss adds 5 minutes of rest.
   [Fact]
   public void SunkShipsCountAndRaidBossesAddRest() {
     StartReady(In(3));
@@ -174,7 +174,7 @@ public class QuestTests : WorldTest {
     Assert.Contains("[Center] Boss del raid sconfitto: +5 minuti di pausa prima del prossimo raid.", Log);
   }
 
-  // J36: a realm boss (kind 2, realm 1..8) drops that realm's rune once, floating at 31 m; bosses beyond 8 drop none.
+  // A realm boss (kind 2, realm 1..8) drops that realm's rune once, floating at 31 m; bosses beyond 8 drop none.
   [Fact]
   public void RealmBossDropsItsRuneOnce() {
     StartReady(In(3));
@@ -188,7 +188,7 @@ public class QuestTests : WorldTest {
     Assert.Equal(1, Stored()[RealmProgress.Boss(3)]);
   }
 
-  // J37: eight rune items cloned from the ruby are registered (once logged), restored when lost, and float up to 30.4 m.
+  // Eight rune items cloned from the ruby are registered (once logged), restored when lost, and float up to 30.4 m.
   [Fact]
   public void RuneItemsAreRegisteredRestoredAndFloat() {
     Start();
@@ -206,7 +206,7 @@ public class QuestTests : WorldTest {
     Assert.True(dropped.transform.position.y >= 30.4f);
   }
 
-  // J38: a completed chapter's button claims it once: the rune bit, the reward at the feet, the notice; the epilogue
+  // A completed chapter's button claims it once: the rune bit, the reward at the feet, the notice; the epilogue
   // button appears only with all eight chapters complete and pays the final bundle.
   [Fact]
   public void CompletedChapterIsClaimedOnceFromTheJournal() {
@@ -241,7 +241,7 @@ public class QuestTests : WorldTest {
     Assert.DoesNotContain("Epilogo: riunisci le Otto Rune", GUI.Drawn);
   }
 
-  // J38 (rules): a claim from a peer that is not ready gets the update notice; an incomplete or repeated claim pays nothing.
+  // Rules: a claim from a peer that is not ready gets the update notice; an incomplete or repeated claim pays nothing.
   [Fact]
   public void ClaimsFromUnreadyPeersOrIncompleteChaptersPayNothing() {
     Setting(Quests, "Characters", "2002", string.Join(",", new int[54]));
@@ -255,7 +255,7 @@ public class QuestTests : WorldTest {
     Assert.Equal(sent, SentTo(5002).Count);
     Assert.Equal(0, Stored(2002)[RealmProgress.Flags]);
   }
-  // J39 + issue 5: a conquered quest camp credits the character once when the player comes near it: the claim entry is
+  // A conquered quest camp credits the character once when the player comes near it: the claim entry is
   // written to the quest file, read back through RealmPersistedConfig after a restart, and never paid twice.
   [Fact]
   public void ConqueredCampIsCreditedOnceAndReadBackAfterARestart() {
@@ -286,7 +286,7 @@ public class QuestTests : WorldTest {
     }
   }
 
-  // J40: with the inventory open the "Le Otto Rune" box is drawn clear of the inventory panels, moving when the
+  // With the inventory open the "Le Otto Rune" box is drawn clear of the inventory panels, moving when the
   // container panel opens, shrinking to 240 x 152 where only that fits, and not drawn where nothing fits.
   [Fact]
   public void InventoryRunePanelStaysClearOfTheInventoryPanels() {
@@ -324,7 +324,7 @@ public class QuestTests : WorldTest {
     }
   }
 
-  // J41: once a planner seed exists five camp sites are planned per realm, at least 420 m apart, inside the realm and
+  // Once a planner seed exists five camp sites are planned per realm, at least 420 m apart, inside the realm and
   // away from its town; a realm number out of range lists nothing.
   [Fact]
   public void QuestCampPlanGivesFiveSeparatedSitesPerRealm() {
@@ -349,7 +349,7 @@ public class QuestTests : WorldTest {
     Assert.DoesNotContain("Accampamento", Log.Substring(before));
   }
 
-  // J42: the journal tells each chapter's story and reads counters saved in the old 18-value layout (kills, bosses,
+  // The journal tells each chapter's story and reads counters saved in the old 18-value layout (kills, bosses,
   // ships; flag bit 8 becomes the epilogue).
   [Fact]
   public void JournalTellsTheCampaignAndReadsTheOldProgressLayout() {

@@ -1,4 +1,4 @@
-// Raids and events (JOBS J43-J55, J86; issue 10 renegade ranks): started the way the plug-in starts them, with game time passing.
+// Raids and events, renegade ranks included: started the way the plug-in starts them, with game time passing.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -57,7 +57,7 @@ public class RaidTests : WorldTest {
     return hit.m_damage.m_poison / hit.GetTotalDamage();
   }
 
-  [Fact] // J43
+  [Fact]
   public void ScheduleOpensEventWindowsAfterPreparation() {
     Assert.True(RealmSchedule.IsActive(0, 0) && RealmSchedule.IsActive(1799, 0) && RealmSchedule.IsActive(3000, 0));
     Assert.False(RealmSchedule.IsActive(1800, 0) || RealmSchedule.IsActive(2999, 0) || RealmSchedule.IsActive(-1, 0));
@@ -73,7 +73,7 @@ public class RaidTests : WorldTest {
     Assert.Matches(@"Preparazione   2:5\d", Hud);
   }
 
-  [Fact] // J44
+  [Fact]
   public void ScheduledRaidStartsWhenTheSessionOpens() {
     Ready(); Me.SetGodMode(true);
     float ready = Time.unscaledTime;
@@ -87,7 +87,7 @@ public class RaidTests : WorldTest {
     Assert.Contains("Finestra eventi", Hud);
   }
 
-  [Fact] // J45
+  [Fact]
   public void AdminEventDispatchesQueuesAndExpiresPermits() {
     Start(Isle);
     Type("vr_event");                          // before the first sync the player is not ready: refused
@@ -116,7 +116,7 @@ public class RaidTests : WorldTest {
     Assert.True(Await("Valhalla raid started", 5));
   }
 
-  [Fact] // J44/J45 config switch
+  [Fact] // config switch
   public void OriginalWorldRaidsCanBeSwitchedOff() {
     Setting("ValhallaEvents.cfg", "Events", "OriginalWorld", "false");
     Start(new Vector3(500f, 40f, 500f));
@@ -127,7 +127,7 @@ public class RaidTests : WorldTest {
     Assert.DoesNotContain("Raid queued", Log);
   }
 
-  [Fact] // J46
+  [Fact]
   public void EncounterSpawnsRaidersAroundThePlayer() {
     Ready();
     long now = ZNet.instance.GetTime().Ticks;
@@ -149,7 +149,7 @@ public class RaidTests : WorldTest {
     }
   }
 
-  [Fact] // J47
+  [Fact]
   public void RaidRankPacketSendsTheMilestoneBosses() {
     Ready();
     ToMe("raid_rank", 7, 4, 1, 88); ToMe("raid_rank", 8, 0, 1, 88);  // stages outside 1..3 are ignored
@@ -167,7 +167,7 @@ public class RaidTests : WorldTest {
     Assert.Single(Realm(), r => r.z.GetInt("vr_event_boss") == 1);
   }
 
-  [Fact] // J47, issue 25: Odin's rest moves the session origin, and the next session counts its raids from one again
+  [Fact] // Odin's rest moves the session origin, and the next session counts its raids from one again
   public void RaidMilestonesCountAgainInTheSessionAfterOdinsRest() {
     Ready(); Me.SetGodMode(true);
     for (long cycle = 1; cycle <= 2; cycle++) {
@@ -182,7 +182,7 @@ public class RaidTests : WorldTest {
     [1] = ("Draugr_Elite", "Custode", null), [2] = ("Draugr", "Incisore", null), [3] = ("Wraith", "Anima", null), [4] = ("Skeleton_Poison", "Ossario", null),
     [11] = ("Draugr_Elite", "Sepolcriere", "Draugr"), [12] = ("Wraith", "Voce", "Skeleton"), [13] = ("Abomination", "Colosso", "Blob") };
 
-  [Fact] // issue 10 ranks, J86 split and aura
+  [Fact] // ranks, split and aura
   public void RegionOneMilestoneBossesCarryRanksPoisonAndReinforcements() {
     Ready(); Me.SetGodMode(true);
     (Character c, ZDO z) boss = default;
@@ -216,7 +216,7 @@ public class RaidTests : WorldTest {
     Assert.All(Called(), r => Assert.Equal($"Rinforzo - {rank.name} dei Rinnegati", r.z.GetString("vr_name")));  // kept past the realm's 3 s renaming pass
   }
 
-  [Fact] // J86 (lich), J46 boss encounter
+  [Fact] // lich, boss encounter
   public void GuardianLichPoisonsWithItsStrikesAndShowsItsAura() {
     Ready();
     Type("vr_boss");
@@ -233,7 +233,7 @@ public class RaidTests : WorldTest {
     Assert.True(Me.GetSEMan().HaveStatusEffect(SEMan.s_statusEffectPoison), "the lich's strikes poison the player");
   }
 
-  [Fact] // J48
+  [Fact]
   public void RaidSyncsJoinersAndHandsSpawnAuthorityOn() {
     Ready();
     ZDO remote = JoinRemote();
@@ -257,7 +257,7 @@ public class RaidTests : WorldTest {
     Assert.False(RealmRaids.Active);
   }
 
-  [Fact] // J49, J54, J53
+  [Fact]
   public void ShortRaidForcesItsEventRunsWavesEndsAndItsUnitsRetreat() {
     Ready();
     Type("vr_music_event 42");
@@ -283,7 +283,7 @@ public class RaidTests : WorldTest {
     Assert.All(units, u => Assert.False(u.c));     // removed 15 s after the raid's deadline
   }
 
-  [Fact] // J50
+  [Fact]
   public void OutpostAssaultCallsARaidDuringTheSession() {
     Ready(); Me.SetGodMode(true);
     ZDO Outpost(out Character npc) {
@@ -305,7 +305,7 @@ public class RaidTests : WorldTest {
     Assert.Matches(@"\[Center\] Incursione in coda: \S", Log);
   }
 
-  [Fact] // J51, J53
+  [Fact]
   public void NativeEventsWidenAndYieldToRealmRaids() {
     Ready();
     RandEventSystem events = RandEventSystem.instance;
@@ -328,7 +328,7 @@ public class RaidTests : WorldTest {
     Assert.Contains("In coda: " + title, Hud);
   }
 
-  [Fact] // J52
+  [Fact]
   public void OdinsFuryRestsTheRealmRaids() {
     Setting("ValhallaCampRotation--750880413.cfg", "Odin", "RequestedPlayerName", "Viking");
     Ready();
@@ -341,7 +341,7 @@ public class RaidTests : WorldTest {
     Assert.DoesNotContain("Raid queued", Log);
   }
 
-  [Fact] // J55
+  [Fact]
   public void RaidEnemiesHuntThePlayerAndSpareEachOther() {
     Ready();
     Type("vr_event");

@@ -1,5 +1,5 @@
-// The sea (jobs J76-J83): fleets, raider ships and their crews, naval loot, ship labels, sea gates, sailing and sea
-// monsters; issue 10's naval parts (a boosted ship sails x1.44, realm ships keep to their cruise speed, sea creatures to
+// The sea: fleets, raider ships and their crews, naval loot, ship labels, sea gates, sailing and sea
+// monsters; the naval parts (a boosted ship sails x1.44, realm ships keep to their cruise speed, sea creatures to
 // their limit). The player sails a Karve of their own; realm ships are loaded as the world keeps a fleet.
 using System;
 using System.Linq;
@@ -40,7 +40,7 @@ public class SeaTests : WorldTest {
   static HitData Hit(float damage, Character attacker = null) { var hit = new HitData(); hit.m_damage.m_blunt = damage; hit.SetAttacker(attacker); return hit; }
   static int Count(Ship ship, string item) => ship.GetComponentInChildren<Container>().GetInventory().GetAllItems().Where(i => i.m_dropPrefab.name == item).Sum(i => i.m_stack);
 
-  [Fact] // J76
+  [Fact]
   public void SeaRaidBringsAFleet() {
     Board(OpenSea, Vector3.forward, login: true);
     // Each raid wave at sea brings a fleet, a sea predator or a leviathan by chance, every 30 s while the raid lasts; the
@@ -63,7 +63,7 @@ public class SeaTests : WorldTest {
     Assert.Contains("Evento: vele nemiche in Mare dei Rinnegati!", Log);
   }
 
-  [Fact] // J77 and issue 10 RealmNavalSpeed: a hostile ship chases at its cruise speed, an allied one escorts, a retiring one leaves
+  [Fact] // RealmNavalSpeed: a hostile ship chases at its cruise speed, an allied one escorts, a retiring one leaves
   public void RaiderChasesAtCruiseSpeedAllyEscortsAndRetiringShipLeaves() {
     Ship boat = Board(OpenSea, Vector3.forward);
     // The raider comes from downwind, where its half sail pulls along with its steering; it keeps to 5 m/s all the same.
@@ -80,7 +80,7 @@ public class SeaTests : WorldTest {
     Assert.InRange(Speed(leaving), 2f, 3.01f);
   }
 
-  [Fact] // J78
+  [Fact]
   public void CrewKeepsToItsDeckShootsPlayersAndSparesItsHull() {
     Board(OpenSea, Vector3.forward);
     Ship raider = RealmShip("VikingShip", new Vector3(0, 0, 70), tier: 2);
@@ -97,7 +97,7 @@ public class SeaTests : WorldTest {
     Assert.Equal(hull.m_health, Data(raider).GetFloat(ZDOVars.s_health, hull.m_health));
   }
 
-  [Fact] // J79, J82's x1.44 and issue 10 RealmNavalRewards.Boosted
+  [Fact] // the x1.44 boost and RealmNavalRewards.Boosted
   public void SinkingARaiderFillsTheHoldAndTheHullSailsFaster() {
     Ship boat = Board(OpenSea, Vector3.back, login: true);
     Ship raider = RealmShip("Raft", new Vector3(0, 0, 25), tier: 0), other = RealmShip("Raft", new Vector3(25, 0, 0), tier: 0);
@@ -122,7 +122,7 @@ public class SeaTests : WorldTest {
     Assert.InRange(Speed(boat), 14.1f, 14.26f);
   }
 
-  [Fact] // J80
+  [Fact]
   public void RealmShipsCarryTheirLabels() {
     Board(OpenSea, Vector3.forward);
     Ship raider = RealmShip("VikingShip", new Vector3(0, 0, 80), tier: 2), ally = RealmShip("Karve", new Vector3(40, 0, 0), friendly: true);
@@ -136,7 +136,7 @@ public class SeaTests : WorldTest {
     Assert.True(Label(raider).GetComponent<Renderer>().enabled);
   }
 
-  [Fact] // J81
+  [Fact]
   public void SeaGateCarriesTheShipToTheRealm() {
     Ship boat = Board(new Vector3(10340, 31.2f, 0), Vector3.right);
     Assert.Contains(Minimap.instance.m_pins, p => p.m_name == "Colonne: Verso Isole dei Rinnegati");
@@ -148,7 +148,7 @@ public class SeaTests : WorldTest {
     Assert.Equal(boat, Me.GetStandingOnShip());
   }
 
-  [Fact] // J81 rule: creatures near the ship stop the passage
+  [Fact] // Rule: creatures near the ship stop the passage
   public void SeaGateRefusesAShipWithCreaturesAround() {
     Ship boat = Board(new Vector3(10370, 31.2f, 0), Vector3.right);
     UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Serpent"), new Vector3(10390, 30, 25), Quaternion.identity);
@@ -159,7 +159,7 @@ public class SeaTests : WorldTest {
     Assert.True(boat.transform.position.x < 10500f);
   }
 
-  [Fact] // J82
+  [Fact]
   public void SailsPullFullyWhateverTheWind() {
     Ship boat = Board(OpenSea, Vector3.back);
     // Into the wind the sail pulls as with the wind astern: 2.5 (half) or 5 (full) force units on the hull against the
@@ -172,7 +172,7 @@ public class SeaTests : WorldTest {
     Assert.InRange(Speed(boat), 9.85f, 9.901f);
   }
 
-  [Fact] // J83 and issue 10 RealmMarineSpeedLimit
+  [Fact] // RealmMarineSpeedLimit
   public void SeaPredatorHuntsTheShipAtItsLimit() {
     Setting("ValhallaDiagnostics.cfg", "Preview", "CinemaMenu", "true");
     Board(OpenSea, Vector3.forward);

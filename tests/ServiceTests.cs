@@ -1,4 +1,4 @@
-// Services other components call (JOBS.md J128-J133): terrain and content queries, durable config writes, the arena
+// Services other components call: terrain and content queries, durable config writes, the arena
 // catalogue, the track catalogue with its playlist, and the picks and names of raids and natives.
 using System;
 using System.IO;
@@ -14,7 +14,7 @@ public class ServiceTests : WorldTest {
   const int Seed = 92839021;
   string Cfg(string file) => File.ReadAllText(Path.Combine(Config, file));
 
-  [Fact] // J128
+  [Fact]
   public void TerrainQueriesPlaceRealmsSeasAndTheirGround() {
     Assert.Equal(new[] { 0, 0, 1, 2, 3, 4, 5, 19 }, new[] { (0, 0), (10999, 0), (13500, 0), (0, 13500), (-13500, 0), (0, -13500), (11500, 11500), (0, 22000) }
       .Select(p => RealmTerrain.Region(p.Item1, p.Item2)));
@@ -36,7 +36,7 @@ public class ServiceTests : WorldTest {
     Assert.Equal(0.0, RealmTerrain.Lava(441, 13696, Seed, 2));            // only realms 4, 8 and 16 burn
   }
 
-  [Fact] // J129
+  [Fact]
   public void ContentQueriesKnowTheWorldAndItsAreas() {
     Host.Start(new HostOptions { ConfigPath = Config, MainMenu = true });
     Assert.False(RealmContent.InWorld());
@@ -50,7 +50,7 @@ public class ServiceTests : WorldTest {
     try { Assert.False(RealmContent.InWorld()); } finally { WorldGenerator.instance.m_world.m_name = Host.WorldName; }
   }
 
-  [Fact] // J130: a camp rotation save through RealmAtomicConfig: sorted text, unbound keys kept, no comments, no temp file
+  [Fact] // a camp rotation save through RealmAtomicConfig: sorted text, unbound keys kept, no comments, no temp file
   public void DurableConfigWritesAreSortedAndKeepUnknownKeys() {
     string name = "ValhallaCampRotation-" + World + ".cfg";
     File.WriteAllText(Path.Combine(Config, name), "# written by hand\n[Zeta]\nUnbound = 7\n");
@@ -64,7 +64,7 @@ public class ServiceTests : WorldTest {
     Assert.Empty(Directory.GetFiles(Config, "*.atomic-pending"));
   }
 
-  [Fact] // J130 (a10): entries stored in a file are listed before they are bound, per section, as a copy
+  [Fact] // entries stored in a file are listed before they are bound, per section, as a copy
   public void PersistedDefinitionsListUnboundEntries() {
     string path = Path.Combine(Config, "defs.cfg");
     File.WriteAllText(path, "[Sites]\na = 1\nb = 2\n[Ready]\nc = true\n; note = 3\n");
@@ -77,7 +77,7 @@ public class ServiceTests : WorldTest {
     Assert.Empty(RealmPersistedConfig.Definitions(file, "Missing"));
   }
 
-  [Fact] // J131: realm 1 answers from the ground arena, the other realms from the Hel backend; nothing is ready on a new world
+  [Fact] // realm 1 answers from the ground arena, the other realms from the Hel backend; nothing is ready on a new world
   public void ArenaCatalogueAnswersForEachRealm() {
     Start();
     Assert.False(WorldBossArenaCatalog.Ready(World, 1) || WorldBossArenaCatalog.Ready(World, 4) || WorldBossArenaCatalog.Ready(World + 1, 4));
@@ -93,7 +93,7 @@ public class ServiceTests : WorldTest {
     Assert.False(WorldBossArenaCatalog.Renew(World, 4, 0));              // cycles start at 1
   }
 
-  [Fact] // J132: titles, lengths and albums of the catalogue
+  [Fact] // titles, lengths and albums of the catalogue
   public void TrackCatalogueGivesTitlesLengthsAndAlbums() {
     Assert.Equal(90, RealmLore.Battles.Length);                          // 48 battles, 38 village songs, 4 album titles
     Assert.Equal(RealmLore.Battles.Length, RealmLore.BattleStarts.Length);
@@ -105,7 +105,7 @@ public class ServiceTests : WorldTest {
     Assert.Throws<IndexOutOfRangeException>(() => RealmLore.Duration(-1));
   }
 
-  [Fact] // J132 playlist, J133 raid families: a played title is not offered again this round; a raid's warriors come from one
+  [Fact] // Playlist and raid families: a played title is not offered again this round; a raid's warriors come from one
           // family of its region's band
   public void PlayedTitlesAreKeptAndRaidsDrawFromTheRegionsFamilies() {
     Setting("ValhallaIntro.cfg", "Cinematic", "OnLogin", "false");
@@ -133,7 +133,7 @@ public class ServiceTests : WorldTest {
     Assert.Equal(2, Log.Split('\n').Count(l => l.Contains("Nome evento gia usato o prenotato")));
   }
 
-  [Fact] // J133: the per-target burst limit
+  [Fact] // the per-target burst limit
   public void HitBudgetCapsBurstsPerTarget() {
     var budget = new RealmHitBudget();
     Assert.Equal(new[] { 300f, 300f, 0f }, new[] { 0.0, 0.5, 1.0 }.Select(t => budget.Admit(500, 1000, false, t))); // 30 % a hit, 60 % a window

@@ -1,4 +1,4 @@
-// World generation, terrain and map (JOBS.md J2-J13), read through the calls the game itself makes.
+// World generation, terrain and map, read through the calls the game itself makes.
 using System;
 using System.IO;
 using System.Linq;
@@ -14,7 +14,7 @@ public class WorldGenTests : WorldTest {
   static int Count(string prefab) => UnityEngine.Object.FindObjectsByType<ZNetView>(FindObjectsSortMode.None).Count(v => v.name == prefab + "(Clone)");
   static void Move(Vector3 p) { Me.transform.position = p; Host.Run(0.2f); }
 
-  [Fact] // J2
+  [Fact]
   public void RealmBiomesReplaceTheGeneratorsOutsideTheOriginalWorld() {
     Start();
     Assert.Equal(Heightmap.Biome.Mistlands, Gen.GetBiome(13500, 0));       // realm 1
@@ -30,7 +30,7 @@ public class WorldGenTests : WorldTest {
     finally { Gen.m_world.m_name = "Valheim Valhalla"; }
   }
 
-  [Fact] // J3
+  [Fact]
   public void BiomeSectorsAreSharedPerBiomeAndGridCellsMapToTheirCentres() {
     Start();
     BiomeSector realm = Gen.GetBiomeSector(13500f, 0f, true);
@@ -41,7 +41,7 @@ public class WorldGenTests : WorldTest {
     Assert.NotSame(Gen.GetBiomeSector(100f, 100f, true), Gen.GetBiomeSector(100f, 100f, true)); // the original world's own sectors
   }
 
-  [Fact] // J4
+  [Fact]
   public void RealmHeightsFollowTheRealmTerrainThePlanAndTheLavaMask() {
     Start();
     Assert.Equal(-60f, Gen.GetHeight(11500, 5000, out Color sea));
@@ -57,7 +57,7 @@ public class WorldGenTests : WorldTest {
     Assert.Throws<ArgumentOutOfRangeException>(() => RealmTerrain.Height(0, 0, Seed, 20));
   }
 
-  [Fact] // J5
+  [Fact]
   public void RealmSeasKeepTheirWaterWindAndLifeBeyondTheOldEdge() {
     Start(new Vector3(-13059, 60, 196));                                   // realm 3, 13 km out
     Run(2.5f);
@@ -73,7 +73,7 @@ public class WorldGenTests : WorldTest {
     Assert.Equal(0.5f, Gen.GetAshlandsOceanGradient(0, -8000));             // original land
   }
 
-  [Fact] // J6
+  [Fact]
   public void ZoneHeightmapsAreBuiltFromRealmGround() {
     Start(new Vector3(-288, 120, -13208));
     var p = new Vector3(-288, 0, -13208);
@@ -85,7 +85,7 @@ public class WorldGenTests : WorldTest {
     Assert.Equal(-60f, seabed);
   }
 
-  [Fact] // J7
+  [Fact]
   public void BuriedPlayerIsLiftedAndNaturalTreesAreReanchored() {
     Start(new Vector3(13941, 10, 196));                                    // 42 m under realm 1's town
     Assert.True(Await("Valhalla terrain: lifted player above regenerated ground.", 1));
@@ -102,7 +102,7 @@ public class WorldGenTests : WorldTest {
     Assert.Single(Log.Split('\n'), l => l.Contains("Valhalla terrain probe:"));
   }
 
-  [Fact] // J8
+  [Fact]
   public void TerrainCompilerWaitsForItsHeightmap() {
     Start(Town1);
     var far = new Vector3(14165, 50, 196);                                 // three zones east: outside the active area
@@ -114,7 +114,7 @@ public class WorldGenTests : WorldTest {
     Assert.Contains("Valhalla terrain compiler recovered after heightmap initialization at (14165.00, 50.00, 196.00)", Log);
   }
 
-  [Fact] // J9
+  [Fact]
   public void RealmVegetationSparesTheTownAndTurnsMistTreesIntoSwampTrees() {
     Start(Town1);
     string[] vegetation = { "Beech1", "FirTree", "Pinetree_01", "SwampTree2", "YggaShoot_small1", "Mistlands_Mist", "Bush01", "Rock_3" };
@@ -126,7 +126,7 @@ public class WorldGenTests : WorldTest {
     Assert.True(Count("FirTree") + Count("Mistlands_Mist") > 0);
   }
 
-  [Fact] // J10
+  [Fact]
   public void WeatherFollowsTheRealmNotThePolarRings() {
     Start(Town1);
     Run(0.2f);
@@ -139,7 +139,7 @@ public class WorldGenTests : WorldTest {
     Assert.Equal("Ashrain", EnvMan.instance.GetCurrentEnvironment().m_name);
   }
 
-  [Fact] // J11
+  [Fact]
   public void WildlifeIsRefusedAndRemovedTwoAtATime() {
     Start();
     Vector3 at = Me.transform.position + new Vector3(12, 0, 0);
@@ -171,7 +171,7 @@ public class WorldGenTests : WorldTest {
     Assert.Equal(512f, BitConverter.ToSingle(data, data.Length - 4));
   }
 
-  [Fact] // J12
+  [Fact]
   public void MapIsWidenedAndOldExplorationIsRegridded() {
     string worlds = Path.Combine(Config, "..", "..", "worlds_local");
     Directory.CreateDirectory(worlds);
@@ -196,13 +196,13 @@ public class WorldGenTests : WorldTest {
     var old = new ZPackage(); old.Write(6); old.WriteCompressed(new ZPackage(new byte[8]));
     Assert.Throws<InvalidOperationException>(() => map.SetMapData(old.GetArray()));
     Assert.Throws<ArgumentException>(() => map.AddSharedMapData(new byte[8 + 16]));
-    // issue 27: the map saved at logout, while the plug-in is loaded, reads back on the same grid in the next session.
+    // The map saved at logout, while the plug-in is loaded, reads back on the same grid in the next session.
     layers = Layers(map.GetMapData());
     ValhallaExample.Host.Stop(); Start();
     Assert.Equal(layers, Layers(Minimap.instance.GetMapData()));
   }
 
-  [Fact] // J13
+  [Fact]
   public void MapRevealsTheRealmsWithPinsAndLabels() {
     Start(Town1);
     Run(0.2f);
